@@ -1,0 +1,10 @@
+namespace CalveVia.Client.Models.Payment
+{
+    public enum MethodEnum
+    {
+        Cash,
+        Card,
+        Bonus,
+        Noncash
+    }
+}

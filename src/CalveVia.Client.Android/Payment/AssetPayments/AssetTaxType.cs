@@ -1,0 +1,8 @@
+namespace CalveVia.Client.Payment.AssetPayments
+{
+    public enum AssetTaxType
+    {
+        Percent,
+        Amount
+    }
+}

@@ -1,0 +1,10 @@
+namespace CalveVia.Client.Payment.AssetPayments
+{
+    public enum OperationMode
+    {
+        Host,
+		Iframe,
+		Redirect,
+		Direct
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+using System.Reactive;
+
+namespace CalveVia.Client.ViewModels
+{
+    public interface IWindowForResultViewModel<TResult>: IWindowViewModel
+    {
+        IObservable<(bool, TResult)> Result { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace CalveVia.Online.Geo
+{
+    public interface IHouse
+    {
+        string Name { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CalveVia.Client.Controls.Maps
+{
+    public enum MoveReason
+    {
+        User,
+        UserControl,
+        Developer,
+        System
+    }
+}

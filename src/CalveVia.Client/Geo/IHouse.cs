@@ -1,0 +1,7 @@
+namespace CalveVia.Client.Geo
+{
+    public interface IHouse
+    {
+        string Name { get; set; }
+    }
+}

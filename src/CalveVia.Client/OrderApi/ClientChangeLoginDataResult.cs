@@ -1,0 +1,8 @@
+using CalveVia.Client.Services;
+
+namespace CalveVia.Client.OrderApi
+{
+    public class ClientChangeLoginDataResult : ClientRegisterResult
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using CalveVia.Client.Services;
+
+namespace CalveVia.Client.OrderApi
+{
+    public class ClientPlaceListResult : AsyncResult
+    {
+        public System.Collections.Generic.IEnumerable<Models.Order.Point> PlaceList { get; set; }
+    }
+}

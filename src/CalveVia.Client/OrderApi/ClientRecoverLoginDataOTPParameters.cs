@@ -1,0 +1,6 @@
+namespace CalveVia.Client.OrderApi
+{
+    public class ClientRecoverLoginDataOTPParameters : IClientOTPPasswordParameters
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace CalveVia.Client.OrderApi
+{
+    public class ClientRegisterOTPParameters : IClientOTPPasswordParameters
+    {
+        public string Name { get; set; }
+    }
+}

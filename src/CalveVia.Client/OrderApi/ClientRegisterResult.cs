@@ -1,0 +1,7 @@
+namespace CalveVia.Client.OrderApi
+{
+    public class ClientRegisterResult : AsyncResult
+    {
+        public string PhoneNumber { get; set; }
+    }
+}

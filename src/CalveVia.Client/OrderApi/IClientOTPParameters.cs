@@ -1,0 +1,7 @@
+namespace CalveVia.Client.OrderApi
+{
+    public abstract class IClientOTPParameters : IClientParameters
+    {
+        public string OTP { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace CalveVia.Client.OrderApi
+{
+    public abstract class IClientOTPPasswordParameters : IClientOTPParameters
+    {
+        public string Password { get; set; }
+    }
+}

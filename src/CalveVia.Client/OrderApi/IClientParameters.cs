@@ -1,0 +1,7 @@
+namespace CalveVia.Client.OrderApi
+{
+    public abstract class IClientParameters
+    {
+        public string PhoneNumber { get; set; }
+    }
+}

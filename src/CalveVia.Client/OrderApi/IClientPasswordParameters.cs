@@ -1,0 +1,7 @@
+namespace CalveVia.Client.OrderApi
+{
+    public abstract class IClientPasswordParameters : IClientParameters
+    {
+        public string Password { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace CalveVia.Client.ViewModels.Order
+{
+    public enum PointViewModelTypeEnum
+    {
+        Search,
+        PopularPlaces,
+        Order,
+        OrderList,
+        OrderSingleLine
+    }
+}

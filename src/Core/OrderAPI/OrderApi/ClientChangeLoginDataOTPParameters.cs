@@ -1,0 +1,8 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using CalveVia.Online.Json;
+
+namespace CalveVia.Online.OrderApi {
+    public class ClientChangeLoginDataOTPParameters : IClientOTPPasswordParameters {
+    }
+}

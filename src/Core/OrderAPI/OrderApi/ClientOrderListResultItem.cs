@@ -1,0 +1,9 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using CalveVia.Online.Json;
+
+namespace CalveVia.Online.OrderApi {
+    public class ClientOrderListResultItem : Order {
+        public OrderStatusResult StatusResult { get; set; }
+    }
+}

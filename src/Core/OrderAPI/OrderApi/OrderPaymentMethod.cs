@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Converters;
+using CalveVia.Online.Json;
+
+namespace CalveVia.Online.OrderApi {
+    [JsonObject(MemberSerialization.OptIn)]
+    public class OrderPaymentMethod {
+        [JsonProperty]
+        public bool IsDefault { get; set; } = false;
+
+        [JsonProperty(Required = Required.Always), JsonConverter(typeof(StringEnumConverter))]
+        public virtual OrderPaymentMethodEnum Mode { get; set; }
+
+        public virtual bool Parse(JToken jToken) => false;
+
+        public virtual bool Serialize(ref JObject serializeObject) {
+            Json.Utilities.FillObject(ref serializeObject, "mode", Enum.GetName(typeof(OrderPaymentMethodEnum), Mode));
+
+            return true;
+        }
+
+        public override bool Equals(object obj) {
+            if (obj is OrderPaymentMethod otherPaymentMethod) {
+                return Mode == otherPaymentMethod.Mode;
+            }
+
+            return base.Equals(obj);
+        }
+
+        public override string ToString() => ToString(true);
+
+        public string ToString(bool useOnlyStandard) {
+            if (useOnlyStandard) {
+                var context = ua.com.calvevia.online.Utilities.Context;
+
+                if (context == null)
+                    return null;
+
+                switch(Mode) {
+                    case OrderPaymentMethodEnum.Card:
+                        return context.GetString(Resource.String.OrderPaymentMethod_Card);
+
+                    case OrderPaymentMethodEnum.Bonus:
+                        return context.GetString(Resource.String.OrderPaymentMethod_Bonus);
+
+                    default:
+                        return context.GetString(Resource.String.OrderPaymentMethod_Cash);
+                }
+            }
+
+            return ToString();
+        }
+
+        public override int GetHashCode() => (int)Mode;
+    }
+
+    [JsonObject(MemberSerialization.OptIn)]
+    public abstract class OrderPaymentMethodCard : OrderPaymentMethod {
+        protected abstract string TypeString { get; }
+
+        public OrderPaymentMethodCard() => base.Mode = OrderPaymentMethodEnum.Card;
+
+        public override OrderPaymentMethodEnum Mode {
+            get => base.Mode;
+            set => base.Mode = OrderPaymentMethodEnum.Card;
+        }
+
+        [JsonProperty]
+        public virtual string Number { get; set; } = null;
+
+        [JsonProperty(PropertyName = "type", Required = Required.Always)]
+        private string TypeJson { get => TypeString; set {} }
+
+        public override bool Serialize(ref JObject serializeObject) {
+            if (!base.Serialize(ref serializeObject) || serializeObject == null) {
+                return false;
+            }
+
+            Json.Utilities.FillObject(ref serializeObject, "provider", TypeString);
+
+            var number = Number;
+
+            if (!string.IsNullOrEmpty(number)) {
+                Json.Utilities.FillObject(ref serializeObject, "number", number);
+            }
+
+            return true;
+        }
+        public override bool Equals(object obj) {
+            if (obj is OrderPaymentMethodCard otherPaymentMethod) {
+                var number = Number;
+
+                if (!string.IsNullOrEmpty(number)) {
+                    return number.Equals(otherPaymentMethod.Number, StringComparison.InvariantCultureIgnoreCase);
+                }
+
+                return string.IsNullOrEmpty(otherPaymentMethod.Number);
+            }
+
+            return base.Equals(obj);
+        }
+
+        public override string ToString() {
+            var number = Number;
+
+            if (!string.IsNullOrEmpty(number)) {
+                return number;
+            }
+
+            return base.ToString();
+        }
+
+        public override int GetHashCode() {
+            if (!string.IsNullOrEmpty(Number)) {
+                return Number.GetHashCode();
+            }
+
+            return int.MinValue;
+        }
+    }
+
+    public class OrderPaymentMethodJsonConverter : JsonConverter {
+        private static IDictionary<string, Type> registeredTypes;
+
+        public static void Register(string typeName, Type type) {
+            if (!typeof(OrderPaymentMethod).IsAssignableFrom(type))
+                return;
+
+            if (registeredTypes == null) {
+                registeredTypes = new Dictionary<string, Type>();
+            }
+
+            registeredTypes[typeName] = type;
+        }
+
+        public static Type Find(string typeName) {
+            if (string.IsNullOrEmpty(typeName))
+                return null;
+
+            if (registeredTypes == null)
+                return null;
+
+            if (!registeredTypes.TryGetValue(typeName, out var type))
+                return null;
+
+            return type;
+        }
+        public override bool CanConvert(Type objectType) => typeof(OrderPaymentMethod).IsAssignableFrom(objectType);
+
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) {
+            switch(reader.TokenType) {
+                case JsonToken.StartObject:
+                    return ReadJson(JObject.Load(reader));
+
+                case JsonToken.Null:
+                    return null;
+            }
+
+            throw new JsonReaderException("expected null or object token but received " + reader.TokenType);
+        }
+        
+        private static OrderPaymentMethod parseDefault(JObject value, OrderPaymentMethodEnum mode) {
+            if (value == null)
+                return null;
+
+            return value.ToObject<OrderPaymentMethod>();
+        }
+        private static OrderPaymentMethod ReadJson(JObject value) {
+            if (!value.TryGetValue("mode", StringComparison.OrdinalIgnoreCase, out var modeJToken)) {
+                throw new JsonReaderException("json must contain a \"mode\" property");
+            }
+
+            if (!Enum.TryParse<OrderPaymentMethodEnum>(modeJToken.Value<string>(), true, out var mode)) {
+                throw new JsonReaderException("incorrect \"mode\" property");
+            }
+
+            if (!value.TryGetValue("type", StringComparison.OrdinalIgnoreCase, out var typeJToken)) {
+                return parseDefault(value, mode);
+            }
+
+            var typeString = typeJToken.Value<string>();
+
+            if (string.IsNullOrEmpty(typeString)) {
+                return parseDefault(value, mode);
+            }
+
+            var type = Find(typeString);
+
+            if (type == null) {
+                throw new NotSupportedException("unknown type");
+            }
+
+            return value.ToObject(type) as OrderPaymentMethod;
+        }
+
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => serializer.Serialize(writer, value);
+
+    }
+}

@@ -1,0 +1,7 @@
+namespace CalveVia.Client.OrderApi.CalveVia
+{
+    public class ClientRecoverLoginDataOTPResultImplementation : ClientRecoverLoginDataOTPResult
+    {
+        public int? ClientId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace CalveVia.Client.OrderApi.CalveVia
+{
+    public class ClientRegisterOTPResultImplementation : ClientRegisterOTPResult
+    {
+        public int? ClientId { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+using Android.Support.V4.Widget;
+using Android.Support.V7.App;
+using ua.com.calvevia.online.ui;
+
+namespace CalveVia.Client.Views
+{
+    public interface IDraweredView : IView
+    {
+        DrawerLayout DrawerLayout { get; set; }
+
+        ActionBarDrawerToggle DrawerToggle { get; set; }
+
+        Drawer Drawer { get; set; }
+
+        bool IsToolbarDrawerVisible { get; set; }
+    }
+}

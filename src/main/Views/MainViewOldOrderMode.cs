@@ -1,0 +1,8 @@
+namespace CalveVia.Client.Views
+{
+    public enum MainViewOldOrderMode
+    {
+        Saved,
+        History
+    }
+}

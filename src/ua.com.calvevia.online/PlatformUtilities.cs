@@ -1,0 +1,73 @@
+using System.Reflection;
+using Android.App;
+using Android.Content;
+using Plugin.CurrentActivity;
+
+namespace ua.com.calvevia.online
+{
+    public static class PlatformUtilities
+    {
+        public static Activity Activity => GetObject<Activity>(null, 0);
+        public static Context Context => GetObject<Context>(null, 0);
+
+        public static T GetObject<T>(object o, int? level = 0) where T: class
+        {
+            if(o != null)
+            {
+                if (o is T)
+                    return o as T;
+                if(o is ContextWrapper)
+                {
+                    var i = GetObject<T>((o as ContextWrapper).BaseContext, level);
+                    if (i != null)
+                        return i;
+                }
+            }
+            if(level != null)
+            {
+                switch (level.Value)
+                {
+                    case 0:
+                        try
+                        {
+                            return GetObject<T>(CrossCurrentActivity.Current.Activity, level + 1);
+                        }
+                        catch { }
+                        break;
+                    case 1:
+                        try
+                        {
+                            return GetObject<T>(typeof(Context).IsAssignableFrom(typeof(T)) ? null : Context.ApplicationContext, level + 1);
+                        }
+                        catch { }
+                        break;
+                    case 2:
+                        try
+                        {
+                            return GetObject<T>(Android.App.Application.Context, level + 1);
+                        }
+                        catch { }
+                        break;
+                    case 3:
+                        try
+                        {
+                            return GetObject<T>(CalveVia.Client.App.Current as Android.App.Application , level + 1);
+                        }
+                        catch { }
+                        break;
+                }    
+            }
+            return null;
+        }
+
+        public static Activity GetActivity(object o, int? level = 0)
+        {
+            return GetObject<Activity>(o, 0);
+        }
+
+        public static Context GetContext(object o, int? level = 0)
+        {
+            return GetObject<Context>(o, 0);
+        }
+    }
+}
