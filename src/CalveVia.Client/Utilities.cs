@@ -62,7 +62,7 @@ namespace CalveVia.Client {
 		#region COLLECTIONS
 
 
-		public static void AssignCollection<T>(IList<T> destination, IEnumerable<T> source) {
+		public static void AssignCollection<T>(this IList<T> destination, IEnumerable<T> source) {
 
 			if (destination == null)
 				return;

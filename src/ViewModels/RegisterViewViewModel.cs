@@ -314,7 +314,7 @@ namespace CalveVia.Client.ViewModels
                     result = AsyncResult.CreateError<Client.OrderApi.ClientRegisterResult>(null,  String.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), e.Message));
                 }
 
-                Utilities.RunOnUiThread(() =>
+                Views.Utilities.RunOnUiThread(() =>
                 {
                     //Ignore if this is not the last request that we do
                     if (!g.Equals(requestGuid))

@@ -96,6 +96,14 @@ namespace CalveVia.Client.ViewModels
             }
         }
 
+        protected virtual void onViewModelCollectionChangedReset()
+        {
+            _model.Clear();
+            foreach (var item in this)
+                if (item.Model != null)
+                    _model.Add(item.Model);
+        }
+
 
         #endregion Methods
 

@@ -5,7 +5,6 @@ using Android.Runtime;
 using Android.Util;
 using Android.Views;
 using CalveVia.Client;
-using CalveVia.Shared;
 using Java.Util;
 
 namespace ua.com.calvevia.online

@@ -10,7 +10,7 @@ namespace ua.com.calvevia.online
         public static Activity Activity => GetObject<Activity>(null, 0);
         public static Context Context => GetObject<Context>(null, 0);
 
-        public static T GetObject<T>(object o, int? level = 0) where T: class
+        public static T GetObject<T>(this object o, int? level = 0) where T: class
         {
             if(o != null)
             {
@@ -60,12 +60,12 @@ namespace ua.com.calvevia.online
             return null;
         }
 
-        public static Activity GetActivity(object o, int? level = 0)
+        public static Activity GetActivity(this object o, int? level = 0)
         {
             return GetObject<Activity>(o, 0);
         }
 
-        public static Context GetContext(object o, int? level = 0)
+        public static Context GetContext(this object o, int? level = 0)
         {
             return GetObject<Context>(o, 0);
         }

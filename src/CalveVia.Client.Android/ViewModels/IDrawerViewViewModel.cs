@@ -1,7 +1,6 @@
 using System;
 using System.Reactive;
 
-using CalveVia.Client.ViewModels.MainWindow;
 
 namespace CalveVia.Client.ViewModels
 {

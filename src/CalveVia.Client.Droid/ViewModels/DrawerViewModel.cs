@@ -98,8 +98,8 @@ namespace CalveVia.Client.ViewModels
                 value = value && ((App.Current.Configuration.OrderApi?.Payment != null) || ((methodList != null) && methodList.Any(x => {
                     switch (x.Mode)
                     {
-                        case MethodEnum.CashOnly:
-                        case MethodEnum.Both:
+                        case MethodEnum.Cash:
+                        case MethodEnum.Card:
                             return true;
                     }
                     return false;

@@ -21,7 +21,6 @@ using Android.Views;
 using Android.Widget;
 using CalveVia.Client.Common;
 using CalveVia.Client.ViewModels;
-using CalveVia.Localization;
 using Newtonsoft.Json;
 using ReactiveUI;
 using ReactiveUI.AndroidSupport;
@@ -465,7 +464,7 @@ namespace CalveVia.Client.Views
             {
                 if (ContextCompat.CheckSelfPermission(this, permission) != Permission.Granted)
                 {
-                    Utilities.AddListItem(ref nonGrantedPermissions, permission, false);
+                    CalveVia.Client.Utilities.AddListItem(ref nonGrantedPermissions, permission, false);
                 }
             }
 

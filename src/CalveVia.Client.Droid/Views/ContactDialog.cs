@@ -4,6 +4,7 @@ using Android.Support.V7.Widget;
 using Android.Views;
 using Android.Widget;
 using CalveVia.Client.ViewModels;
+using DynamicData.Binding;
 using ReactiveUI;
 using RecyclerView = Android.Support.V7.Widget.RecyclerView;
 
@@ -53,6 +54,9 @@ namespace CalveVia.Client.Views
 
         private partial class ItemAdapter : BaseSelectableRecyclerViewAdapter<ContactDialogViewModel, ContactViewModel, ItemViewHolder>
         {
+            public ItemAdapter(ContactDialogViewModel viewModel) : base(viewModel.ItemCollection.ToObservableChangeSet(), viewModel, x => x.SelectedItem) { }
+
+
             protected override int InflateResourceId => 2131492960;
 
             protected override RecyclerView.ViewHolder OnCreateViewHolder(View view)

@@ -4,7 +4,7 @@ using Android.Support.V7.Widget;
 using Android.Views;
 using Android.Widget;
 using CalveVia.Client.ViewModels;
-using CalveVia.Localization;
+using DynamicData.Binding;
 using ReactiveUI;
 using RecyclerView = Android.Support.V7.Widget.RecyclerView;
 
@@ -54,6 +54,9 @@ namespace CalveVia.Client.Views
 
         private partial class ItemAdapter : BaseSelectableRecyclerViewAdapter<LanguageDialogViewModel, LanguageViewModel, ItemViewHolder>
         {
+            public ItemAdapter(LanguageDialogViewModel viewModel) : base(viewModel.ItemCollection.ToObservableChangeSet(), viewModel, x => x.SelectedItem) { }
+
+
             protected override int InflateResourceId => 2131492911;
 
             protected override RecyclerView.ViewHolder OnCreateViewHolder(View view)

@@ -12,7 +12,6 @@ using ReactiveUI;
 
 using ua.com.calvevia.online.ui;
 
-using CalveVia.Client.Helpers;
 using CalveVia.Client.ViewModels;
 
 namespace CalveVia.Client.Views

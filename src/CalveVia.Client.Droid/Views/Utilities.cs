@@ -33,12 +33,12 @@ namespace CalveVia.Client.Views
 			activity.StartActivity(intent);
 		}
 
-		public static Task<(bool isSuccess, TResult result)> ShowViewForResult<TView, TViewModel, TResult>(TViewModel viewModel, int requestCode) where TView : BaseView<TViewModel>, IViewForResult<TViewModel, TResult> where TViewModel : class, IViewForResultViewModel<TResult>
+		public static Task<(bool IsSuccess, TResult Result)> ShowViewForResult<TView, TViewModel, TResult>(TViewModel viewModel, int requestCode) where TView : BaseView<TViewModel>, IViewForResult<TViewModel, TResult> where TViewModel : class, IViewForResultViewModel<TResult>
 		{
 			var activity = PlatformUtilities.Activity as ReactiveAppCompatActivity;
 			return ShowViewForResult<TView, TViewModel, TResult>(viewModel, requestCode, activity);
 		}
-		public static async Task<(bool isSuccess, TResult result)> ShowViewForResult<TView, TViewModel, TResult>(TViewModel viewModel, int requestCode, ReactiveAppCompatActivity activity) where TView : BaseView<TViewModel>, IViewForResult<TViewModel, TResult> where TViewModel : class, IViewForResultViewModel<TResult>
+		public static async Task<(bool IsSuccess, TResult Result)> ShowViewForResult<TView, TViewModel, TResult>(TViewModel viewModel, int requestCode, ReactiveAppCompatActivity activity) where TView : BaseView<TViewModel>, IViewForResult<TViewModel, TResult> where TViewModel : class, IViewForResultViewModel<TResult>
 		{
 			if (activity == null)
 				return (false, default);

@@ -453,11 +453,11 @@ namespace CalveVia.Client.ViewModels
                     cancellationToken?.ThrowIfCancellationRequested();
 
                     if (string.IsNullOrEmpty(responseString))
-                        return AsyncResult.CreateError(errorDescription: App.Current.TranslateEngine.GetString("Parse error"), exceptionStackTrace: "empty response");
+                        return AsyncResult.CreateError(message: App.Current.TranslateEngine.GetString("Parse error"), developerMessage: "empty response");
 
                     JObject jsonMain = JObject.Parse(responseString);
                     if (jsonMain == null || !jsonMain.HasValues)
-                        return AsyncResult.CreateError(errorDescription: App.Current.TranslateEngine.GetString("Parse error"), exceptionStackTrace: "empty object");
+                        return AsyncResult.CreateError(message: App.Current.TranslateEngine.GetString("Parse error"), developerMessage: "empty object");
 
                     bool? successValue = null;
                     int? code = null;
@@ -471,14 +471,14 @@ namespace CalveVia.Client.ViewModels
                         if (key.Equals("success"))
                         {
                             if (!Json.Utilities.ParseBoolean(jsonPair.Value, ref successValue))
-                                return AsyncResult.CreateError(errorDescription: $"{string.Format(App.Current.TranslateEngine.GetString("Parse error: {0}"), string.Format(App.Current.TranslateEngine.GetString("Field \"{0}\" contains invalid data"), key))}");
+                                return AsyncResult.CreateError(message: $"{string.Format(App.Current.TranslateEngine.GetString("Parse error: {0}"), string.Format(App.Current.TranslateEngine.GetString("Field \"{0}\" contains invalid data"), key))}");
                         }
                         else if (key.Equals("message"))
                             Json.Utilities.ParseString(jsonPair.Value, ref message);
                         else if (key.Equals("code"))
                         {
                             if (!Json.Utilities.ParseInteger(jsonPair.Value, ref code))
-                                return AsyncResult.CreateError(errorDescription: $"{string.Format(App.Current.TranslateEngine.GetString("Parse error: {0}"), string.Format(App.Current.TranslateEngine.GetString("Field \"{0}\" contains invalid data"), key))}");
+                                return AsyncResult.CreateError(message: $"{string.Format(App.Current.TranslateEngine.GetString("Parse error: {0}"), string.Format(App.Current.TranslateEngine.GetString("Field \"{0}\" contains invalid data"), key))}");
                         }
                         else if (key.Equals("url"))
                         {
@@ -488,13 +488,13 @@ namespace CalveVia.Client.ViewModels
                     }
 
                     if (successValue == null)
-                        return AsyncResult.CreateError(errorDescription: $"{string.Format(App.Current.TranslateEngine.GetString("Parse error: {0}"), string.Format(App.Current.TranslateEngine.GetString("Field \"{0}\" is not found"), "success"))}");
+                        return AsyncResult.CreateError(message: $"{string.Format(App.Current.TranslateEngine.GetString("Parse error: {0}"), string.Format(App.Current.TranslateEngine.GetString("Field \"{0}\" is not found"), "success"))}");
 
                     if (!successValue.Value)
-                        return AsyncResult.CreateError(errorDescription: $"{string.Format(App.Current.TranslateEngine.GetString("Parse error: {0}"), string.Format(App.Current.TranslateEngine.GetString("Field \"{0}\" contains invalid data"), "success"))}", exceptionStackTrace: "false");
+                        return AsyncResult.CreateError(message: $"{string.Format(App.Current.TranslateEngine.GetString("Parse error: {0}"), string.Format(App.Current.TranslateEngine.GetString("Field \"{0}\" contains invalid data"), "success"))}", developerMessage: "false");
 
                     if (string.IsNullOrEmpty(url))
-                        return AsyncResult.CreateError(errorDescription: $"{string.Format(App.Current.TranslateEngine.GetString("Parse error: {0}"), string.Format(App.Current.TranslateEngine.GetString("Field \"{0}\" is empty"), "url"))}");
+                        return AsyncResult.CreateError(message: $"{string.Format(App.Current.TranslateEngine.GetString("Parse error: {0}"), string.Format(App.Current.TranslateEngine.GetString("Field \"{0}\" is empty"), "url"))}");
 
                     App.Current.Configuration.OrderApi.ApiUrl = url;
                     isSettingsRetrieved = true;
@@ -503,13 +503,13 @@ namespace CalveVia.Client.ViewModels
                 }
                 catch (Exception exception)
                 {
-                    return AsyncResult.CreateError(errorDescription: $"{string.Format(App.Current.TranslateEngine.GetString("Parse error: {0}"), exception.Message)}");
+                    return AsyncResult.CreateError(message: $"{string.Format(App.Current.TranslateEngine.GetString("Parse error: {0}"), exception.Message)}");
                 }
             }
             catch (Exception exception)
             {
                 Utilities.Debug.WriteLine(null, null, $"exception:message={exception?.Message},stackTrace=[{exception?.StackTrace}]", nameof(CheckSettings));
-                return AsyncResult.CreateError(errorDescription: string.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), exception.Message), apiResponseIsUnavailable: true);
+                return AsyncResult.CreateError(message: string.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), exception.Message), isNetworkError: true);
             }
         }
 
@@ -596,7 +596,7 @@ namespace CalveVia.Client.ViewModels
             }
             catch (Exception exception)
             {
-                result = AsyncResult.CreateError<ClientLoginResult>(errorDescription: string.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), exception.Message), apiResponseIsUnavailable: true);
+                result = AsyncResult.CreateError<ClientLoginResult>(message: string.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), exception.Message), isNetworkError: true);
                 Utilities.Debug.WriteLine(this, null, $"exception:message={exception?.Message},stackTrace=[{exception?.StackTrace}]", nameof(login));
             }
 
@@ -642,7 +642,7 @@ namespace CalveVia.Client.ViewModels
                 }
                 catch(Exception exception)
                 {
-                    settingsResult = AsyncResult.CreateError(errorDescription: string.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), exception.Message), apiResponseIsUnavailable: true);
+                    settingsResult = AsyncResult.CreateError(message: string.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), exception.Message), isNetworkError: true);
                     Utilities.Debug.WriteLine(this, null, $"exception:message={exception?.Message},stackTrace=[{exception?.StackTrace}]", nameof(processLoginResult));
                 }
 
@@ -669,7 +669,7 @@ namespace CalveVia.Client.ViewModels
                 }
                 else
                 {
-                    Order order = App.Current.Order;
+                    Models.Order.Order order = App.Current.Order;
                     if (string.IsNullOrEmpty(order?.Id))
                     {
                         order?.CheckStandardCarType();

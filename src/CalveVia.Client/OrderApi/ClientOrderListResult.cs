@@ -1,4 +1,3 @@
-using CalveVia.Client.Services;
 using Object = Java.Lang.Object;
 using System;
 

@@ -1,6 +1,6 @@
 namespace CalveVia.Client.OrderApi
 {
-    public class ClientOrderListResultItem : CalveVia.Client.Models.Order.Order
+    public class ClientOrderListResultItem : global::CalveVia.Client.Models.Order.Order
     {
         public OrderStatusResult StatusResult { get; set; }
     }

@@ -1,4 +1,3 @@
-using CalveVia.Client.Services;
 
 namespace CalveVia.Client.OrderApi
 {

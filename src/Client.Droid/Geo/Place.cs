@@ -326,7 +326,7 @@ namespace CalveVia.Client.Geo
 
             #region Public properties and methods
 
-            public void Add(INativePlace nativePlace) { Utilities.AddListItem(ref list, nativePlace, false); }
+            public void Add(INativePlace nativePlace) { Client.Utilities.AddListItem(ref list, nativePlace, false); }
 
             public void Remove(INativePlace nativePlace)
             {

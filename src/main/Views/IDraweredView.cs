@@ -14,4 +14,8 @@ namespace CalveVia.Client.Views
 
         bool IsToolbarDrawerVisible { get; set; }
     }
+
+    public interface IDraweredView<TViewModel> : IDraweredView, IView<TViewModel> where TViewModel : class, CalveVia.Client.ViewModels.IDraweredViewViewModel
+    {
+    }
 }

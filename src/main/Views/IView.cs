@@ -21,4 +21,12 @@ namespace CalveVia.Client.Views
 
         void Exit();
     }
+
+    public interface IView<TViewModel> : IView, IWindow<TViewModel> where TViewModel : class, CalveVia.Client.ViewModels.IViewViewModel
+    {
+    }
+
+    public interface IViewForResult<TViewModel, TResult> : IView<TViewModel>, IWindowForResult<TViewModel, TResult> where TViewModel : class, CalveVia.Client.ViewModels.IViewForResultViewModel<TResult>
+    {
+    }
 }

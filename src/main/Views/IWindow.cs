@@ -26,4 +26,8 @@ namespace CalveVia.Client.Views
         void ShowError(string text);
         void HideKeyboard();
     }
+
+    public interface IWindow<TViewModel> : IWindow, IViewFor<TViewModel> where TViewModel : class, IWindowViewModel
+    {
+    }
 }

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 
-namespace CalveVia.Online.Geo
+namespace CalveVia.Client.Geo
 {
     public class EngineSuggestionListAsyncResult : AsyncResult
     {
-        public IEnumerable<OrderPoint> SuggestionList { get; set; }
+        public IEnumerable<Models.Order.Point> SuggestionList { get; set; }
     }
 }

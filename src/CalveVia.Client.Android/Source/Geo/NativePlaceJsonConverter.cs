@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace CalveVia.Online.Geo
+namespace CalveVia.Client.Geo
 {
     public class NativePlaceJsonConverter : JsonConverter
     {

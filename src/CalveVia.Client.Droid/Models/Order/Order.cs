@@ -143,7 +143,7 @@ namespace CalveVia.Client.Models.Order
                 (
                     paymentMethodList == null
                     ||
-                    !paymentMethodList.Any(x => x.Mode == MethodEnum.Cash || x.Mode == MethodEnum.CardOnline)
+                    !paymentMethodList.Any(x => x.Mode == MethodEnum.Cash || x.Mode == MethodEnum.Card)
                 ) 
             )
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using CalveVia.Client.Models.Order;
-using CalveVia.Cient;
 using CalveVia.Client.Payment.AssetPayments;
 using Newtonsoft.Json;
 

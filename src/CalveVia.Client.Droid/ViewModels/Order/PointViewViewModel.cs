@@ -13,7 +13,6 @@ using System.Reactive.Linq;
 using Newtonsoft.Json;
 using CalveVia.Client.Models.Order;
 using CalveVia.Client.Common;
-using CalveVia.Client.ViewModels.Base;
 using CalveVia.Client.Views.Order;
 using CalveVia.Client.Views.Geo;
 using CalveVia.Client.ViewModels.Geo;

@@ -11,11 +11,8 @@ using DynamicData;
 using ReactiveUI;
 using System.Reactive;
 using System.Reactive.Linq;
-using CalveVia.Client.ViewModels.Base;
 using CalveVia.Client.Common;
 using CalveVia.Client.Models;
-using CalveVia.Client.Models.Api;
-using CalveVia.Client.Models.Api.ApiResponse;
 
 namespace CalveVia.Client.ViewModels.Order
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Reactive.Disposables;
 
+using DynamicData.Binding;
 using ReactiveUI;
 
 using Android.OS;
@@ -86,6 +87,9 @@ namespace CalveVia.Client.Views.Order
 
 		class ItemAdapter : BaseRecyclerViewAdapter<ParameterViewModel, ItemViewHolder>
 		{
+			public ItemAdapter(ParameterDialogViewModel viewModel) : base(viewModel.ItemCollection.ToObservableChangeSet()) { }
+
+
 			protected override int InflateResourceId => CalveVia.Client.Views.Order.Resource.Layout.DialogListItem;
 
 			protected override RecyclerView.ViewHolder OnCreateViewHolder(Android.Views.View view)

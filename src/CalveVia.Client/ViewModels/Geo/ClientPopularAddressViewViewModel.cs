@@ -63,24 +63,24 @@ namespace CalveVia.Client.ViewModels.Geo
             IsPopularAddressProgressBarVisible = true;
             IsPopularAddressListVisible = false;
             IsPopularAddressLayoutVisible = true;
-            App.Current.Configuration.Client_GetPopularPlaces()?.ContinueWith(t =>
+            App.Current.Configuration.Client_GetPopularPlaces(null)?.ContinueWith(t =>
             {
-                Utilities.RunOnUiThread(() =>
+                Views.Utilities.RunOnUiThread(() =>
                 {
                     IsPopularAddressProgressBarVisible = false;
                     var places = t.Result;
-                    if (places?.Count == null || places.Places == null || places.Limit == null)
+                    if (places?.PlaceList == null)
                     {
                         IsPopularAddressLayoutVisible = false;
                     }
                     else
                     {
                         _popularAddressItemCollection.Clear();
-                        IsPopularAddressListVisible = places.Any();
+                        IsPopularAddressListVisible = places.PlaceList.Any();
                         IsPopularAddressLayoutVisible = IsPopularAddressListVisible;
                         if (IsPopularAddressListVisible)
                         {
-                            var items = places.Places.Select(item => new PointViewModel(item, PointViewModelTypeEnum.PopularPlaces, -1));
+                            var items = places.PlaceList.Select(item => new PointViewModel(item, PointViewModelTypeEnum.PopularPlaces, -1));
                             _popularAddressItemCollection.AddRange(items);
                         }
                     }

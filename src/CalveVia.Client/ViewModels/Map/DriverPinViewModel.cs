@@ -1,5 +1,4 @@
 using System;
-using CalveVia.Client.Handlers.Geo;
 using CalveVia.Client.Common;
 
 namespace CalveVia.Client.ViewModels.Map

@@ -1,4 +1,3 @@
-using CalveVia.Client.Api;
 using CalveVia.Client.Common;
 using CalveVia.Client.Controls.Maps;
 using CalveVia.Client.Models.Order;
@@ -389,8 +388,8 @@ namespace CalveVia.Client.ViewModels.Order
 
             switch (reason)
             {
-                case MoveReason.GESTURE:
-                case MoveReason.API_ANIMATION:
+                case MoveReason.User:
+                case MoveReason.UserControl:
                     {
                         hasMapMoved = true;
                     }break;
@@ -599,7 +598,7 @@ namespace CalveVia.Client.ViewModels.Order
                 var cancellationToken = cts.Token;
 
                 statusGuid = guid;
-                result = await App.Current.Configuration.OrderApi.Status(App.Current.Order, cancellationToken: cancellationToken);
+                result = await App.Current.Configuration.OrderApi.Status(App.Current.Order, null, cancellationToken);
             }
             catch (Exception e)
             {
@@ -633,7 +632,7 @@ namespace CalveVia.Client.ViewModels.Order
                 var cts = new System.Threading.CancellationTokenSource();
 				var cancellationToken = cts.Token;
 
-                App.Current.Configuration.OrderApi.SendRating(App.Current.Order, _rating, _ratingCommentText, isRatingChanged, cancellationToken: cancellationToken);
+                App.Current.Configuration.OrderApi.SendRating(App.Current.Order, _rating, _ratingCommentText, isRatingChanged, cancellationToken);
 				statusGuid = Guid.Empty;
 			}
             catch (Exception)
@@ -736,5 +735,15 @@ namespace CalveVia.Client.ViewModels.Order
 
 
         public const int STATUS_REQUEST_INTERVAL = 5000; // ms
-    }
+
+        void onButtonRepeatClicked()
+        {
+            var order = JsonConvert.DeserializeObject<Models.Order.Order>(Json.Utilities.SerializeObject(_order));
+            order.Id = null;
+            order.CreatedDatetime = null;
+            order.Datetime = null;
+            App.Current.Order = order;
+            ShowView<Views.MainView, MainViewViewModel>(new MainViewViewModel(), true);
+        }
+}
 }

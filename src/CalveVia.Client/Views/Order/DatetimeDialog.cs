@@ -64,7 +64,7 @@ namespace CalveVia.Client.Views.Order {
       base.OnAfterInflate(inflater, view);
       if (Toolbar != null) {
         Toolbar.InflateMenu(Resource.Menu.confirm_cancel);
-        Utilities.ColorizeToolbarMenu((inflater?.Context).GetContext(), Toolbar.Menu);
+        ua.com.calvevia.online.ui.Utilities.ColorizeToolbarMenu((inflater?.Context).GetContext(), Toolbar.Menu);
         Toolbar.MenuItemClick += onMenuItemClick;
       }
       buttonCurrent = view.FindViewById(Resource.Id.buttonCurrent);
@@ -115,7 +115,7 @@ namespace CalveVia.Client.Views.Order {
             dateTabHeaderTextView.LayoutParameters = layoutParams;
           }
         }
-        Utilities.SetViewVisible(tabView.FindViewById(Resource.Id.dateTabHeaderDelimiter), false, true);
+        ua.com.calvevia.online.ui.Utilities.SetViewVisible(tabView.FindViewById(Resource.Id.dateTabHeaderDelimiter), false, true);
         tabSpec.SetIndicator(tabView);
         datePicker = view.FindViewById<DayPickerView>(Resource.Id.datePickerMonthView);
         if (datePicker != null) {
@@ -151,12 +151,12 @@ namespace CalveVia.Client.Views.Order {
             TryVibrate();
           };
         }
-        Utilities.SetViewVisible(tabView.FindViewById(Resource.Id.separatorView1), false, true);
-        Utilities.SetViewVisible(tabView.FindViewById(Resource.Id.separatorView2), false, true);
+        ua.com.calvevia.online.ui.Utilities.SetViewVisible(tabView.FindViewById(Resource.Id.separatorView1), false, true);
+        ua.com.calvevia.online.ui.Utilities.SetViewVisible(tabView.FindViewById(Resource.Id.separatorView2), false, true);
         View am_pm_layout = tabView.FindViewById(Resource.Id.amPmLayout);
         if (am_pm_layout != null) {
           if (IsAmDisabled && IsPmDisabled) {
-            Utilities.SetViewVisible(am_pm_layout, false, true);
+            ua.com.calvevia.online.ui.Utilities.SetViewVisible(am_pm_layout, false, true);
             var timeTabLayout = tabView.FindViewById(Resource.Id.timeTabLayout);
             if (timeTabLayout != null) {
               var layoutParams = timeTabLayout.LayoutParameters as RelativeLayout.LayoutParams;
@@ -165,11 +165,11 @@ namespace CalveVia.Client.Views.Order {
                 layoutParams.AddRule(LayoutRules.CenterInParent, -1);
                 timeTabLayout.LayoutParameters = layoutParams;
                 var separatorView2 = tabView.FindViewById(Resource.Id.separatorView2);
-                Utilities.SetViewVisible(separatorView2, false, true);
+                ua.com.calvevia.online.ui.Utilities.SetViewVisible(separatorView2, false, true);
               }
             }
           } else {
-            Utilities.SetViewVisible(am_pm_layout, true, true);
+            ua.com.calvevia.online.ui.Utilities.SetViewVisible(am_pm_layout, true, true);
             timeTabHeaderAm = am_pm_layout.FindViewById<TextView>(Resource.Id.amTextView);
             timeTabHeaderPm = am_pm_layout.FindViewById<TextView>(Resource.Id.pmTextView);
           }

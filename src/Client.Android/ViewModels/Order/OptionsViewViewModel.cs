@@ -289,5 +289,30 @@ namespace CalveVia.Client.ViewModels.Order
             base.OnWindowClosed();
             ProcessBackButtonPress();
         }
-    }
+
+        private async void onButtonParametersClicked()
+        {
+            var vm = new ParameterDialogViewModel(_model?.ParameterSet);
+            var view = new ParameterDialog(vm);
+            var result = await view.ShowForResult();
+            if (!result.Item1 || result.Item2 == null)
+            {
+                return;
+            }
+
+            var parameters = result.Item2.ToList();
+            foreach (var parameter in App.Current.Configuration.OrderApi.AvailableParameters)
+            {
+                var isChecked = parameters.Contains(parameter);
+                if (isChecked && !_model.ParameterSet.Contains(parameter))
+                {
+                    _model.ParameterSet.Add(parameter);
+                }
+                else if (!isChecked)
+                {
+                    _model.ParameterSet.Remove(parameter);
+                }
+            }
+        }
+}
 }

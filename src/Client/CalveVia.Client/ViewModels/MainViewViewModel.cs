@@ -19,7 +19,6 @@ using CalveVia.Client.Controls;
 using CalveVia.Client.Models.Order;
 using CalveVia.Client.Models.Payment;
 using CalveVia.Client.OrderApi;
-using CalveVia.Client.Extensions;
 using CalveVia.Client.ViewModels.Geo;
 using CalveVia.Client.ViewModels.Map;
 using CalveVia.Client.ViewModels.Order;
@@ -29,7 +28,6 @@ using CalveVia.Client.Views.Geo;
 using CalveVia.Client.Views.Order;
 using CalveVia.Client.Views.Payment;
 using CalveVia.Client.ViewModels;
-using CalveVia.Client.Views.History;
 using Newtonsoft.Json;
 using ReactiveUI;
 
@@ -446,7 +444,7 @@ namespace CalveVia.Client.ViewModels
                         {
                             result.Cost = StatusResult.Cost;
                         }
-                        processCreateResult(result, false, false, true, IsHistory ? MainViewOldOrderMode.History : MainViewOldOrderMode.OrderWithoutCar);
+                        processCreateResult(result, false, false, true, IsHistory ? MainViewOldOrderMode.History : MainViewOldOrderMode.Saved);
                         if(isCreateStatus)
                         {
                             Boolean doStartWorker = true;
@@ -531,12 +529,12 @@ namespace CalveVia.Client.ViewModels
                     this.createGuid = guid;
                     result = await App.Current.Configuration.OrderApi.Status(
                         _order,
-                        ct: ct
+                        null, ct
                     );
                 }
                 catch (Exception exc)
                 {
-                    result = AsyncResult.CreateError<OrderStatusResult>(message: string.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), exc.Message), isException: true);
+                    result = AsyncResult.CreateError<OrderStatusResult>(message: string.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), exc.Message), isLocalError: true);
                 }
 
                 Views.Utilities.RunOnUiThread(() =>
@@ -599,7 +597,7 @@ namespace CalveVia.Client.ViewModels
                 switch (x.Mode)
                 {
                 case MethodEnum.Cash:
-                case MethodEnum.Electronic:
+                case MethodEnum.Card:
                     return true;
                 }
                 return false;
@@ -663,8 +661,8 @@ namespace CalveVia.Client.ViewModels
 
             switch (reason)
             {
-            case MoveReason.Gesture:
-            case MoveReason.ButtonClick:
+            case MoveReason.User:
+            case MoveReason.UserControl:
                 hasMapMoved = true;
                 break;
             }
@@ -824,7 +822,7 @@ namespace CalveVia.Client.ViewModels
                 }
                 catch (Exception exc)
                 {
-                    result = AsyncResult.CreateError<OrderCreateResult>(message: string.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), exc.Message), isException: true);
+                    result = AsyncResult.CreateError<OrderCreateResult>(message: string.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), exc.Message), isLocalError: true);
                 }
                 
                 Views.Utilities.RunOnUiThread(() =>
@@ -861,7 +859,7 @@ namespace CalveVia.Client.ViewModels
                 }
                 catch (Exception exc)
                 {
-                    result = AsyncResult.CreateError<OrderResult>(message: string.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), exc.Message), isException: true);
+                    result = AsyncResult.CreateError<OrderResult>(message: string.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), exc.Message), isLocalError: true);
                 }
 
                 Views.Utilities.RunOnUiThread(() =>
@@ -1198,7 +1196,7 @@ namespace CalveVia.Client.ViewModels
                     {
                         switch (CreateStatusOldOrderMode.Value)
                         {
-                        case MainViewOldOrderMode.OrderWithoutCar:
+                        case MainViewOldOrderMode.Saved:
                             doContinueProcessing = false;
                             this._order.Id = null;
                             this.clearOrder(false);
@@ -1308,7 +1306,7 @@ namespace CalveVia.Client.ViewModels
 
                     switch (CreateStatusOldOrderMode.Value)
                     {
-                    case MainViewOldOrderMode.OrderWithoutCar:
+                    case MainViewOldOrderMode.Saved:
                         this._order.Id = null;
                         this.clearOrder(false);
                         break;
@@ -1443,7 +1441,7 @@ namespace CalveVia.Client.ViewModels
             {
                 try
                 {
-                    var result = await App.Current.Configuration.OrderApi.Close(orderClose);
+                    var result = await App.Current.Configuration.OrderApi.Close(orderClose, null);
                     if (result != null && result.IsOk)
                     {
                         return true;
@@ -1589,7 +1587,7 @@ namespace CalveVia.Client.ViewModels
                 return currentGuid;
             }), new System.Action<Guid>((guid) => {
                 currentGuid = guid;
-            }));
+            }), null);
         }
 
         private void updateLayoutModalOrderDataCost()

@@ -1,33 +1,14 @@
-using CalveVia.Online.Geo;
 using Newtonsoft.Json;
 using System;
-using Xamarin.Forms.Maps;
 
-namespace CalveVia.Online
+namespace CalveVia.Client
 {
 	[JsonObject(MemberSerialization.OptIn)]
-	public class DriverLocation
+	public class DriverLocation : Common.Location
 	{
 		public DriverLocation() { }
 
-		public DriverLocation(double latitude, double longitude)
-		{
-			if (Utilities.IsLocationValid(latitude, longitude))
-				Location = new Position(latitude, longitude);
-		}
-
-		public DriverLocation(Position position)
-		{
-			Location = position;
-		}
-
-
-		[JsonProperty]
-		public Position? Location { get; set; }
-
-		public double? Latitude { get { return Location == null ? null : (double?)Location.Value.Latitude; } }
-
-		public double? Longitude { get { return Location == null ? null : (double?)Location.Value.Longitude; } }
+		public DriverLocation(double latitude, double longitude) : base(latitude, longitude) { }
 
 
 		private float? bearing = null;

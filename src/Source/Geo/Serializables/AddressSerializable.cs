@@ -177,7 +177,7 @@ namespace CalveVia.Client.Geo
             var maxIndex = source.MaxAddressLineIndex;
             for (int i = 0; i <= maxIndex; i++)
             {
-                Utilities.AddListItem(ref addressLines, source.GetAddressLine(i), false);
+                Client.Utilities.AddListItem(ref addressLines, source.GetAddressLine(i), false);
             }
             return addressLines;
         }

@@ -4,11 +4,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Linq;
-using CalveVia.Client.Helpers;
 using CalveVia.Client.Models.Order;
 using CalveVia.Client.Payment;
-using CalveVia.Entities;
-using CalveVia.JsonBinders;
 using static System.String;
 
 namespace CalveVia.Client.OrderApi

@@ -43,7 +43,7 @@ namespace CalveVia.Client.OrderApi
         {
             get
             {
-                var status = IsClosed ? ClosedStatus ?? OrderStatus.Error : OrderStatus.Error;
+                var status = IsClosed ? ClosedStatus : null;
                 return status == OrderStatus.Done || status == OrderStatus.DoneRehandling;
             }
         }

@@ -139,10 +139,10 @@ namespace CalveVia.Client.ViewModels
             {
                 switch (mode)
                 {
-                    case RegisterViewViewModel.NonDefaultMode.PasswordRecovery:
+                    case RegisterViewViewModel.NonDefaultMode.RecoverLoginData:
                         ToolbarTitle = App.Current.TranslateEngine.GetString("Password recovery", "Register");
                         break;
-                    case RegisterViewViewModel.NonDefaultMode.FinishRegistration:
+                    case RegisterViewViewModel.NonDefaultMode.FinishRegister:
                         ToolbarTitle = App.Current.TranslateEngine.GetString("Finishing registration", "Register");
                         break;
                     default:
@@ -224,8 +224,9 @@ namespace CalveVia.Client.ViewModels
             IClientOTPPasswordParameters parameters = null;
             switch (mode)
             {
-                case RegisterViewViewModel.NonDefaultMode.PasswordRecovery:
-                    if (!App.Current.Configuration.OrderApi.InsureClientRecoverLoginDataOTPParameters(out ClientRecoverLoginDataOTPParameters recoverLoginDataOTPParams))
+                case RegisterViewViewModel.NonDefaultMode.RecoverLoginData:
+                    ClientRecoverLoginDataOTPParameters recoverLoginDataOTPParams = null;
+                    if (!App.Current.Configuration.OrderApi.InsureClientRecoverLoginDataOTPParameters(ref recoverLoginDataOTPParams))
                     {
                         ShowError(App.Current.TranslateEngine.GetString("Unknown error"));
                         return;
@@ -238,7 +239,8 @@ namespace CalveVia.Client.ViewModels
                     if (!checkName(nameProvided, App.Current.TranslateEngine.GetString("Name", "Settings")))
                         return;
 
-                    if (!App.Current.Configuration.OrderApi.InsureClientRegisterOTPParameters(out ClientRegisterOTPParameters registerOTPParams))
+                    ClientRegisterOTPParameters registerOTPParams = null;
+                    if (!App.Current.Configuration.OrderApi.InsureClientRegisterOTPParameters(ref registerOTPParams))
                     {
                         ShowError(App.Current.TranslateEngine.GetString("Unknown error"));
                         return;
@@ -275,7 +277,7 @@ namespace CalveVia.Client.ViewModels
 
                 switch (mode)
                 {
-                    case RegisterViewViewModel.NonDefaultMode.PasswordRecovery:
+                    case RegisterViewViewModel.NonDefaultMode.RecoverLoginData:
                         result = await App.Current.Configuration.OrderApi.ClientRecoverLoginDataOTP(parameters as ClientRecoverLoginDataOTPParameters, token);
                         break;
                     default: // RegisterViewViewModel.NonDefaultMode.None:
@@ -288,7 +290,7 @@ namespace CalveVia.Client.ViewModels
                 result = AsyncResult.CreateError<ClientRegisterOTPResult>(null, string.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), ex.Message));
             }
 
-            Utilities.RunOnUiThread(async () => {
+            Views.Utilities.RunOnUiThread(async () => {
                 if (!guid.Equals(requestGuid))
                     return; // request canceled
 
@@ -310,7 +312,7 @@ namespace CalveVia.Client.ViewModels
 
                 switch (mode)
                 {
-                    case RegisterViewViewModel.NonDefaultMode.PasswordRecovery:
+                    case RegisterViewViewModel.NonDefaultMode.RecoverLoginData:
                         App.Current.Configuration.OrderApi.SaveClientData(parameters as ClientRecoverLoginDataOTPParameters, result as ClientRecoverLoginDataOTPResult);
                         break;
                     default: // RegisterViewViewModel.NonDefaultMode.None:
@@ -335,7 +337,7 @@ namespace CalveVia.Client.ViewModels
                 if (result == null || !result.IsOk)
                     return;
 
-                Utilities.RunOnUiThread(() => {
+                Views.Utilities.RunOnUiThread(() => {
                     if (doFinishRegister && string.IsNullOrEmpty(App.Current.Order.Id))
                     {
                         App.Current.Order?.CheckStandardCarType();
@@ -353,7 +355,7 @@ namespace CalveVia.Client.ViewModels
         {
             switch (mode)
             {
-                case RegisterViewViewModel.NonDefaultMode.FinishRegistration:
+                case RegisterViewViewModel.NonDefaultMode.FinishRegister:
                     return true;
                 default:
                     return false;

@@ -293,7 +293,7 @@ namespace CalveVia.Client.ViewModels.Geo
             }
             catch(Exception error)
             {
-                result = AsyncResult.CreateError<EngineSuggestionListAsyncResult>(native: String.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), error.Message), isNotifyNative: true);
+                result = AsyncResult.CreateError<EngineSuggestionListAsyncResult>(message: String.Format(App.Current.TranslateEngine.GetString("Unknown error: {0}"), error.Message));
             }
 
             Views.Utilities.RunOnUiThread(() =>

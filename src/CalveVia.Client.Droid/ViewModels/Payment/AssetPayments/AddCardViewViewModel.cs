@@ -8,14 +8,9 @@ using System.Reactive.Subjects;
 using System.Web;
 using Android.Webkit;
 using CalveVia.Client.Models.Order;
-using CalveVia.Cient;
 using CalveVia.Client.OrderApi.CalveVia;
 using CalveVia.Client.Payment.AssetPayments;
-using CalveVia.Client.Translations;
-using CalveVia.Client.ViewModels.CreateOrder;
 using CalveVia.Client.Views;
-using CalveVia.Client.Views.CreateOrder;
-using CalveVia.Helpers.Enums;
 using Newtonsoft.Json;
 using ReactiveUI;
 
@@ -160,8 +155,8 @@ namespace CalveVia.Client.ViewModels.Payment.AssetPayments
         async void onTimerElapsed(DateTime dateTimeNow)
         {
             var paymentInstance = App.Current.Configuration.OrderApi.Payment as PaymentImplementation;
-            var (error, response) = await paymentInstance.httpRequest<SendTransactionStatusRequest>(transactionRequestURL, HttpMethod.Get);
-            Utilities.RunOnUiThread(
+            var (error, response) = await paymentInstance.httpRequest<SendTransactionStatusRequest>(transactionRequestURL, HttpMethod.Get, null, null);
+            Views.Utilities.RunOnUiThread(
                 () =>
                 {
                     if (error != null)
@@ -234,7 +229,7 @@ namespace CalveVia.Client.ViewModels.Payment.AssetPayments
             request.SendCallback = true;
             request.StatusUrl = paymentInstance.TransactionCallbackURL;
             request.ReturnUrl = PaymentImplementation.DefaultReturnURL;
-            var (error, response) = await paymentInstance.httpRequest<PaymentResponse>(URL, request);
+            var (error, response) = await paymentInstance.httpRequest<PaymentResponse>(URL, request, null);
             if (error != null)
             {
                 if (error.IsExternalError)
@@ -284,7 +279,7 @@ namespace CalveVia.Client.ViewModels.Payment.AssetPayments
             uri.Query = query.ToString();
             transactionRequestURL = uri.ToString();
 
-            Utilities.RunOnUiThread(
+            Views.Utilities.RunOnUiThread(
                 () =>
                 {
                     if (string.IsNullOrEmpty(iframe))
@@ -407,7 +402,7 @@ namespace CalveVia.Client.ViewModels.Payment.AssetPayments
 
         public void OnFormClosed(bool? result = null)
         {
-            Utilities.RunOnUiThread(
+            Views.Utilities.RunOnUiThread(
                 () =>
                 {
                     if (result != null)

@@ -6,6 +6,7 @@ using Android.Support.V7.Widget;
 using Android.Views;
 using Android.Widget;
 using CalveVia.Client.ViewModels.Order;
+using DynamicData.Binding;
 using ReactiveUI;
 
 namespace CalveVia.Client.Views.Order
@@ -65,6 +66,9 @@ namespace CalveVia.Client.Views.Order
             ViewModels.Order.CarTypeViewModel,
             ItemViewHolder>
         {
+            public ItemAdapter(ViewModels.Order.CarTypeDialogViewModel viewModel) : base(viewModel.ItemCollection.ToObservableChangeSet(), viewModel, x => x.SelectedItem) { }
+
+
             protected override int InflateResourceId => Resource.Layout.cartype_list_item;
 
             protected override RecyclerView.ViewHolder OnCreateViewHolder(View view) => new ItemViewHolder(this, view);

@@ -6,7 +6,7 @@ using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using CalveVia.Client.OrderApi;
-using CalveVia.Client.ViewData.Order;
+using CalveVia.Client.Common;
 using CalveVia.Client.ViewModels.Order;
 using CalveVia.Client.Views;
 using CalveVia.Client.Views.Order;
@@ -197,7 +197,7 @@ namespace CalveVia.Client.ViewModels.Order.List
                 }
             }
             var guid = Guid.NewGuid();
-            var task = App.Current.Configuration.OrderApi.GetOrderList(doClear ? 0 : loadedItems.Count, requestLimit, IsOnlyOpen);
+            var task = App.Current.Configuration.OrderApi.GetOrderList(doClear ? 0 : loadedItems.Count, requestLimit, IsOnlyOpen, null);
             if (task == null)
             {
                 if (doClear)
@@ -212,7 +212,7 @@ namespace CalveVia.Client.ViewModels.Order.List
             }
             requestGuid = guid;
             var result = await task;
-            Utilities.RunOnUiThread(() => { });
+            Views.Utilities.RunOnUiThread(() => { });
         }
         private Guid requestGuid = Guid.Empty;
 
@@ -254,7 +254,7 @@ namespace CalveVia.Client.ViewModels.Order.List
                 App.Current.Order = order;
                 if (openStatusView)
                 {
-                    await Utilities.ShowViewForResult<StatusView, StatusViewViewModel, Boolean?>(new StatusViewViewModel
+                    await Views.Utilities.ShowViewForResult<StatusView, StatusViewViewModel, Boolean?>(new StatusViewViewModel
                     {
                         IsHistory = true,
                         StatusResult = order.StatusResult
@@ -262,7 +262,7 @@ namespace CalveVia.Client.ViewModels.Order.List
                 }
                 else
                 {
-                    await Utilities.ShowViewForResult<MainView, MainViewViewModel, Int32?>(new MainViewViewModel
+                    await Views.Utilities.ShowViewForResult<MainView, MainViewViewModel, Int32?>(new MainViewViewModel
                     {
                         IsHistory = true,
                         StatusResult = order.StatusResult

@@ -607,6 +607,35 @@ namespace CalveVia.Client.Views.Geo
                 disposables);
         }
 
+        public static void ProcessMapItemCollection<TViewModel, TItem>(ObservableCollection<TViewModel> viewModelCollection, ICollection<TItem> itemCollection, Func<TViewModel, int, bool, TItem> insert, Action<TViewModel, int> removeAt, Action reset, CompositeDisposable disposables)
+        {
+            void fill()
+            {
+                reset();
+                itemCollection.Clear();
+                for (var i = 0; i < viewModelCollection.Count; i++)
+                    itemCollection.Add(insert(viewModelCollection[i], i, true));
+            }
+            void onCollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) => e.Apply(
+                (o, i, b) =>
+                {
+                    var item = insert((TViewModel)o, i, b);
+                    if (itemCollection is IList<TItem> list)
+                        list.Insert(i, item);
+                    else
+                        itemCollection.Add(item);
+                },
+                (o, i) =>
+                {
+                    removeAt((TViewModel)o, i);
+                    itemCollection.Remove(itemCollection.ElementAt(i));
+                },
+                fill);
+            fill();
+            viewModelCollection.CollectionChanged += onCollectionChanged;
+            disposables.Add(Disposable.Create(() => viewModelCollection.CollectionChanged -= onCollectionChanged));
+        }
+
         #region Styling
 
         public static void UpdateMapStyle(Activity activity, Android.Gms.Maps.GoogleMap map)

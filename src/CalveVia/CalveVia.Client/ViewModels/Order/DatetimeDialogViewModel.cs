@@ -34,13 +34,13 @@ namespace CalveVia.Client.ViewModels.Order
         private void onButtonCurrentClicked()
         {
             _result.OnNext((true, null));
-            SendClose(cancel: false);
+            SendClose(doExit: false);
         }
 
         private void onToolbarMenuConfirmClicked()
         {
             _result.OnNext((true, Model));
-            SendClose(cancel: false);
+            SendClose(doExit: false);
         }
     }
 }

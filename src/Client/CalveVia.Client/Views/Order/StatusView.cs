@@ -445,7 +445,7 @@ namespace CalveVia.Client.Views.Order
         public void SetWindowResult(bool isSuccess, bool? result = null) { this.DefaultViewForResultSetWindowResult(isSuccess, result, ref isResultSet); }
         protected override void OnDestroy()
         {
-            Utilities.Debug.WriteLine(this, null, "PTNPNH_STATUS", "OnDestroy");
+            CalveVia.Client.Utilities.Debug.WriteLine(this, null, "PTNPNH_STATUS", "OnDestroy");
             base.OnDestroy();
             SetWindowResult(false);
         }

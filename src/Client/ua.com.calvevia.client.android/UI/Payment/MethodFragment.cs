@@ -12,6 +12,7 @@ using Android.Widget;
 using CalveVia.Client.Models.Payment;
 using CalveVia.Client.ViewModels.Payment;
 using CalveVia.Client.Views;
+using DynamicData.Binding;
 using ReactiveUI;
 using System.Reactive;
 using System.Reactive.Disposables;
@@ -122,6 +123,9 @@ namespace ua.com.calvevia.online.ui.Payment
 
 		private class ItemAdapter : BaseSelectableRecyclerViewAdapter<MethodWindowViewModel, MethodViewModel, ItemViewHolder>
 		{
+			public ItemAdapter(MethodWindowViewModel viewModel) : base(viewModel.ItemCollection.ToObservableChangeSet(), viewModel, x => x.SelectedItem) { }
+
+
 			protected override int InflateResourceId => Resource.Layout.recycler_view_item_payment_method;
 
 			protected override RecyclerView.ViewHolder OnCreateViewHolder(View view)

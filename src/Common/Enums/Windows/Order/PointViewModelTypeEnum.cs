@@ -6,6 +6,9 @@ namespace CalveVia.Client.ViewModels.Order
         PopularPlaces,
         Order,
         OrderList,
-        OrderSingleLine
+        OrderSingleLine,
+        OrderDetail,
+        ItemForStatusView,
+        ItemForCreateForm
     }
 }

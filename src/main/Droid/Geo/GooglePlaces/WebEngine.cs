@@ -43,7 +43,7 @@ namespace CalveVia.Client.Geo.GooglePlaces
                     language)
                     && addressSerialixable != null)
                 {
-                    CalveVia.Client.Utilities.AddListItem(ref result, new Point
+                    global::CalveVia.Client.Utilities.AddListItem(ref result, new Point
                     {
                         Place = Place.Create(new AddressHelper(addressSerialixable))
                     }, false);
@@ -52,7 +52,7 @@ namespace CalveVia.Client.Geo.GooglePlaces
             return result;
         }
 
-        public async Task<EngineSuggestionListAsyncResult> GetSuggestionListFromPositionAsync(CalveVia.Client.Common.ILocationPosition position, CancellationToken? token)
+        public async Task<EngineSuggestionListAsyncResult> GetSuggestionListFromPositionAsync(global::CalveVia.Client.Common.ILocationPosition position, CancellationToken? token)
         {
             try
             {

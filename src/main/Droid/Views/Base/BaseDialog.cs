@@ -16,7 +16,6 @@ using Android.Support.V7.App;
 using ReactiveUI.AndroidSupport;
 using Android.Graphics.Drawables;
 using Android.Support.V7.Widget;
-using CalveVia.Client.Binding;
 using CalveVia.Client.Common;
 
 namespace CalveVia.Client.Views
@@ -278,9 +277,9 @@ namespace CalveVia.Client.Views
 
         #region IDialogForResult
 
-        public System.Threading.Tasks.Task<(bool isSuccess, TResult result)> ShowForResult()
+        public System.Threading.Tasks.Task<(bool IsSuccess, TResult Result)> ShowForResult()
         {
-            tcs = new System.Threading.Tasks.TaskCompletionSource<(bool isSuccess, TResult result)>();
+            tcs = new System.Threading.Tasks.TaskCompletionSource<(bool IsSuccess, TResult Result)>();
             this.Show();
             return tcs.Task;
         }
@@ -290,7 +289,7 @@ namespace CalveVia.Client.Views
             tcs?.TrySetResult((isSuccess, result));
         }
 
-        private System.Threading.Tasks.TaskCompletionSource<(bool isSuccess, TResult result)> tcs;
+        private System.Threading.Tasks.TaskCompletionSource<(bool IsSuccess, TResult Result)> tcs;
 
         #endregion
 

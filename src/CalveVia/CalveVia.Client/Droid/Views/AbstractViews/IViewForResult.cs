@@ -51,7 +51,7 @@ namespace CalveVia.Client.Views
                 if (result != null)
                 {
                     intent = new Intent();
-                    intent.PutExtra("result", Utilities.SerializeObject(result, NullValueHandling.Include));
+                    intent.PutExtra("result", Json.Utilities.SerializeObject(result, NullValueHandling.Include));
                 }
 
                 activity.SetResult(Result.Ok, intent);

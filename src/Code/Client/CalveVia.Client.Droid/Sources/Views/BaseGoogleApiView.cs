@@ -32,17 +32,17 @@ namespace CalveVia.Client.Views
 
 		public virtual void OnConnected(Bundle connectionHint)
 		{
-			Utilities.Debug.WriteLine(this);
+			CalveVia.Client.Utilities.Debug.WriteLine(this);
 		}
 
 		public void OnConnectionSuspended(int cause)
 		{
-			Utilities.Debug.WriteLine(this, $"cause={cause}");
+			CalveVia.Client.Utilities.Debug.WriteLine(this, $"cause={cause}");
 		}
 
 		public void OnConnectionFailed(Android.Gms.Common.ConnectionResult result)
 		{
-			Utilities.Debug.WriteLine(this, $"result=" + (result == null ? "NULL" : $"[ErrorCode={result.ErrorCode},ErrorMessage={result.ErrorMessage}]"));
+			CalveVia.Client.Utilities.Debug.WriteLine(this, $"result=" + (result == null ? "NULL" : $"[ErrorCode={result.ErrorCode},ErrorMessage={result.ErrorMessage}]"));
 		}
 	}
 }

@@ -173,7 +173,7 @@ namespace CalveVia.Client.Views
 			}
 			catch (Exception ex)
 			{
-				Utilities.Debug.WriteLine(this, $"doForceCheck={doForceCheck}", $"PTNPNH:LOCATION:StartResolutionForResult:EXCEPTION={ex?.Message}");
+				CalveVia.Client.Utilities.Debug.WriteLine(this, $"doForceCheck={doForceCheck}", $"PTNPNH:LOCATION:StartResolutionForResult:EXCEPTION={ex?.Message}");
 			}
 			return false;
 		}

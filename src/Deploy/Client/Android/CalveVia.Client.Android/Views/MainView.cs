@@ -621,7 +621,7 @@ namespace CalveVia.Client.Views
         {
             MenuInflater.Inflate(Resource.Menu.main, menu);
 
-            Utilities.ColorizeToolbarMenu(this, menu);
+            ua.com.calvevia.online.ui.Utilities.ColorizeToolbarMenu(this, menu);
 
             return base.OnCreateOptionsMenu(menu);
         }

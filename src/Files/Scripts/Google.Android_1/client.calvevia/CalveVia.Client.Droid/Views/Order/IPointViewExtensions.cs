@@ -37,4 +37,9 @@ namespace CalveVia.Client.Views.Order
             @this.ViewModel.ToolbarHeight = height;
         }
     }
+
+    public interface IPointView<TViewModel> : IView<TViewModel>
+        where TViewModel: class, IPointViewViewModel
+    {
+    }
 }

@@ -3,7 +3,6 @@ namespace CalveVia.Client.ViewModels.Geo
     using CalveVia.Client.Common;
     using CalveVia.Client.Controls.Maps;
     using CalveVia.Client.Models.Order;
-    using CalveVia.Client.ViewModels.Base;
     using CalveVia.Client.ViewModels.Map;
     using CalveVia.Client.ViewModels.Map.Order;
     using CalveVia.Client.ViewModels.Order;
@@ -544,7 +543,7 @@ namespace CalveVia.Client.ViewModels.Geo
 
         private static bool isMoveReasonUserRelated(MoveReason reason)
         {
-            return (int)reason <= ((int)MoveReason.Gesture);
+            return (int)reason <= ((int)MoveReason.User);
         }
 
         private ILocationPosition mapLatestLocation = null;

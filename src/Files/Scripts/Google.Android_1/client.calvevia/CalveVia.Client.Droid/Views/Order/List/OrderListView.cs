@@ -11,6 +11,7 @@ using Android.Support.V7.Widget;
 using Android.Support.V4.Widget;
 using DynamicData.Binding;
 using CalveVia.Client.ViewModels.Order;
+using CalveVia.Client.Common;
 using CalveVia.Client.ViewModels.Order.List;
 using ReactiveUI;
 using ua.com.calvevia.online;
@@ -115,6 +116,9 @@ namespace CalveVia.Client.Views.Order.List
         
         private partial class ItemAdapter: BaseSelectableRecyclerViewAdapter<OrderListViewViewModel, IItemViewModel, ItemViewHolder>
         {
+            public ItemAdapter(OrderListViewViewModel viewModel) : base(viewModel.ItemCollection.ToObservableChangeSet(), viewModel, x => x.SelectedItem) => itemCollection = viewModel.ItemCollection;
+
+
             protected override int InflateResourceId => Resource.Layout.order_list_item;
 
             protected override RecyclerView.ViewHolder OnCreateViewHolder(View view)

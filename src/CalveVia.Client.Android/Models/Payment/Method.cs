@@ -3,27 +3,28 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Converters;
-using CalveVia.Online.Json;
 
-namespace CalveVia.Online.OrderApi {
+[assembly: CalveVia.Client.Models.Payment.MethodJsonConvertable(CalveVia.Client.Payment.AssetPayments.OrderPaymentModeCard.TypeStringName, typeof(CalveVia.Client.Payment.AssetPayments.OrderPaymentModeCard))]
+
+namespace CalveVia.Client.Models.Payment {
     [JsonObject(MemberSerialization.OptIn)]
-    public class OrderPaymentMethod {
+    public class Method {
         [JsonProperty]
         public bool IsDefault { get; set; } = false;
 
         [JsonProperty(Required = Required.Always), JsonConverter(typeof(StringEnumConverter))]
-        public virtual OrderPaymentMethodEnum Mode { get; set; }
+        public virtual MethodEnum Mode { get; set; }
 
         public virtual bool Parse(JToken jToken) => false;
 
         public virtual bool Serialize(ref JObject serializeObject) {
-            Json.Utilities.FillObject(ref serializeObject, "mode", Enum.GetName(typeof(OrderPaymentMethodEnum), Mode));
+            Json.Utilities.FillObject(ref serializeObject, "mode", Enum.GetName(typeof(MethodEnum), Mode));
 
             return true;
         }
 
         public override bool Equals(object obj) {
-            if (obj is OrderPaymentMethod otherPaymentMethod) {
+            if (obj is Method otherPaymentMethod) {
                 return Mode == otherPaymentMethod.Mode;
             }
 
@@ -34,16 +35,16 @@ namespace CalveVia.Online.OrderApi {
 
         public string ToString(bool useOnlyStandard) {
             if (useOnlyStandard) {
-                var context = ua.com.calvevia.online.Utilities.Context;
+                var context = ua.com.calvevia.online.PlatformUtilities.Context;
 
                 if (context == null)
                     return null;
 
                 switch(Mode) {
-                    case OrderPaymentMethodEnum.Card:
+                    case MethodEnum.Card:
                         return context.GetString(Resource.String.OrderPaymentMethod_Card);
 
-                    case OrderPaymentMethodEnum.Bonus:
+                    case MethodEnum.Bonus:
                         return context.GetString(Resource.String.OrderPaymentMethod_Bonus);
 
                     default:
@@ -58,14 +59,14 @@ namespace CalveVia.Online.OrderApi {
     }
 
     [JsonObject(MemberSerialization.OptIn)]
-    public abstract class OrderPaymentMethodCard : OrderPaymentMethod {
+    public abstract class MethodCard : Method {
         protected abstract string TypeString { get; }
 
-        public OrderPaymentMethodCard() => base.Mode = OrderPaymentMethodEnum.Card;
+        public MethodCard() => base.Mode = MethodEnum.Card;
 
-        public override OrderPaymentMethodEnum Mode {
+        public override MethodEnum Mode {
             get => base.Mode;
-            set => base.Mode = OrderPaymentMethodEnum.Card;
+            set => base.Mode = MethodEnum.Card;
         }
 
         [JsonProperty]
@@ -90,7 +91,7 @@ namespace CalveVia.Online.OrderApi {
             return true;
         }
         public override bool Equals(object obj) {
-            if (obj is OrderPaymentMethodCard otherPaymentMethod) {
+            if (obj is MethodCard otherPaymentMethod) {
                 var number = Number;
 
                 if (!string.IsNullOrEmpty(number)) {
@@ -122,11 +123,11 @@ namespace CalveVia.Online.OrderApi {
         }
     }
 
-    public class OrderPaymentMethodJsonConverter : JsonConverter {
+    public class MethodJsonConverter : JsonConverter {
         private static IDictionary<string, Type> registeredTypes;
 
         public static void Register(string typeName, Type type) {
-            if (!typeof(OrderPaymentMethod).IsAssignableFrom(type))
+            if (!typeof(Method).IsAssignableFrom(type))
                 return;
 
             if (registeredTypes == null) {
@@ -148,7 +149,7 @@ namespace CalveVia.Online.OrderApi {
 
             return type;
         }
-        public override bool CanConvert(Type objectType) => typeof(OrderPaymentMethod).IsAssignableFrom(objectType);
+        public override bool CanConvert(Type objectType) => typeof(Method).IsAssignableFrom(objectType);
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) {
             switch(reader.TokenType) {
@@ -162,18 +163,18 @@ namespace CalveVia.Online.OrderApi {
             throw new JsonReaderException("expected null or object token but received " + reader.TokenType);
         }
         
-        private static OrderPaymentMethod parseDefault(JObject value, OrderPaymentMethodEnum mode) {
+        private static Method parseDefault(JObject value, MethodEnum mode) {
             if (value == null)
                 return null;
 
-            return value.ToObject<OrderPaymentMethod>();
+            return value.ToObject<Method>();
         }
-        private static OrderPaymentMethod ReadJson(JObject value) {
+        private static Method ReadJson(JObject value) {
             if (!value.TryGetValue("mode", StringComparison.OrdinalIgnoreCase, out var modeJToken)) {
                 throw new JsonReaderException("json must contain a \"mode\" property");
             }
 
-            if (!Enum.TryParse<OrderPaymentMethodEnum>(modeJToken.Value<string>(), true, out var mode)) {
+            if (!Enum.TryParse<MethodEnum>(modeJToken.Value<string>(), true, out var mode)) {
                 throw new JsonReaderException("incorrect \"mode\" property");
             }
 
@@ -193,10 +194,22 @@ namespace CalveVia.Online.OrderApi {
                 throw new NotSupportedException("unknown type");
             }
 
-            return value.ToObject(type) as OrderPaymentMethod;
+            return value.ToObject(type) as Method;
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => serializer.Serialize(writer, value);
 
+    }
+
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public class MethodJsonConvertableAttribute : Attribute {
+        public MethodJsonConvertableAttribute(string typeNameString, Type implementor) {
+            TypeNameString = typeNameString;
+            Implementor = implementor;
+        }
+
+        public string TypeNameString { get; }
+
+        public Type Implementor { get; }
     }
 }

@@ -1,0 +1,6 @@
+namespace CalveVia.Client.ViewModels
+{
+    public class SplashViewViewModel : BaseViewViewModel
+    {
+    }
+}

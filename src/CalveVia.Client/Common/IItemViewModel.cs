@@ -1,0 +1,8 @@
+using ReactiveUI;
+
+namespace CalveVia.Client.Common
+{
+    public interface IItemViewModel : IReactiveObject
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace CalveVia.Client.Views
+{
+    public enum ViewsRequestCodeEnum
+    {
+        PaymentMethod = 1
+    }
+}
