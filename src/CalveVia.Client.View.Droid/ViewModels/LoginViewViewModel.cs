@@ -441,7 +441,7 @@ namespace CalveVia.Client.ViewModels
                     HttpClient httpClient = new HttpClient();
                     httpClient.Timeout = TimeSpan.FromSeconds(10);
 
-                    HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, $"http://taxi-settings.example/widget/online_order/taxi_service_settings.php?id={App.Current.Configuration.TaxiServiceId}&protocol={App.Current.Configuration.OrderApi.ProtocolName}");
+                    HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, string.Format(ua.com.calvevia.online.PlatformUtilities.Context.GetString(Resource.String.settingsUrl), App.Current.Configuration.TaxiServiceId, App.Current.Configuration.OrderApi.ProtocolName));
 
                     HttpResponseMessage httpResponse = await httpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, cancellationToken ?? CancellationToken.None);
                     cancellationToken?.ThrowIfCancellationRequested();

@@ -205,7 +205,7 @@ namespace CalveVia.Client.ViewModels.Payment.AssetPayments
         {
             var paymentInstance = App.Current.Configuration.OrderApi.Payment as PaymentImplementation;
 
-            const string URL = "https://api.assetpayments.us/api/payment/create";
+            var URL = ua.com.calvevia.online.PlatformUtilities.Context.GetString(Resource.String.assetPaymentsUrl);
             var request = new PaymentRequest
             {
                 AssetPaymentsKey = paymentInstance.Key,
