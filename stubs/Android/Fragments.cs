@@ -226,7 +226,13 @@ namespace Android.Support.V7.App
 	public class AppCompatActivity : Android.Support.V4.App.FragmentActivity
 	{
 		public ActionBar SupportActionBar { get; private set; }
-		public void SetSupportActionBar(Android.Support.V7.Widget.Toolbar toolbar) => SupportActionBar = toolbar == null ? null : new ActionBar(toolbar);
+		// as AppCompat does, a toolbar without a title of its own shows the activity's label
+		public void SetSupportActionBar(Android.Support.V7.Widget.Toolbar toolbar)
+		{
+			SupportActionBar = toolbar == null ? null : new ActionBar(toolbar);
+			if (toolbar != null && string.IsNullOrEmpty(toolbar.Title))
+				toolbar.Title = ResourceTable.Text(GetType().GetCustomAttributes(typeof(ActivityAttribute), true).OfType<ActivityAttribute>().FirstOrDefault()?.Label, Resources.Language);
+		}
 		public virtual bool OnSupportNavigateUp() => false;
 	}
 

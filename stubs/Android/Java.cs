@@ -153,7 +153,11 @@ namespace Java.Text
 namespace Java.Interop
 {
 	[AttributeUsage(AttributeTargets.Method)]
-	public class ExportAttribute : Attribute { public ExportAttribute(string name) { } }
+	public class ExportAttribute : Attribute
+	{
+		public ExportAttribute(string name) { Name = name; }
+		internal string Name { get; }
+	}
 
 	[AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
 	public class ExportFieldAttribute : Attribute { public ExportFieldAttribute(string name) { } }

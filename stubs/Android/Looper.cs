@@ -39,6 +39,7 @@ namespace Android.OS
 			var l = new Looper();
 			main = l;
 			ReactiveUI.RxApp.MainThreadScheduler = l.Scheduler;
+			ReactiveUI.AndroidSupport.ViewCommandBinder.Register();
 			l.thread.Start();
 			return l;
 		}

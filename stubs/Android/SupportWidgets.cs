@@ -112,6 +112,9 @@ namespace Android.Support.V7.Widget
 				for (int i = index; i < index + count && i < Holders.Count; i++)
 					if (Holders[i] != null)
 						Holders[i].Stale = true;
+			for (int i = 0; i < Holders.Count; i++)
+				if (Holders[i] != null)
+					Holders[i].AdapterPosition = i;
 			if (layoutPending)
 				return;
 			layoutPending = true;
@@ -138,7 +141,7 @@ namespace Android.Support.V7.Widget
 					Detach(h);
 					h = null;
 				}
-				bool bind = h == null || h.Stale || h.AdapterPosition != i;
+				bool bind = h == null || h.Stale;
 				if (h == null)
 				{
 					h = adapter.OnCreateViewHolder(this, type);
