@@ -50,7 +50,7 @@ namespace Android
 
 namespace Android.Runtime
 {
-	public enum JniHandleOwnership { DoNotTransfer = 0, TransferLocalRef = 1, TransferGlobalRef = 2 }
+	public enum JniHandleOwnership { DoNotTransfer = 0 }
 
 	[AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue)]
 	public class GeneratedEnumAttribute : Attribute { }
@@ -99,7 +99,7 @@ namespace Android.OS
 		public int[] GetIntArray(string key) => values.TryGetValue(key, out var v) ? v as int[] : null;
 	}
 
-	public enum ParcelableWriteFlags { None = 0, ReturnValue = 1 }
+	public enum ParcelableWriteFlags { None = 0 }
 
 	public interface IParcelable { }
 	public interface IParcelableCreator { }
@@ -123,9 +123,9 @@ namespace Android.Util
 {
 	public interface IAttributeSet { }
 
-	public enum ComplexUnitType { Px = 0, Dip = 1, Sp = 2 }
+	public enum ComplexUnitType { Px = 0, Dip = 1 }
 
-	public enum LogPriority { Verbose = 2, Debug = 3, Info = 4, Warn = 5, Error = 6 }
+	public enum LogPriority { Debug = 3 }
 
 	public static class Log
 	{
@@ -204,7 +204,7 @@ namespace Android.Preferences
 namespace Android.Text
 {
 	[Flags]
-	public enum InputTypes { Null = 0, ClassText = 1, ClassNumber = 2, ClassPhone = 3, TextVariationPassword = 0x80 }
+	public enum InputTypes { ClassText = 1, ClassNumber = 2, ClassPhone = 3, TextVariationPassword = 0x80 }
 
 	public class TextPaint : Android.Graphics.Paint { }
 

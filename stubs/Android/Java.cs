@@ -75,7 +75,7 @@ namespace Java.Util
 
 	public class TimeZone : Java.Lang.Object
 	{
-		public static TimeZone Default { get; set; } = new TimeZone();
+		public static TimeZone Default { get; } = new TimeZone();
 	}
 
 	public class Date : Java.Lang.Object

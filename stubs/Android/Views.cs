@@ -17,7 +17,7 @@ namespace Android.Views
 	public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
 
 	[Flags]
-	public enum GravityFlags { NoGravity = 0, Center = 17, Top = 48, Bottom = 80, Left = 3, Right = 5 }
+	public enum GravityFlags { Center = 17, Top = 48, Bottom = 80, Left = 3, Right = 5 }
 
 	[Flags]
 	public enum SoftInput { AdjustResize = 16, AdjustPan = 32 }

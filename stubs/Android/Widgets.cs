@@ -20,9 +20,9 @@ namespace Android.Text.Method
 
 namespace Android.Widget
 {
-	public enum ToastLength { Short = 0, Long = 1 }
-	public enum ChoiceMode { None = 0, Single = 1, Multiple = 2 }
-	public enum Orientation { Horizontal = 0, Vertical = 1 }
+	public enum ToastLength { Short = 0 }
+	public enum ChoiceMode { Multiple = 2 }
+	public enum Orientation { Horizontal = 0 }
 	public enum LayoutRules { RightOf = 1, CenterInParent = 13 }
 
 	public class Toast : Java.Lang.Object

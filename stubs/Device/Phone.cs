@@ -36,8 +36,7 @@ namespace Device
 		Looper looper;
 		int toastsSeen, dialledSeen;
 
-		public TimeSpan Quiet { get; set; } = TimeSpan.FromMilliseconds(200);
-		public TimeSpan MaxWait { get; set; } = TimeSpan.FromSeconds(15);
+		static readonly TimeSpan Quiet = TimeSpan.FromMilliseconds(200), MaxWait = TimeSpan.FromSeconds(15);
 
 		// dataFolder: where SharedPreferences live (null: a new temp folder); strings: string resources to override
 		public Phone(string dataFolder = null, IDictionary<string, string> strings = null)
@@ -61,6 +60,7 @@ namespace Device
 			ActivityManager.Dialled.Clear();
 			lock (Toast.Shown) Toast.Shown.Clear();
 			FusedLocationProviderClient.Reset();
+			Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity = null;
 			Java.Util.Locale.Default = new Java.Util.Locale("en");
 			looper = Looper.StartMain();
 			looper.Run(() =>
