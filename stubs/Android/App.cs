@@ -226,7 +226,7 @@ namespace Android.App
 			if (activity.RequestCode is int code && activity.Caller != null && Stack.Contains(activity.Caller))
 				activity.Caller.PendingResults.Add((code, activity.ResultCode, activity.ResultData));
 			var next = Top;
-			if (wasResumed && next != null && next.LifecycleState != Activity.State.Resumed && !next.IsFinishing)
+			if (next != null && !next.IsFinishing && !Stack.Any(a => a.LifecycleState == Activity.State.Resumed))
 			{
 				if (next.LifecycleState == Activity.State.Stopped)
 					next.PerformStart();

@@ -60,10 +60,10 @@ namespace Android.Support.V4.App
 
 	public class DialogFragment : Fragment, IDialogInterfaceOnDismissListener
 	{
-		bool dismissed;
+		bool dismissed, cancelable = true;
 		internal Dialog Dialog;
 
-		public bool Cancelable { get; set; } = true;
+		public bool Cancelable { get => cancelable; set { cancelable = value; if (Dialog != null) Dialog.Cancelable = value; } }
 
 		public virtual Dialog OnCreateDialog(Bundle savedInstanceState) => new Dialog(Context);
 
@@ -94,6 +94,7 @@ namespace Android.Support.V4.App
 
 		internal void CreateDialog(LayoutInflater inflater)
 		{
+			dismissed = false;
 			Dialog = OnCreateDialog(null) ?? new Dialog(Context);
 			Dialog.DismissListener = this;
 			Dialog.Cancelable = Cancelable;
@@ -167,6 +168,7 @@ namespace Android.Support.V4.App
 			fragment.View?.ParentGroup?.RemoveView(fragment.View);
 			fragment.LifecycleState = Fragment.State.Destroyed;
 			fragment.OnDestroy();
+			fragment.Manager = null;
 		}
 	}
 
