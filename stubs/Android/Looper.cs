@@ -39,6 +39,7 @@ namespace Android.OS
 			var l = new Looper();
 			main = l;
 			ReactiveUI.RxApp.MainThreadScheduler = l.Scheduler;
+			ReactiveUI.RxApp.TaskpoolScheduler = TaskPoolScheduler.Default; // as on a phone, also under a test runner
 			ReactiveUI.AndroidSupport.ViewCommandBinder.Register();
 			l.thread.Start();
 			return l;
