@@ -52,7 +52,7 @@ namespace CalveVia.Client
             Utilities.ProcessAssemblyAttributes(new[] { typeof(App).Assembly });
 
             Preferences = new Preferences(this);
-            Configuration = new Configuration(this);
+            Configuration = new AppConfiguration(this);
             AppUtilities = new AppUtilities(this);
             TranslateEngine = new Translate.Engine(this);
 

@@ -173,7 +173,7 @@ namespace CalveVia.Client.ViewModels.Order
         public ReactiveCommand<Unit, Unit> LayoutModalButtonCancelClickedCommand { get; }
 
 
-        public IObservable<(bool IsClosed, bool? Result)> Result { get { return _result.AsObservable(); } }
+        public IObservable<(bool, bool?)> Result { get { return _result.AsObservable(); } }
         protected readonly System.Reactive.Subjects.Subject<(bool IsClosed, bool? Result)> _result = new System.Reactive.Subjects.Subject<(bool, bool?)>();
 
 

@@ -82,7 +82,7 @@ namespace CalveVia.Client.ViewModels
         protected readonly Subject<(bool IsSuccess, int? Result)> _result
             = new Subject<(bool, int?)>();
 
-        public IObservable<(bool IsSuccess, int? Result)> Result
+        public IObservable<(bool, int?)> Result
         {
             get => _result.AsObservable();
         }

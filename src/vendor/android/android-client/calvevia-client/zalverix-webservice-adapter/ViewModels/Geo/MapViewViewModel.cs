@@ -1003,7 +1003,7 @@ namespace CalveVia.Client.ViewModels.Geo
         /// <summary>
         /// Получает результат закрытия представления.
         /// </summary>
-        public IObservable<(bool IsOk, PointViewResult Value)> Result { get { return _result.AsObservable(); } }
+        public IObservable<(bool, PointViewResult)> Result { get { return _result.AsObservable(); } }
 
 #endregion " IViewForResultViewModel<PointViewResult> implementation "
 

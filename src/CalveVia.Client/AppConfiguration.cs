@@ -8,14 +8,14 @@ using CalveVia.Client.OrderApi;
 
 namespace CalveVia.Client
 {
-    public class Configuration : IConfiguration
+    public class AppConfiguration : IConfiguration
     {
         private readonly Context context;
         private IOrderApi orderApi;
         private ILocationPosition defaultLocation;
         private Task<ClientPlaceListResult> popularPlacesTask;
 
-        public Configuration(Context context)
+        public AppConfiguration(Context context)
         {
             this.context = context;
         }
