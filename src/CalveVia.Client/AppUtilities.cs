@@ -38,12 +38,12 @@ namespace CalveVia.Client
             var size = (int)context.Resources.GetDimension(Resource.Dimension.markerSize);
             var bitmap = Bitmap.CreateBitmap(size, size, Bitmap.Config.Argb8888);
             var canvas = new Canvas(bitmap);
-            var paint = new Paint(PaintFlags.AntiAlias) { Color = backgroundColor };
-            canvas.DrawCircle(size / 2f, size / 2f, size / 2f, paint);
+            var paint = new Paint { AntiAlias = true, Color = backgroundColor };
+            canvas.DrawOval(0, 0, size, size, paint);
+            var text = ((char)('A' + index)).ToString();
             paint.Color = fontColor;
             paint.TextSize = size / 2f;
-            paint.TextAlign = Paint.Align.Center;
-            canvas.DrawText(((char)('A' + index)).ToString(), size / 2f, size * 0.7f, paint);
+            canvas.DrawText(text, (size - paint.MeasureText(text)) / 2f, size * 0.7f, paint);
             return bitmap;
         }
 

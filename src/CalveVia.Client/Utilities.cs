@@ -187,7 +187,7 @@ namespace CalveVia.Client {
 		/// Alternative Debug Log
 		/// </summary>
 		public static class Debug {
-			public static void WriteLine(object classObject, string functionParameters, string text = null, [CallerMemberName] string functionName = null) {
+			public static void WriteLine(object classObject, string functionParameters = null, string text = null, [CallerMemberName] string functionName = null) {
 
 				string logText = string.Format("{0} - {1}{2}({3}){4}",
 					// Current Thread

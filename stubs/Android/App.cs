@@ -91,6 +91,7 @@ namespace Android.App
 		public bool IsTaskRoot => ActivityManager.Stack.FirstOrDefault(a => !a.IsFinishing) == this;
 		public LayoutInflater LayoutInflater => LayoutInflater.From(this);
 		public MenuInflater MenuInflater => new MenuInflater(this);
+		public Window Window { get; } = new Window();
 
 		protected virtual void OnCreate(Bundle savedInstanceState)
 		{

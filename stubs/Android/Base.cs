@@ -39,6 +39,7 @@ namespace Android
 		{
 			public const int ColorPrimary = 0x01010433;
 			public const int ColorAccent = 0x01010435;
+			public const int TextColorPrimary = 0x01010036;
 		}
 
 		public static class Layout

@@ -223,7 +223,7 @@ namespace Android.Content.Res
 
 		string Raw(int index) => set?.Get(ResourceTable.NameOf(attrs[index]));
 		public bool HasValue(int index) => Raw(index) != null;
-		public int GetColor(int index, int defValue) => Raw(index) is string s ? (s.StartsWith("@color/") ? ResourceTable.Color(ResourceTable.Value("color", ResourceTable.IdOf("color", s.Substring(7)), resources.Language)) : ResourceTable.Color(s)) : defValue;
+		public Android.Graphics.Color GetColor(int index, int defValue) => new Android.Graphics.Color(Raw(index) is string s ? (s.StartsWith("@color/") ? ResourceTable.Color(ResourceTable.Value("color", ResourceTable.IdOf("color", s.Substring(7)), resources.Language)) : ResourceTable.Color(s)) : defValue);
 		public void Recycle() { }
 	}
 

@@ -125,6 +125,11 @@ namespace Android.Graphics.Drawables
 		public void Draw(Canvas canvas) { }
 	}
 
+	public class BitmapDrawable : Drawable
+	{
+		public BitmapDrawable(Android.Content.Res.Resources resources, Bitmap bitmap) { }
+	}
+
 	public class ColorDrawable : Drawable
 	{
 		public ColorDrawable(Color color) { Color = color; }

@@ -22,6 +22,11 @@ namespace ReactiveUI
 {
 	public interface ISupportsActivation : IActivatableViewModel { }
 
+	public static class SupportsActivationMixins
+	{
+		public static void WhenActivated(this ISupportsActivation item, Action<CompositeDisposable> block) => ViewForMixins.WhenActivated(item, block);
+	}
+
 	public class PropertyChangingEventArgs : EventArgs
 	{
 		public PropertyChangingEventArgs(string propertyName) { PropertyName = propertyName; }

@@ -32,6 +32,7 @@ namespace Android.Support.V7.Widget
 		public string Title { get => title; set { if (title == value) return; title = value; OnPropertyChanged(); } }
 		public string Subtitle { get => subtitle; set { if (subtitle == value) return; subtitle = value; OnPropertyChanged(); } }
 		public Drawable Logo { get; set; }
+		public int MinimumHeight { get; set; }
 		public Drawable NavigationIcon { get; set; }
 		public void SetNavigationIcon(int resId) => NavigationIcon = new Drawable { ResourceId = resId };
 		public void SetTitleTextColor(Color color) { }
@@ -293,6 +294,7 @@ namespace Android.Support.V4.Widget
 		public static int GetAutoSizeTextType(TextView textView) => AutoSizeTextTypeNone;
 		public static int GetAutoSizeStepGranularity(TextView textView) => -1;
 		public static void SetAutoSizeTextTypeWithDefaults(TextView textView, int autoSizeTextType) { }
+		public static void SetAutoSizeTextTypeUniformWithConfiguration(TextView textView, int autoSizeMinTextSize, int autoSizeMaxTextSize, int autoSizeStepGranularity, int unit) { }
 	}
 
 	public static class ImageViewCompat

@@ -20,7 +20,7 @@ namespace Android.Views
 	public enum GravityFlags { Center = 17, Top = 48, Bottom = 80, Left = 3, Right = 5 }
 
 	[Flags]
-	public enum SoftInput { AdjustResize = 16, AdjustPan = 32 }
+	public enum SoftInput { StateAlwaysHidden = 3, AdjustResize = 16, AdjustPan = 32 }
 
 	public enum WindowFeatures { NoTitle = 1 }
 
@@ -34,6 +34,12 @@ namespace Android.Views
 	public class ContextThemeWrapper : ContextWrapper
 	{
 		public ContextThemeWrapper() : base(null) { }
+	}
+
+	public class Window : Java.Lang.Object
+	{
+		public SoftInput SoftInputMode { get; private set; }
+		public void SetSoftInputMode(SoftInput mode) => SoftInputMode = mode;
 	}
 
 	public class View : Java.Lang.Object, INotifyPropertyChanged
@@ -77,6 +83,7 @@ namespace Android.Views
 		public Java.Lang.Object GetTag(int key) => tags != null && tags.TryGetValue(key, out var v) ? v : null;
 		public void SetTag(int key, Java.Lang.Object tag) => (tags ??= new Dictionary<int, Java.Lang.Object>())[key] = tag;
 
+		public bool Clickable { get; set; }
 		public event EventHandler Click;
 		public bool PerformClick()
 		{
@@ -247,12 +254,16 @@ namespace Android.Views
 	public interface IMenuItem
 	{
 		int ItemId { get; }
+		Drawable Icon { get; }
+		IMenuItem SetIcon(Drawable icon);
 		IMenuItem SetVisible(bool visible);
 	}
 
 	public interface IMenu
 	{
 		IMenuItem FindItem(int id);
+		int Size();
+		IMenuItem GetItem(int index);
 	}
 
 	// menus built from Resources/menu/*.xml
@@ -260,6 +271,8 @@ namespace Android.Views
 	{
 		internal readonly List<MenuItem> Items = new List<MenuItem>();
 		public IMenuItem FindItem(int id) => Items.FirstOrDefault(i => i.ItemId == id);
+		public int Size() => Items.Count;
+		public IMenuItem GetItem(int index) => Items[index];
 	}
 
 	sealed class MenuItem : Java.Lang.Object, IMenuItem
@@ -268,6 +281,8 @@ namespace Android.Views
 		internal string Title;
 		internal bool Visible = true;
 		public IMenuItem SetVisible(bool visible) { Visible = visible; return this; }
+		public Drawable Icon { get; private set; }
+		public IMenuItem SetIcon(Drawable icon) { Icon = icon; return this; }
 	}
 
 	public class MenuInflater : Java.Lang.Object

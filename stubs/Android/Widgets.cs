@@ -20,7 +20,7 @@ namespace Android.Text.Method
 
 namespace Android.Widget
 {
-	public enum ToastLength { Short = 0 }
+	public enum ToastLength { Short = 0, Long = 1 }
 	public enum ChoiceMode { Multiple = 2 }
 	public enum Orientation { Horizontal = 0 }
 	public enum LayoutRules { RightOf = 1, CenterInParent = 13 }
@@ -73,6 +73,7 @@ namespace Android.Widget
 		public GravityFlags Gravity { get; set; }
 		public float TextSize { get; private set; } = 14;
 		public void SetTextSize(ComplexUnitType unit, float size) => TextSize = size;
+		public void SetMaxLines(int maxLines) { }
 		public TextPaint Paint { get; } = new TextPaint();
 		public int CurrentTextColor { get; private set; } = unchecked((int)0xff000000);
 		public void SetTextColor(Color color) => CurrentTextColor = color.ToArgb();
@@ -181,6 +182,8 @@ namespace Android.Widget
 		public LinearLayout(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { }
 		public LinearLayout(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes) { }
 		protected LinearLayout(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+
+		public Orientation Orientation { get; set; }
 
 		public new class LayoutParams : MarginLayoutParams
 		{

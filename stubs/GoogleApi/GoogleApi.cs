@@ -31,6 +31,7 @@ namespace GoogleApi
 	public static class GoogleMaps
 	{
 		public static HttpEngine<LocationGeocodeRequest, GeocodeResponse> LocationGeocode { get; } = new();
+		public static HttpEngine<Entities.Maps.Geocoding.Address.Request.AddressGeocodeRequest, GeocodeResponse> AddressGeocode { get; } = new();
 		public static HttpEngine<DirectionsRequest, DirectionsResponse> Directions { get; } = new();
 	}
 
@@ -190,6 +191,20 @@ namespace GoogleApi.Entities.Maps.Geocoding.Location.Request
 		internal override string Path => "geocode/json";
 
 		internal override IEnumerable<(string, string)> Query() => new[] { ("latlng", Location?.ToString()), ("language", Language?.ToCode()) };
+	}
+}
+
+namespace GoogleApi.Entities.Maps.Geocoding.Address.Request
+{
+	public class AddressGeocodeRequest : BaseRequest
+	{
+		public string Address { get; set; }
+
+		public Language? Language { get; set; }
+
+		internal override string Path => "geocode/json";
+
+		internal override IEnumerable<(string, string)> Query() => new[] { ("address", Address), ("language", Language?.ToCode()) };
 	}
 }
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
-using System.IO;
+using System.Linq;
 using Android.Content;
-using Newtonsoft.Json;
 
 namespace CalveVia.Client.Translate
 {
@@ -19,21 +18,27 @@ namespace CalveVia.Client.Translate
         public string GetString(string key, string context = null)
         {
             var table = getTranslations();
-            if (key != null && table != null && (table.TryGetValue(context == null ? key : context + "|" + key, out var value) || table.TryGetValue(key, out value)))
+            if (key != null && (table.TryGetValue(context + "|" + key, out var value) || table.TryGetValue(key, out value)))
                 return value;
             return key;
         }
 
         public string GetPluralString(string key, int quantity, string context = null) => GetString(key, context);
 
+        // items of the "translations" array of the current language: "key|translation" or "context|key|translation"
         private IDictionary<string, string> getTranslations()
         {
             var code = App.Current.CurrentLanguageCode;
             if (translations == null || languageCode != code)
             {
                 languageCode = code;
-                using (var reader = new StreamReader(ua.com.calvevia.online.ContextWrapper.Wrap(this.context).Resources.OpenRawResource(Resource.Raw.translations)))
-                    translations = JsonConvert.DeserializeObject<Dictionary<string, string>>(reader.ReadToEnd());
+                translations = new Dictionary<string, string>();
+                foreach (var item in context.Resources.GetStringArray(Resource.Array.translations))
+                {
+                    var separator = item.LastIndexOf('|');
+                    if (separator > 0)
+                        translations[item.Substring(0, separator)] = item.Substring(separator + 1);
+                }
             }
             return translations;
         }

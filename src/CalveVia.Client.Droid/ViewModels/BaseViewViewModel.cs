@@ -16,14 +16,16 @@ namespace CalveVia.Client.ViewModels
     {
     }
 
-    public abstract class BaseViewViewModel : BaseWindowViewModel, IViewViewModel
+    public abstract class BaseViewViewModel : BaseWindowViewModel, IViewViewModel, ISupportsActivation
     {
         private CompositeDisposable mainDisposable;
 
+        public ViewModelActivator Activator { get; protected set; } = new ViewModelActivator();
+
         protected CompositeDisposable MainDisposable => mainDisposable ?? (mainDisposable = new CompositeDisposable());
 
-        public void ShowView<TView, TViewModel>(TViewModel viewModel, bool doClearTop = false) where TView : BaseView<TViewModel> where TViewModel : class, IViewViewModel
-            => Views.Utilities.ShowView<TView, TViewModel>(viewModel, doClearTop);
+        public void ShowView<TView, TViewModel>(TViewModel viewModel, bool showAsTopView = false) where TView : BaseView<TViewModel> where TViewModel : class, IViewViewModel
+            => Views.Utilities.ShowView<TView, TViewModel>(viewModel, showAsTopView);
 
         public override void OnWindowClosed()
         {

@@ -26,7 +26,7 @@ namespace CalveVia.Client.Geo
                 engines.Add((priority, instance));
         }
 
-        public Task<EngineSuggestionListAsyncResult> GetSuggestionListFromPositionAsync(ILocationPosition position, CancellationToken? token)
+        public Task<EngineSuggestionListAsyncResult> GetSuggestionListFromPositionAsync(ILocationPosition position, CancellationToken? token = null)
             => query(engine => engine.GetSuggestionListFromPositionAsync(position, token));
 
         public Task<EngineSuggestionListAsyncResult> GetAutocompleteSuggestionListAsync(string text, Point parentPoint, ILocationPosition orderLocation, CancellationToken? token)

@@ -111,4 +111,9 @@ namespace CalveVia.Client.Common
             return self.Action;
         }
     }
+
+    public static class ObjectExtensions
+    {
+        public static void Apply<T>(this T self, Func<T, System.Threading.Tasks.Task> block) => block(self);
+    }
 }

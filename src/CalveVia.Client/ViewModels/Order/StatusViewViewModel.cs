@@ -221,7 +221,7 @@ namespace CalveVia.Client.ViewModels.Order
 						{
                             string statusText = null;
 							Common.Color statusColor = null;
-							OrderItemViewModel.FillOrderStatusProperties(_order, x.statusResult, ref statusText, ref statusColor);
+							OrderItemViewModel.FillOrderStatusProperties(_order, x.statusResult, out statusText, out statusColor);
 							return (statusText, statusColor);
 						}
 						else
@@ -263,7 +263,7 @@ namespace CalveVia.Client.ViewModels.Order
 
 			_isLayoutDatetimeVisible = isDropUpO.Select(x => _order?.Datetime != null && !x).ToProperty(this, x => x.IsLayoutDatetimeVisible);
 
-            _datetimeText = _order.WhenAnyValue(x => x.Datetime).Select(x => OptionsViewViewModel.GetDateTimeText(x)).ToProperty(this, x => x.DatetimeText, null);
+            _datetimeText = _order.WhenAnyValue(x => x.Datetime).Select(x => OptionsViewViewModel.GetDateTimeText(x)).ToProperty(this, x => x.DatetimeText, initialValue: null);
 
 
             CarType = new CarTypeViewModel(_order?.CarType);

@@ -27,8 +27,6 @@ namespace ua.com.calvevia.online.ui
 
         public AutofitHintEditText(Context context, IAttributeSet attrs) : base(context, attrs) { }
 
-        protected AutofitHintEditText(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
-
         public static void SetEditTextHint(EditText editText, string hint)
         {
             if (editText != null)
@@ -43,8 +41,6 @@ namespace ua.com.calvevia.online.ui
         public PointTextView(Context context) : base(context) { }
 
         public PointTextView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-
-        protected PointTextView(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public bool HasTextColorStroke { get; set; } = true;
     }

@@ -30,10 +30,10 @@ namespace ua.com.calvevia.online.ui
 
         public static Android.Graphics.Color? GetThemeColor(Context context, int attribute)
         {
-            var typedArray = context?.Theme?.ObtainStyledAttributes(new[] { attribute });
+            var typedArray = context?.Theme?.ObtainStyledAttributes(null, new[] { attribute }, 0, 0);
             if (typedArray == null)
                 return null;
-            Android.Graphics.Color? color = typedArray.HasValue(0) ? new Android.Graphics.Color(typedArray.GetColor(0, 0)) : (Android.Graphics.Color?)null;
+            Android.Graphics.Color? color = typedArray.HasValue(0) ? typedArray.GetColor(0, 0) : (Android.Graphics.Color?)null;
             typedArray.Recycle();
             return color;
         }
@@ -76,7 +76,10 @@ namespace ua.com.calvevia.online.ui
         {
             if (!(view?.LayoutParameters is ViewGroup.MarginLayoutParams layoutParams))
                 return;
-            layoutParams.SetMargins(left ?? layoutParams.LeftMargin, top ?? layoutParams.TopMargin, right ?? layoutParams.RightMargin, bottom ?? layoutParams.BottomMargin);
+            layoutParams.LeftMargin = left ?? layoutParams.LeftMargin;
+            layoutParams.TopMargin = top ?? layoutParams.TopMargin;
+            layoutParams.RightMargin = right ?? layoutParams.RightMargin;
+            layoutParams.BottomMargin = bottom ?? layoutParams.BottomMargin;
             view.LayoutParameters = layoutParams;
         }
 

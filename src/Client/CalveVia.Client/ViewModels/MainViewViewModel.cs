@@ -364,7 +364,7 @@ namespace CalveVia.Client.ViewModels
             ButtonPaymentMethodClickedCommand = ReactiveCommand.Create(() => onButtonPaymentMethodClickedCommand());
             LayoutModalButtonCancelClickedCommand = ReactiveCommand.Create(() => onLayoutModalButtonCancelClicked());
 
-            _isButtonAddPointVisible = this.WhenAnyValue(x => x._order, x => x._order.IsRouteValid, x => x.IsLayoutModalVisible, (order, isRouteValid, isLayoutModalVisible) => !isLayoutModalVisible && order != null && order.IsRouteValid).ToProperty(this, x => x.IsButtonAddPointVisible, false);
+            _isButtonAddPointVisible = this.WhenAnyValue(x => x._order, x => x._order.IsRouteValid, x => x.IsLayoutModalVisible, (order, isRouteValid, isLayoutModalVisible) => !isLayoutModalVisible && order != null && order.IsRouteValid).ToProperty(this, x => x.IsButtonAddPointVisible, initialValue: false);
             _isButtonClearVisible = this.WhenAnyValue(x => x._order, x => x._order.IsEmpty, x => x.CreateStatusOldOrderMode, x => x.IsLayoutModalVisible, (order, isEmpty, oldOrderMode, isLayoutModalVisible) => {
                 if(isLayoutModalVisible)
                 {
@@ -379,7 +379,7 @@ namespace CalveVia.Client.ViewModels
                     }
                 }
                 return (order != null) && (!order.IsEmpty);
-            }).ToProperty(this, x => x.IsButtonClearVisible, false);
+            }).ToProperty(this, x => x.IsButtonClearVisible, initialValue: false);
         }
 
         protected override void onDrawerViewModelChanged()

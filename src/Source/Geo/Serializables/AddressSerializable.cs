@@ -162,7 +162,7 @@ namespace CalveVia.Client.Geo
                 updateAddressLines();
             }
         }
-        private void updateAddressLines() => addressLines = GetAddressLines(this);
+        private void updateAddressLines() => addressLines = GetAddressLines((Address)this);
 
         public override void SetAddressLine(int index, string line)
         {

@@ -15,7 +15,7 @@ namespace CalveVia.Client.Common
         }
 
         public Color(byte r, byte g, byte b)
-            : this(255, r, g, b)
+            : this((byte)255, r, g, b)
         {
         }
 

@@ -48,13 +48,12 @@ namespace CalveVia.Client.Geo.GooglePlaces
                 foreach (var type in component.Types)
                     switch (type)
                     {
-                        case AddressComponentType.Street_Number: address.SubThoroughfare = component.LongName; break;
+                        case AddressComponentType.StreetNumber: address.SubThoroughfare = component.LongName; break;
                         case AddressComponentType.Route: address.Thoroughfare = component.LongName; break;
                         case AddressComponentType.Locality: address.Locality = component.LongName; break;
                         case AddressComponentType.Sublocality: address.SubLocality = component.LongName; break;
-                        case AddressComponentType.Administrative_Area_Level_1: address.AdminArea = component.LongName; break;
-                        case AddressComponentType.Administrative_Area_Level_2: address.SubAdminArea = component.LongName; break;
-                        case AddressComponentType.Postal_Code: address.PostalCode = component.LongName; break;
+                        case AddressComponentType.AdministrativeAreaLevel1: address.AdminArea = component.LongName; break;
+                        case AddressComponentType.PostalCode: address.PostalCode = component.LongName; break;
                         case AddressComponentType.Country:
                             address.CountryName = component.LongName;
                             address.CountryCode = component.ShortName;

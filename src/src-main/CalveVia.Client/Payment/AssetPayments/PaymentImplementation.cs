@@ -191,7 +191,7 @@ namespace CalveVia.Client.Payment.AssetPayments
                         if (key.Equals("Key", StringComparison.OrdinalIgnoreCase))
                         {
                             string value = null;
-                            if (Json.Utilities.ParseString(pair.Value, out value))
+                            if (Json.Utilities.ParseString(pair.Value, ref value))
                             {
                                 Key = value;
                             }
@@ -200,7 +200,7 @@ namespace CalveVia.Client.Payment.AssetPayments
                         if (key.Equals("ProcessingId", StringComparison.OrdinalIgnoreCase))
                         {
                             int? value = null;
-                            if (Json.Utilities.ParseInteger(pair.Value, out value))
+                            if (Json.Utilities.ParseInteger(pair.Value, ref value))
                             {
                                 ProcessingId = value;
                             }
@@ -209,7 +209,7 @@ namespace CalveVia.Client.Payment.AssetPayments
                         if (key.Equals("DefaultCurrency", StringComparison.OrdinalIgnoreCase))
                         {
                             string value = null;
-                            if (Json.Utilities.ParseString(pair.Value, out value))
+                            if (Json.Utilities.ParseString(pair.Value, ref value))
                             {
                                 DefaultCurrency = value;
                             }
@@ -218,7 +218,7 @@ namespace CalveVia.Client.Payment.AssetPayments
                         if (key.Equals("TransactionCallbackURL", StringComparison.OrdinalIgnoreCase))
                         {
                             string value = null;
-                            if (Json.Utilities.ParseString(pair.Value, out value))
+                            if (Json.Utilities.ParseString(pair.Value, ref value))
                             {
                                 TransactionCallbackURL = value;
                             }
@@ -227,7 +227,7 @@ namespace CalveVia.Client.Payment.AssetPayments
                         if (key.Equals("TransactionRequestURL", StringComparison.OrdinalIgnoreCase))
                         {
                             string value = null;
-                            if (Json.Utilities.ParseString(pair.Value, out value))
+                            if (Json.Utilities.ParseString(pair.Value, ref value))
                             {
                                 TransactionRequestURL = value;
                             }
@@ -236,7 +236,7 @@ namespace CalveVia.Client.Payment.AssetPayments
                         if (key.Equals("TestTransactionAmount", StringComparison.OrdinalIgnoreCase))
                         {
                             double? value = null;
-                            if (Json.Utilities.ParseDouble(pair.Value, out value))
+                            if (Json.Utilities.ParseDouble(pair.Value, ref value))
                             {
                                 TestTransactionAmount = (decimal)value.Value;
                             }
@@ -245,7 +245,7 @@ namespace CalveVia.Client.Payment.AssetPayments
                         if (key.Equals("TestTransactionCustomInfo", StringComparison.OrdinalIgnoreCase))
                         {
                             string value = null;
-                            if (Json.Utilities.ParseString(pair.Value, out value))
+                            if (Json.Utilities.ParseString(pair.Value, ref value))
                             {
                                 TestTransactionCustomInfo = value;
                             }

@@ -43,7 +43,7 @@ namespace CalveVia.Client.Views
 			this.PropertyChanged += this.onPropertyChanged;
 		}
 
-		void onPropertyChanging(object sender, global::System.ComponentModel.PropertyChangingEventArgs e)
+		void onPropertyChanging(object sender, ReactiveUI.PropertyChangingEventArgs e)
 		{
 			if (e.PropertyName.Equals("ViewModel"))
 				this.onViewModelChanging();

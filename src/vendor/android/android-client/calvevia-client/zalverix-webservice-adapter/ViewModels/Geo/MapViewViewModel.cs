@@ -231,7 +231,7 @@ namespace CalveVia.Client.ViewModels.Geo
                     }
                     return App.Current?.AppUtilities?.GetOrderPointMarkerImage(x, foregroundColor, backgroundColor);
                 })
-                .ToProperty(this, x => x.MarkerImage, out this._markerImage, null);
+                .ToProperty(this, x => x.MarkerImage, out this._markerImage, initialValue: null);
 
             CalveVia.Client.ViewModels.Order.PointViewViewModel.CreateToolbarPropertyObservables(this);
 
