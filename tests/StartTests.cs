@@ -1,0 +1,20 @@
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CalveVia.Client.Tests
+{
+	public class StartTests
+	{
+		[Fact]
+		public void AppStartsOnLoginViewWithPhoneAndPasswordFields()
+		{
+			using var phone = new Device.Phone();
+			var screen = phone.Start();
+			Assert.Contains("activity: LoginView", screen);
+			Assert.Contains("EditText hint=\"Phone number\"", screen);
+			Assert.Contains("EditText hint=\"Password\"", screen);
+			Assert.Contains("buttonRegister", screen);
+		}
+	}
+}
