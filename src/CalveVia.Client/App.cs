@@ -10,6 +10,7 @@ using Android.Support.V7.App;
 using Plugin.CurrentActivity;
 using ReactiveUI;
 using ReactiveUI.AndroidSupport;
+using Splat;
 
 namespace CalveVia.Client
 {
@@ -50,6 +51,7 @@ namespace CalveVia.Client
             base.OnCreate();
             Current = this;
             Utilities.ProcessAssemblyAttributes(new[] { typeof(App).Assembly });
+            Locator.CurrentMutable.RegisterConstant<IBindingTypeConverter>(Views.BooleanToViewStatesTypeConverter.Default);
 
             Preferences = new Preferences(this);
             Configuration = new AppConfiguration(this);
