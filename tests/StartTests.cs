@@ -9,8 +9,8 @@ namespace CalveVia.Client.Tests
 		[Fact]
 		public void AppStartsOnLoginViewWithPhoneAndPasswordFields()
 		{
-			using var phone = new Device.Phone();
-			var screen = phone.Start();
+			using var session = new Session();
+			var screen = session.Start();
 			Assert.Contains("activity: LoginView", screen);
 			Assert.Contains("EditText hint=\"Phone number\"", screen);
 			Assert.Contains("EditText hint=\"Password\"", screen);

@@ -104,7 +104,7 @@ namespace Android.Views
 		// of that full name, case-insensitively; failing that, a type of that simple name deriving from baseType
 		internal static Type Resolve(string name, Type baseType) => types.GetOrAdd((name, baseType), k =>
 		{
-			var all = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null); } })
+			var all = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(a) == System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(LayoutInflater).Assembly)).SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null); } })
 				.Where(t => baseType.IsAssignableFrom(t) && !t.IsAbstract && !t.IsGenericTypeDefinition).ToList();
 			if (!name.Contains('.'))
 				return all.FirstOrDefault(t => t.Assembly == typeof(View).Assembly && t.Name == name && (t.Namespace == "Android.Widget" || t.Namespace == "Android.Views" || t.Namespace == "Android.Webkit"));

@@ -35,7 +35,7 @@ namespace Android.Content.Res
 					return;
 				var i = new Dictionary<(string, string), int>();
 				var n = new Dictionary<int, (string, string)>();
-				foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+				foreach (var asm in System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(ResourceTable).Assembly).Assemblies)
 				{
 					var attr = asm.GetCustomAttribute<ResourceDesignerAttribute>();
 					var type = attr == null ? null : asm.GetType(attr.FullName);

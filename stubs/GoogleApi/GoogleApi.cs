@@ -2,8 +2,7 @@
 // only the members the app calls (WebEngine.cs, MapViewViewModel.cs), in the package's namespaces.
 // Each query is an HTTP GET of HttpEngine.BaseUrl + the real path (/maps/api/geocode/json, /maps/api/place/details/json,
 // /maps/api/directions/json) with the real query parameters, answered by the local Server (stubs/Server) in the
-// real JSON. HttpEngine.BaseUrl defaults to the Server's own default address; the app, the Device or a test sets it
-// to the Server it uses (the host of the settings URL).
+// real JSON. HttpEngine.BaseUrl is the environment variable GOOGLEAPI_URL, else the Server's own default address.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -42,7 +41,7 @@ namespace GoogleApi
 
 	public class HttpEngine
 	{
-		public static string BaseUrl = "http://127.0.0.1:5080";
+		public static string BaseUrl = Environment.GetEnvironmentVariable("GOOGLEAPI_URL") ?? "http://127.0.0.1:5080";
 
 		protected static readonly HttpClient Client = new();
 
