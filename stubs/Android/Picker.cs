@@ -1,5 +1,5 @@
 // Stand-in for the Wdullaer material date-time picker (Com.Wdullaer.Materialdatetimepicker, .Date, .Time): the two
-// picker widgets hold their controller and the time shown; nothing is drawn.
+// picker widgets hold their controller and the time shown; nothing is drawn. Pick is the user tapping a day or setting the clock.
 using System;
 using Android.Content;
 using Android.Util;
@@ -15,7 +15,11 @@ namespace Com.Wdullaer.Materialdatetimepicker
 
 namespace Com.Wdullaer.Materialdatetimepicker.Date
 {
-	public interface IDatePickerController { }
+	public interface IDatePickerController
+	{
+		bool IsOutOfRange(int year, int month, int day);
+		void OnDayOfMonthSelected(int year, int month, int day);
+	}
 
 	public class DatePickerDialog : Java.Lang.Object
 	{
@@ -33,7 +37,16 @@ namespace Com.Wdullaer.Materialdatetimepicker.Date
 	public class DayPickerView : Android.Widget.FrameLayout
 	{
 		public DayPickerView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-		public void SetController(IDatePickerController controller) { }
+		IDatePickerController controller;
+		public void SetController(IDatePickerController controller) { this.controller = controller; }
+
+		// month is 0-based, as Java's; a day out of range cannot be tapped
+		public bool Pick(int year, int month, int day)
+		{
+			if (controller == null || controller.IsOutOfRange(year, month, day)) return false;
+			controller.OnDayOfMonthSelected(year, month, day);
+			return true;
+		}
 	}
 }
 
@@ -66,12 +79,24 @@ namespace Com.Wdullaer.Materialdatetimepicker.Time
 	{
 		public RadialPickerLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
 
-		public interface IOnValueSelectedListener { }
+		public interface IOnValueSelectedListener
+		{
+			void OnValueSelected(Timepoint newTime);
+		}
+
+		IOnValueSelectedListener listener;
 
 		public int Hours { get; private set; }
 		public int Minutes { get; private set; }
 
-		public void SetOnValueSelectedListener(IOnValueSelectedListener listener) { }
+		public void SetOnValueSelectedListener(IOnValueSelectedListener listener) { this.listener = listener; }
+
+		public void Pick(int hour, int minute)
+		{
+			Hours = hour;
+			Minutes = minute;
+			listener?.OnValueSelected(new Timepoint(hour, minute, 0));
+		}
 
 		public void Initialize(Context context, ITimePickerController timePickerController, Timepoint initialTime, bool is24HourMode)
 		{

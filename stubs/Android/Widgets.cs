@@ -206,6 +206,11 @@ namespace Android.Widget
 		}
 	}
 
+	public class TabWidget : LinearLayout
+	{
+		public TabWidget(Context context, IAttributeSet attrs) : base(context, attrs) { }
+	}
+
 	public class TabHost : FrameLayout
 	{
 		readonly List<TabSpec> tabs = new List<TabSpec>();

@@ -196,6 +196,13 @@ namespace Device
 						{
 							case null: return $"type: no view {name} on screen";
 							case RatingBar r: r.SetRating(float.Parse(text, CultureInfo.InvariantCulture), true); return null;
+							case Com.Wdullaer.Materialdatetimepicker.Date.DayPickerView d:
+								var day = DateTime.Parse(text, CultureInfo.InvariantCulture);
+								return d.Pick(day.Year, day.Month - 1, day.Day) ? null : $"type: {name} has no day {text}";
+							case Com.Wdullaer.Materialdatetimepicker.Time.RadialPickerLayout c:
+								var time = TimeSpan.Parse(text, CultureInfo.InvariantCulture);
+								c.Pick(time.Hours, time.Minutes);
+								return null;
 							case EditText t when t.Enabled: t.RequestFocus(); t.Text = text; return null;
 							case EditText: return $"type: {name} is disabled";
 							default: return $"type: {name} is not a text field";

@@ -1,5 +1,5 @@
 // The stand-in phone's console: `Device [--script FILE] [--set NAME=VALUE]... [--data DIR]`, then one command a line
-// (from the script or stdin): screen, tap ID, type ID TEXT, item ID N, swipe ID N [left|right], drag ID FROM TO,
+// (from the script or stdin): screen, tap ID, type ID TEXT (also a day yyyy-MM-dd into a date picker, HH:mm into the clock), item ID N, swipe ID N [left|right], drag ID FROM TO,
 // menu ID, drawer, back, map LAT LNG, location LAT LNG, js NAME ARGS, wait SECONDS, quit. After each it prints the screen.
 using System;
 using System.Collections.Generic;
