@@ -8,14 +8,14 @@ namespace CalveVia.Client.Tests
 	sealed class Session : IDisposable
 	{
 		public readonly Server.Host Server = global::Server.Host.Start();
-		readonly string data = Path.Combine(Path.GetTempPath(), "calvevia-test-" + Guid.NewGuid().ToString("N"));
+		public readonly string Data = Path.Combine(Path.GetTempPath(), "calvevia-test-" + Guid.NewGuid().ToString("N"));
 		Device.IsolatedPhone phone;
 
 		public string Start()
 		{
 			phone?.Dispose();
 			Environment.SetEnvironmentVariable("GOOGLEAPI_URL", Server.Url);
-			phone = new Device.IsolatedPhone(data, new Dictionary<string, string>
+			phone = new Device.IsolatedPhone(Data, new Dictionary<string, string>
 			{
 				["settingsUrl"] = Server.Url + "/widget/online_order/taxi_service_settings.php?id={0}&protocol={1}",
 				["assetPaymentsUrl"] = Server.Url + "/assetpayments/api/payment/create",

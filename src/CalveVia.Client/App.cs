@@ -61,7 +61,7 @@ namespace CalveVia.Client
             var languageCode = new[] { Preferences.LanguageCode, Java.Util.Locale.Default.Language, Configuration.DefaultLanguage }
                 .FirstOrDefault(code => Utilities.IsLanguageAvailable(code));
             if (languageCode != null)
-                CurrentLanguageCode = languageCode.Trim().ToLowerInvariant();
+                Preferences.LanguageCode = CurrentLanguageCode = languageCode.Trim().ToLowerInvariant();
 
             RegisterActivityLifecycleCallbacks(this);
 

@@ -49,6 +49,7 @@ public sealed class Taxi
 {
 	public double TimeScale = 1;
 	public int FreeCars;
+	public int Contacts = int.MaxValue;
 	public readonly Dictionary<string, string> Sms = new();
 	public readonly JObject Data;
 	public readonly List<Place> Places = new();
@@ -130,7 +131,7 @@ public sealed class Taxi
 					r["phone"] = u.Phone;
 					return r;
 				case "settings":
-					r["contacts"] = Data["contacts"];
+					r["contacts"] = new JArray(Data["contacts"].Take(Contacts));
 					var pay = (JObject)Data["assetpayments"].DeepClone();
 					pay["type"] = "AssetPayments";
 					pay["transactioncallbackurl"] = baseUrl + "/assetpayments/callback";

@@ -33,7 +33,7 @@ namespace CalveVia.Client.Translate
             {
                 languageCode = code;
                 translations = new Dictionary<string, string>();
-                foreach (var item in context.Resources.GetStringArray(Resource.Array.translations))
+                foreach (var item in context.CreateConfigurationContext(new Android.Content.Res.Configuration { Locale = new Java.Util.Locale(code) }).Resources.GetStringArray(Resource.Array.translations))
                 {
                     var separator = item.LastIndexOf('|');
                     if (separator > 0)
