@@ -586,6 +586,7 @@ namespace CalveVia.Client.ViewModels
 
             if (isSuccess)
             {
+                CarType.Model = _order.CarType;
                 onButtonCalculateCreateClicked(false, false, true);
             }
         }
@@ -1231,7 +1232,7 @@ namespace CalveVia.Client.ViewModels
 
                             if (isSuccess)
                             {
-                                onButtonCalculateCreateClicked(false, true, false, (calculatedCost != null && repeatResult != null) ? (repeatResult.Value - calculatedCost.Value) : (double?)null);
+                                Views.Utilities.RunOnUiThread(() => onButtonCalculateCreateClicked(false, true, false, (calculatedCost != null && repeatResult != null) ? (repeatResult.Value - calculatedCost.Value) : (double?)null));
                             }
                         });
                     }
