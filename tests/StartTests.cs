@@ -13,7 +13,7 @@ namespace CalveVia.Client.Tests
 			var screen = session.Start();
 			Assert.Contains("activity: LoginView", screen);
 			Assert.Contains("EditText hint=\"Phone number\"", screen);
-			Assert.Contains("EditText hint=\"Password\"", screen);
+			Assert.Contains("EditText hint=\"Password (6-32 symbols)\"", screen);
 			Assert.Contains("buttonRegister", screen);
 		}
 	}

@@ -45,6 +45,10 @@ namespace CalveVia.Client.OrderApi.CalveVia
 
         public int? ClientId { get; private set; }
 
+        public override uint? MinimumPasswordLength => 6;
+
+        public override uint? MaximumPasswordLength => 32;
+
         #region network
 
         private async Task<(T result, JObject json)> httpRequest<T>(string call, JObject body, CancellationToken? token, bool isClient = true)
