@@ -154,7 +154,8 @@ namespace Device
 			{
 				IEnumerable<View> scope = new[] { root };
 				foreach (var part in path)
-					scope = scope.SelectMany(Shown).Where(v => Matches(v, part)).ToList();
+					scope = int.TryParse(part, out var n) ? scope.OfType<RecyclerView>().Select(rv => Holder(rv, n)?.ItemView).Where(v => v != null).ToList()
+						: scope.SelectMany(Shown).Where(v => Matches(v, part)).ToList();
 				if (scope.FirstOrDefault() is View v)
 					return v;
 			}
@@ -268,6 +269,14 @@ namespace Device
 				case "location":
 					FusedLocationProviderClient.SetPosition(double.Parse(args[0], CultureInfo.InvariantCulture), double.Parse(args[1], CultureInfo.InvariantCulture));
 					return null;
+				case "go":
+					{
+						// the page in the WebView goes to URL (a link or a form's redirect), as Android asks the WebViewClient first
+						var web = Top == null ? null : All(Top.Content).OfType<WebView>().FirstOrDefault(w => w.Visibility == ViewStates.Visible);
+						if (web == null) return "go: no web page on screen";
+						if (web.Client?.ShouldOverrideUrlLoading(web, rest) != true) web.LoadUrl(rest);
+						return null;
+					}
 				default:
 					return $"unknown command: {verb}";
 			}

@@ -95,7 +95,10 @@ namespace CalveVia.Client.ViewModels.Payment
             var addCardResult = await paymentApi.AddCard(null);
             var paymentMethod = addCardResult?.Card;
             if (paymentMethod == null)
+            {
+                _showError.OnNext(addCardResult?.Message);
                 return;
+            }
 
             _itemCollection.Add(_itemCollection.CreateViewModel(paymentMethod, -1));
             UpdateBindingItemCollection();

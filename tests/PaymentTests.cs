@@ -1,0 +1,107 @@
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace CalveVia.Client.Tests
+{
+	// jobs 20-22: the order's payment method (MethodDialog), saved methods (MethodView), a card added through AssetPayments
+	public class PaymentTests
+	{
+		const string Phone = "+380501112233", Return = "http://127.0.0.1:8080/calvevia?result=";
+
+		// a registered client on MainView
+		static Session LoggedIn()
+		{
+			var s = new Session();
+			s.Start();
+			s.Do("tap buttonRegister");
+			s.Do("type text2 " + Phone);
+			s.Do("tap button_send");
+			var code = Regex.Match(s.Call(HttpMethod.Get, "/test/sms?phone=%2B" + Phone[1..]), @"\d+$").Value;
+			s.Do("type layoutConfirmationCode/text2 " + code);
+			s.Do("type layoutPassword/text2 secret1");
+			s.Do("type layoutRepeatPassword/text2 secret1");
+			s.Do("type layoutName/text2 Ivan");
+			Assert.Contains("activity: MainView", s.Do("tap buttonSend"));
+			return s;
+		}
+
+		// Add card, Yes, the test's own call approves the card (none: declined), the form returns with result
+		static string AddCard(Session s, string card, string result = "success")
+		{
+			s.Do("tap buttonAddCard");
+			Assert.Contains("AddCardView", s.Do("tap positive"));
+			if (card != null)
+				s.Call(HttpMethod.Post, "/test/approve?card=" + card);
+			return s.Do("go " + Return + result);
+		}
+
+		static string Point(Session s, int n, string at)
+		{
+			s.Do("item list " + n);
+			s.Do("menu action_map");
+			s.Do("map " + at);
+			return s.Do("tap buttonOk");
+		}
+
+		static string List(string screen) => screen[screen.IndexOf("fragment")..];
+
+		static string Methods(Session s)
+		{
+			s.Do("drawer");
+			return s.Do("tap buttonPaymentMethod");
+		}
+
+		[Fact]
+		public void MethodDialogChangesTheOrdersMethodAndTheCostIsRecalculated()
+		{
+			using var s = LoggedIn();
+			Point(s, 0, "50.4501 30.5234");
+			var screen = Point(s, 1, "50.4405 30.4895");
+			var cost = Regex.Match(screen, "text2 TextView \"(\\d+)\"").Groups[1].Value;
+			Assert.Contains("text2 TextView \"Cash\"", screen);
+			s.Do("tap layoutCostPaymentMethod");
+			Assert.Contains("555544******1111", AddCard(s, "5555444433331111"));
+			screen = s.Do("item list 1");
+			Assert.DoesNotContain("dialog: MethodDialog", screen);
+			Assert.Contains("image=ic_card_master", screen);
+			Assert.Contains("text2 TextView \"555544******1111\"", screen);
+			Assert.Contains($"text2 TextView \"{cost}\"", screen);
+			Assert.DoesNotContain("crash:", screen);
+		}
+
+		[Fact]
+		public void MethodViewMarksADefaultDeletesACardAndKeepsTheListAfterARestart()
+		{
+			using var s = LoggedIn();
+			Methods(s);
+			AddCard(s, "5555444433331111");
+			AddCard(s, "4111111111111111");
+			s.Do("tap list/2/icon2");
+			var screen = s.Do("swipe list 1");
+			Assert.DoesNotContain("555544", screen);
+			Assert.Contains("swipe: item 0 of list does not swipe that way", s.Do("swipe list 0"));
+			Assert.Matches("411111\\*+1111\"\n.*\n.*image=mobile_auto_selected", screen);
+			s.Do("back");
+			s.Start();
+			Assert.Equal(List(screen), List(Methods(s)));
+		}
+
+		[Fact]
+		public void AddCardShowsTheConfirmAlertThenTheFormAndReportsADeclinedCard()
+		{
+			using var s = LoggedIn();
+			Methods(s);
+			Assert.Contains("authorized for an amount of 1 UAH", s.Do("tap buttonAddCard"));
+			var screen = s.Do("tap positive");
+			Assert.Contains("activity: AddCardView", screen);
+			Assert.Contains("web_view_add_card WebView", screen);
+			s.Do("js formClosed");
+			s.Do("wait 6");
+			screen = s.Do("screen");
+			Assert.Contains("activity: MethodView", screen);
+			Assert.Contains("dialog: Error\n  \"Unknown error\"", screen);
+			Assert.DoesNotContain("[1]", screen);
+		}
+	}
+}
