@@ -103,5 +103,37 @@ namespace CalveVia.Client.Tests
 			Assert.Contains("dialog: Error\n  \"Unknown error\"", screen);
 			Assert.DoesNotContain("[1]", screen);
 		}
+
+		[Fact]
+		public void ANewOrderTakesTheDefaultMethodAlsoAfterARestartAndDeletingTheDefaultCardMakesCashTheDefault()
+		{
+			using var s = LoggedIn();
+			Methods(s);
+			AddCard(s, "4111111111111111");
+			s.Do("tap list/1/icon2");
+			Assert.Contains("text2 TextView \"Cash\"", s.Do("back"));
+			s.Do("menu action_clear");
+			Assert.Contains("text2 TextView \"411111******1111\"", s.Do("tap buttonOk"));
+			Assert.Contains("text2 TextView \"411111******1111\"", s.Start());
+			Methods(s);
+			Assert.Matches("Cash\"\n.*\n.*image=mobile_auto_selected", s.Do("swipe list 1"));
+			s.Do("back");
+			s.Do("menu action_clear");
+			Assert.Contains("text2 TextView \"Cash\"", s.Do("tap buttonOk"));
+		}
+
+		[Fact]
+		public void AddCardReportsAFailedFormOrADeclinedPaymentAndAddsNothing()
+		{
+			using var s = LoggedIn();
+			Methods(s);
+			foreach (var result in new[] { "fail", "success" })
+			{
+				var screen = AddCard(s, null, result);
+				Assert.Contains("activity: MethodView", screen);
+				Assert.Contains("dialog: Error\n  \"Unknown error\"", screen);
+				Assert.DoesNotContain("[1]", s.Do("tap positive"));
+			}
+		}
 	}
 }
