@@ -16,32 +16,42 @@ namespace CalveVia.Client.Tests
 			s.Start();
 			s.Do("tap buttonRegister");
 			s.Do("type text2 " + Phone);
-			s.Do("tap button_send");
+			Until(s, "tap button_send", "layoutConfirmationCode");
 			var code = Regex.Match(s.Call(HttpMethod.Get, "/test/sms?phone=%2B" + Phone[1..]), @"\d+$").Value;
 			s.Do("type layoutConfirmationCode/text2 " + code);
 			s.Do("type layoutPassword/text2 secret1");
 			s.Do("type layoutRepeatPassword/text2 secret1");
 			s.Do("type layoutName/text2 Ivan");
-			Assert.Contains("activity: MainView", s.Do("tap buttonSend"));
+			Until(s, "tap buttonSend", "activity: MainView");
 			return s;
+		}
+
+		// the screen once it shows what: on a busy machine an answer may come after the phone looked settled
+		static string Until(Session s, string command, string what)
+		{
+			var screen = s.Do(command);
+			for (int i = 0; i < 20 && !screen.Contains(what); i++)
+				screen = s.Do("wait 0.5");
+			Assert.Contains(what, screen);
+			return screen;
 		}
 
 		// Add card, Yes, the test's own call approves the card (none: declined), the form returns with result
 		static string AddCard(Session s, string card, string result = "success")
 		{
 			s.Do("tap buttonAddCard");
-			Assert.Contains("AddCardView", s.Do("tap positive"));
+			Until(s, "tap positive", "web_view_add_card");
 			if (card != null)
 				s.Call(HttpMethod.Post, "/test/approve?card=" + card);
-			return s.Do("go " + Return + result);
+			return Until(s, "go " + Return + result, card == null ? "dialog: Error" : card[..6] + "*");
 		}
 
 		static string Point(Session s, int n, string at)
 		{
 			s.Do("item list " + n);
 			s.Do("menu action_map");
-			s.Do("map " + at);
-			return s.Do("tap buttonOk");
+			Until(s, "map " + at, "action_ok");
+			return Until(s, "tap buttonOk", n == 0 ? "text1 TextView \"Where to?\"" : "layoutCost");
 		}
 
 		static string List(string screen) => screen[screen.IndexOf("fragment")..];
@@ -62,7 +72,7 @@ namespace CalveVia.Client.Tests
 			Assert.Contains("text2 TextView \"Cash\"", screen);
 			s.Do("tap layoutCostPaymentMethod");
 			Assert.Contains("555544******1111", AddCard(s, "5555444433331111"));
-			screen = s.Do("item list 1");
+			screen = Until(s, "item list 1", "layoutCost");
 			Assert.DoesNotContain("dialog: MethodDialog", screen);
 			Assert.Contains("image=ic_card_master", screen);
 			Assert.Contains("text2 TextView \"555544******1111\"", screen);
@@ -84,6 +94,7 @@ namespace CalveVia.Client.Tests
 			Assert.Matches("411111\\*+1111\"\n.*\n.*image=mobile_auto_selected", screen);
 			s.Do("back");
 			s.Start();
+			Until(s, "screen", "MainView");
 			Assert.Equal(List(screen), List(Methods(s)));
 		}
 
@@ -93,12 +104,9 @@ namespace CalveVia.Client.Tests
 			using var s = LoggedIn();
 			Methods(s);
 			Assert.Contains("authorized for an amount of 1 UAH", s.Do("tap buttonAddCard"));
-			var screen = s.Do("tap positive");
-			Assert.Contains("activity: AddCardView", screen);
-			Assert.Contains("web_view_add_card WebView", screen);
+			Assert.Contains("activity: AddCardView", Until(s, "tap positive", "web_view_add_card WebView"));
 			s.Do("js formClosed");
-			s.Do("wait 6");
-			screen = s.Do("screen");
+			var screen = Until(s, "wait 5", "dialog: Error");
 			Assert.Contains("activity: MethodView", screen);
 			Assert.Contains("dialog: Error\n  \"Unknown error\"", screen);
 			Assert.DoesNotContain("[1]", screen);
@@ -112,13 +120,14 @@ namespace CalveVia.Client.Tests
 			AddCard(s, "4111111111111111");
 			s.Do("tap list/1/icon2");
 			Assert.Contains("text2 TextView \"Cash\"", s.Do("back"));
-			s.Do("menu action_clear");
+			Until(s, "menu action_clear", "action_ok");
 			Assert.Contains("text2 TextView \"411111******1111\"", s.Do("tap buttonOk"));
-			Assert.Contains("text2 TextView \"411111******1111\"", s.Start());
+			s.Start();
+			Until(s, "screen", "text2 TextView \"411111******1111\"");
 			Methods(s);
 			Assert.Matches("Cash\"\n.*\n.*image=mobile_auto_selected", s.Do("swipe list 1"));
 			s.Do("back");
-			s.Do("menu action_clear");
+			Until(s, "menu action_clear", "action_ok");
 			Assert.Contains("text2 TextView \"Cash\"", s.Do("tap buttonOk"));
 		}
 
