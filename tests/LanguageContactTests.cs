@@ -11,13 +11,21 @@ namespace CalveVia.Client.Tests
 		{
 			s.Do("tap buttonRegister");
 			s.Do("type text2 0501234567");
-			s.Do("tap button_send");
+			Until(s, "tap button_send", "layoutConfirmationCode");
 			var code = s.Call(HttpMethod.Get, "/test/sms?phone=0501234567").Split(' ')[^1];
 			s.Do("type layoutConfirmationCode/text2 " + code);
 			s.Do("type layoutPassword/text2 secret12");
 			s.Do("type layoutRepeatPassword/text2 secret12");
 			s.Do("type layoutName/text2 Ivan");
-			return s.Do("tap buttonSend");
+			return Until(s, "tap buttonSend", "activity: MainView");
+		}
+
+		static string Until(Session s, string command, string what)
+		{
+			var screen = s.Do(command);
+			for (int i = 0; i < 40 && !screen.Contains(what); i++)
+				screen = s.Do("wait 0.5");
+			return screen;
 		}
 
 		[Fact]
@@ -44,7 +52,8 @@ namespace CalveVia.Client.Tests
 			Assert.Contains("\"Откуда?\"", screen);
 			Assert.Contains("\"Заказать такси\"", screen);
 			Assert.Contains("buttonLanguage TextView \"Язык\"", s.Do("drawer"));
-			Assert.Contains("\"Откуда?\"", s.Start());
+			s.Start();
+			Assert.Contains("\"Откуда?\"", Until(s, "screen", "\"Откуда?\""));
 		}
 
 		[Fact]
@@ -61,7 +70,8 @@ namespace CalveVia.Client.Tests
 			Assert.Contains("dialled: +380447654321", s.Do("item list 1"));
 
 			s.Call(HttpMethod.Post, "/test/settings?contacts=1");
-			Assert.Contains("activity: MainView", s.Start());
+			s.Start();
+			Assert.Contains("activity: MainView", Until(s, "screen", "activity: MainView"));
 			s.Do("drawer");
 			var screen = s.Do("tap buttonContacts");
 			Assert.DoesNotContain("ContactDialog", screen);
