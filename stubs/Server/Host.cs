@@ -3,7 +3,7 @@
 //  - the settings look-up: GET /widget/online_order/taxi_service_settings.php?id=N&protocol=calvevia
 //    -> {success, code, message, url}, url = this server's order API, <base>/api (the app's string resource settingsUrl)
 //  - the "calvevia" order API: POST <base>/api/<call> (Taxi.cs says what it answers)
-//  - the Google Maps web API that the GoogleApi stand-in asks: GET /maps/api/geocode/json?latlng=LAT,LNG,
+//  - the Google Maps web API that the GoogleApi stand-in asks: GET /maps/api/geocode/json?latlng=LAT,LNG or ?address=TEXT,
 //    /maps/api/place/details/json?placeid=ID, /maps/api/directions/json?origin=LAT,LNG&destination=LAT,LNG (key required)
 //  - AssetPayments, as a billing stand-in: POST /assetpayments/api/payment/create (the app's string resource assetPaymentsUrl),
 //    its card form GET /assetpayments/form/ID, the transaction status GET /assetpayments/status?transactionId=ID
@@ -84,6 +84,12 @@ public sealed class Host : IDisposable
 				lock (Taxi)
 					switch (path)
 					{
+						case "geocode/json" when q.ContainsKey("address"):
+							// the places each word of the address begins a word of
+							var words = q["address"].ToString().Split(' ', ',').Where(w => w.Length > 0).ToList();
+							var found = new JArray(Taxi.Places.Where(p => words.All(w => Taxi.Formatted(p).Split(' ', ',')
+								.Any(x => x.StartsWith(w, StringComparison.OrdinalIgnoreCase)))).Take(10).Select(Google));
+							return Json(new JObject { ["status"] = found.Count > 0 ? "OK" : "ZERO_RESULTS", ["results"] = found });
 						case "geocode/json":
 							var ll = q["latlng"].ToString().Split(',');
 							var near = Taxi.Nearest(Number(ll[0]), Number(ll[1]));

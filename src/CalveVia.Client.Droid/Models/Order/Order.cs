@@ -63,7 +63,7 @@ namespace CalveVia.Client.Models.Order
                     || 
                     !pointList.Any(point => point.IsValid)
                 )
-                .ToProperty(this, x => x.IsRouteEmpty, out _isRouteEmpty, true, scheduler: DefaultSchediler);
+                .ToProperty(this, x => x.IsRouteEmpty, out _isRouteEmpty, initialValue: true, scheduler: DefaultSchediler);
 
             pointListChanged
                 .Select(x => pointList == null ? 0 : pointList.Count)
@@ -105,7 +105,7 @@ namespace CalveVia.Client.Models.Order
                             && isRouteEmpty
                         )
                 )
-                .ToProperty(this, x => x.IsEmpty, out _isEmpty, true, scheduler: DefaultSchediler);
+                .ToProperty(this, x => x.IsEmpty, out _isEmpty, initialValue: true, scheduler: DefaultSchediler);
         }
 
         #endregion

@@ -93,8 +93,8 @@ namespace CalveVia.Client.Models.Order
 				return null;
 			return Geo.Utilities.AddressJoin
 			(
-				(!hasParent == isPrimary) ? GetPrimaryText(false) : null,
-				((IsBuilding || !hasParent) == isPrimary) ? GetPrimaryText(true) : null,
+				(!hasParent == isPrimary) ? GetPrimaryText((bool?)false) : null,
+				((IsBuilding || !hasParent) == isPrimary) ? GetPrimaryText((bool?)true) : null,
 				!isPrimary ? GetSecondaryText(isAddress ? null : (bool?)true) : null
 			);
 		}

@@ -234,6 +234,7 @@ namespace CalveVia.Client.ViewModels.Order
 
                     if (point == null) return;
 
+                    Point = null; // the map gives back, changed, the point it was given (equal by id)
                     Point = point;
                     updateProperties();
 

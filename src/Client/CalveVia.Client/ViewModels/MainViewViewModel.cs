@@ -1496,8 +1496,8 @@ namespace CalveVia.Client.ViewModels
                             return;
                         }
 
-                        _pointItemCollection[fromPosition] = createPointViewModel(toViewModel.Model, toPosition);
-                        _pointItemCollection[toPosition] = createPointViewModel(fromViewModel.Model, fromPosition);
+                        _pointItemCollection[fromPosition] = createPointViewModel(toViewModel.Model, fromPosition);
+                        _pointItemCollection[toPosition] = createPointViewModel(fromViewModel.Model, toPosition);
 
                         updatePointControls(doNotifyListViewPointsApadter: true);
                     }
