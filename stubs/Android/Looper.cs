@@ -38,6 +38,7 @@ namespace Android.OS
 		{
 			var l = new Looper();
 			main = l;
+			Splat.ModeDetector.OverrideModeDetector(new PhoneMode()); // else a test runner gives ReactiveUI per-thread schedulers
 			ReactiveUI.RxApp.MainThreadScheduler = l.Scheduler;
 			ReactiveUI.RxApp.TaskpoolScheduler = TaskPoolScheduler.Default; // as on a phone, also under a test runner
 			ReactiveUI.AndroidSupport.ViewCommandBinder.Register();
@@ -130,6 +131,11 @@ namespace Android.OS
 				Thread.Sleep(10);
 			}
 			return false;
+		}
+
+		sealed class PhoneMode : Splat.IModeDetector
+		{
+			public bool? InUnitTestRunner() => false;
 		}
 
 		sealed class UiContext : SynchronizationContext

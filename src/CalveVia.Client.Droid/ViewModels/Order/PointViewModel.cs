@@ -79,6 +79,19 @@ namespace CalveVia.Client.ViewModels.Order
                 this[index].Index = index;
         }
 
+        // the via-city item has no point: the order's points are the other items, in their order
+        protected override void onViewModelCollectionChangedInsert(PointViewModel o, int i, bool b)
+        {
+            if (!(o is PointViewModelViaCity))
+                base.onViewModelCollectionChangedInsert(o, this.Take(i).Count(x => !(x is PointViewModelViaCity)), b);
+        }
+
+        protected override void onViewModelCollectionChangedRemoveAt(PointViewModel o, int i)
+        {
+            if (!(o is PointViewModelViaCity))
+                base.onViewModelCollectionChangedRemoveAt(o, this.Take(i).Count(x => !(x is PointViewModelViaCity)));
+        }
+
         protected override void onModelCollectionChangedRemoveAt(Point o, int i)
         {
             base.onModelCollectionChangedRemoveAt(o, i);
