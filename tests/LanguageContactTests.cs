@@ -17,7 +17,16 @@ namespace CalveVia.Client.Tests
 			s.Do("type layoutPassword/text2 secret12");
 			s.Do("type layoutRepeatPassword/text2 secret12");
 			s.Do("type layoutName/text2 Ivan");
-			return s.Do("tap buttonSend");
+			s.Do("tap buttonSend");
+			return Main(s);
+		}
+
+		// MainView under the first stop's map that an empty order opens
+		static string Main(Session s)
+		{
+			s.Do("wait 1");
+			s.Do("tap layoutTop");
+			return s.Do("back");
 		}
 
 		[Fact]
@@ -39,12 +48,14 @@ namespace CalveVia.Client.Tests
 			Assert.Contains("\"Звідки?\"", Register(s));
 			s.Do("drawer");
 			s.Do("tap buttonLanguage");
-			screen = s.Do("item list 2");
+			s.Do("item list 2");
+			screen = Main(s);
 			Assert.Contains("activity: MainView", screen);
 			Assert.Contains("\"Откуда?\"", screen);
 			Assert.Contains("\"Заказать такси\"", screen);
 			Assert.Contains("buttonLanguage TextView \"Язык\"", s.Do("drawer"));
-			Assert.Contains("\"Откуда?\"", s.Start());
+			s.Start();
+			Assert.Contains("\"Откуда?\"", Main(s));
 		}
 
 		[Fact]
@@ -61,7 +72,8 @@ namespace CalveVia.Client.Tests
 			Assert.Contains("dialled: +380447654321", s.Do("item list 1"));
 
 			s.Call(HttpMethod.Post, "/test/settings?contacts=1");
-			Assert.Contains("activity: MainView", s.Start());
+			s.Start();
+			Assert.Contains("activity: MainView", Main(s));
 			s.Do("drawer");
 			var screen = s.Do("tap buttonContacts");
 			Assert.DoesNotContain("ContactDialog", screen);

@@ -22,8 +22,16 @@ namespace CalveVia.Client.Tests
 			s.Do("type layoutPassword/text2 secret1");
 			s.Do("type layoutRepeatPassword/text2 secret1");
 			s.Do("type layoutName/text2 Ivan");
-			Until(s, "tap buttonSend", "activity: MainView");
+			Main(s, "tap buttonSend");
 			return s;
+		}
+
+		// MainView under the first stop's map that an empty order opens
+		static string Main(Session s, string command)
+		{
+			Until(s, command, "activity: MapView");
+			s.Do("tap layoutTop");
+			return Until(s, "back", "activity: MainView");
 		}
 
 		// the screen once it shows what: on a busy machine an answer may come after the phone looked settled
@@ -94,7 +102,7 @@ namespace CalveVia.Client.Tests
 			Assert.Matches("411111\\*+1111\"\n.*\n.*image=mobile_auto_selected", screen);
 			s.Do("back");
 			s.Start();
-			Until(s, "screen", "MainView");
+			Main(s, "screen");
 			Assert.Equal(List(screen), List(Methods(s)));
 		}
 
@@ -120,14 +128,16 @@ namespace CalveVia.Client.Tests
 			AddCard(s, "4111111111111111");
 			s.Do("tap list/1/icon2");
 			Assert.Contains("text2 TextView \"Cash\"", s.Do("back"));
-			Until(s, "menu action_clear", "action_ok");
+			s.Do("drawer");
+			Until(s, "tap buttonNewOrder", "action_ok");
 			Assert.Contains("text2 TextView \"411111******1111\"", s.Do("tap buttonOk"));
 			s.Start();
 			Until(s, "screen", "text2 TextView \"411111******1111\"");
 			Methods(s);
 			Assert.Matches("Cash\"\n.*\n.*image=mobile_auto_selected", s.Do("swipe list 1"));
 			s.Do("back");
-			Until(s, "menu action_clear", "action_ok");
+			s.Do("drawer");
+			Until(s, "tap buttonNewOrder", "action_ok");
 			Assert.Contains("text2 TextView \"Cash\"", s.Do("tap buttonOk"));
 		}
 
