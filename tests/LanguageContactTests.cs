@@ -11,21 +11,22 @@ namespace CalveVia.Client.Tests
 		{
 			s.Do("tap buttonRegister");
 			s.Do("type text2 0501234567");
-			Until(s, "tap button_send", "layoutConfirmationCode");
+			s.Do("tap button_send");
 			var code = s.Call(HttpMethod.Get, "/test/sms?phone=0501234567").Split(' ')[^1];
 			s.Do("type layoutConfirmationCode/text2 " + code);
 			s.Do("type layoutPassword/text2 secret12");
 			s.Do("type layoutRepeatPassword/text2 secret12");
 			s.Do("type layoutName/text2 Ivan");
-			return Until(s, "tap buttonSend", "activity: MainView");
+			s.Do("tap buttonSend");
+			return Main(s);
 		}
 
-		static string Until(Session s, string command, string what)
+		// MainView under the first stop's map that an empty order opens
+		static string Main(Session s)
 		{
-			var screen = s.Do(command);
-			for (int i = 0; i < 40 && !screen.Contains(what); i++)
-				screen = s.Do("wait 0.5");
-			return screen;
+			s.Do("wait 1");
+			s.Do("tap layoutTop");
+			return s.Do("back");
 		}
 
 		[Fact]
@@ -47,13 +48,14 @@ namespace CalveVia.Client.Tests
 			Assert.Contains("\"Звідки?\"", Register(s));
 			s.Do("drawer");
 			s.Do("tap buttonLanguage");
-			screen = s.Do("item list 2");
+			s.Do("item list 2");
+			screen = Main(s);
 			Assert.Contains("activity: MainView", screen);
 			Assert.Contains("\"Откуда?\"", screen);
 			Assert.Contains("\"Заказать такси\"", screen);
 			Assert.Contains("buttonLanguage TextView \"Язык\"", s.Do("drawer"));
 			s.Start();
-			Assert.Contains("\"Откуда?\"", Until(s, "screen", "\"Откуда?\""));
+			Assert.Contains("\"Откуда?\"", Main(s));
 		}
 
 		[Fact]
@@ -71,7 +73,7 @@ namespace CalveVia.Client.Tests
 
 			s.Call(HttpMethod.Post, "/test/settings?contacts=1");
 			s.Start();
-			Assert.Contains("activity: MainView", Until(s, "screen", "activity: MainView"));
+			Assert.Contains("activity: MainView", Main(s));
 			s.Do("drawer");
 			var screen = s.Do("tap buttonContacts");
 			Assert.DoesNotContain("ContactDialog", screen);
