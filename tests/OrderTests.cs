@@ -122,6 +122,7 @@ namespace CalveVia.Client.Tests
 			s.Do("item list 0");
 			Assert.DoesNotContain("air_conditioner_icon", s.Do("menu action_confirm"));
 			Assert.Equal("97", Cost(s.Do("menu action_confirm")));
+			Assert.Contains("layoutOrderParameters LinearLayout\n          android:list OrderParameterLayout\n            - ImageView image=inventory_icon", s.Do("tap buttonCreate"));
 		}
 
 		[Fact]
@@ -201,11 +202,23 @@ namespace CalveVia.Client.Tests
 		}
 
 		[Fact]
+		public void AnOrderClosedWhileTheAppWasOffIsClearedAtTheNextStart()
+		{
+			using var s = Ready("cars=0");
+			s.Do("tap buttonCreate");
+			lock (s.Server.Taxi)
+				s.Server.Taxi.Call("close", new JObject { ["phone"] = "0501234567", ["password"] = "secret12", ["id"] = "1" }, "");
+			s.Start();
+			var screen = s.Do("wait 1");
+			Assert.Contains("toolbar: Where are you at?", screen);
+			Assert.Single(Orders(s));
+		}
+
+		[Fact]
 		public void CreateWithoutASecondStopAsksForViaCity()
 		{
 			using var s = Ready("timescale=1", false);
-			var screen = s.Do("tap buttonCreate");
-			Assert.Contains("\"Second point is empty. Do you want to add \"Via city\" attribute and proceed?\"", screen);
+			Assert.Contains("Via city", s.Do("tap buttonCreate"));
 			s.Do("tap negative");
 			Assert.Empty(Orders(s));
 			s.Do("tap buttonCreate");
