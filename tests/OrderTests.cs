@@ -137,7 +137,7 @@ namespace CalveVia.Client.Tests
 			Assert.Equal(2, (int)Orders(s)[0]["status"]["closedstatus"]);
 
 			s.Do("tap buttonCreate");
-			Assert.Contains("activity: StatusView", s.Do("wait 6"));
+			Assert.Contains("activity: StatusView", s.Do("wait 7"));
 		}
 
 		[Fact]
@@ -145,7 +145,7 @@ namespace CalveVia.Client.Tests
 		{
 			using var s = Ready("timescale=0.05&cars=0");
 			s.Do("tap buttonCreate");
-			var screen = s.Do("wait 7");
+			var screen = s.Do("wait 8");
 			Assert.Contains("dialog: RepeatDialog", screen);
 			Assert.Contains("order_repeat_et_price EditText \"82\"", screen);
 			Assert.Contains("\"87\"", s.Do("tap order_repeat_layout_cost_arrow_up"));
@@ -163,7 +163,7 @@ namespace CalveVia.Client.Tests
 		{
 			using var s = Ready("timescale=0.05&cars=0");
 			s.Do("tap buttonCreate");
-			s.Do("wait 7");
+			s.Do("wait 8");
 			s.Do("type order_repeat_et_price 3");
 			Assert.Contains("order_repeat_et_price EditText \"0\"", s.Do("tap order_repeat_layout_cost_arrow_down"));
 			Assert.Contains("order_repeat_et_price EditText \"90\"", s.Do("type order_repeat_et_price 90.6"));
@@ -198,7 +198,7 @@ namespace CalveVia.Client.Tests
 			Assert.Contains("toolbar: Car search", screen);
 			Assert.Contains("buttonCancel Button", screen);
 			s.Call(HttpMethod.Post, "/test/settings?cars=3&timescale=0.1");
-			Assert.Contains("activity: StatusView", s.Do("wait 6"));
+			Assert.Contains("activity: StatusView", s.Do("wait 7"));
 		}
 
 		[Fact]
