@@ -9,24 +9,15 @@ namespace CalveVia.Client.Tests
 		// a new client registers from LoginView and reaches MainView
 		static string Register(Session s)
 		{
-			s.Do("tap buttonRegister");
-			s.Do("type text2 0501234567");
-			s.Do("tap button_send");
-			var code = s.Call(HttpMethod.Get, "/test/sms?phone=0501234567").Split(' ')[^1];
-			s.Do("type layoutConfirmationCode/text2 " + code);
-			s.Do("type layoutPassword/text2 secret12");
-			s.Do("type layoutRepeatPassword/text2 secret12");
-			s.Do("type layoutName/text2 Ivan");
-			s.Do("tap buttonSend");
-			return Main(s);
+			s.Register();
+			return s.Main();
 		}
 
-		// MainView under the first stop's map that an empty order opens
+		// MainView under the first stop's map that an empty order opens at the next start
 		static string Main(Session s)
 		{
-			s.Do("wait 1");
-			s.Do("tap layoutTop");
-			return s.Do("back");
+			s.Until("screen", "activity: MapView");
+			return s.Main();
 		}
 
 		[Fact]

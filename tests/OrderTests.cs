@@ -13,14 +13,7 @@ namespace CalveVia.Client.Tests
 			var s = new Session();
 			s.Call(HttpMethod.Post, "/test/settings?" + settings);
 			s.Start();
-			s.Do("tap buttonRegister");
-			s.Do("type text2 0501234567");
-			s.Do("tap button_send");
-			s.Do("type layoutConfirmationCode/text2 " + s.Call(HttpMethod.Get, "/test/sms?phone=0501234567").Split(' ')[^1]);
-			s.Do("type layoutPassword/text2 secret12");
-			s.Do("type layoutRepeatPassword/text2 secret12");
-			s.Do("type layoutName/text2 Ivan");
-			s.Do("tap buttonSend");
+			s.Register();
 			s.Do("wait 1");
 			s.Do("tap buttonOk");
 			if (twoStops)

@@ -7,39 +7,28 @@ namespace CalveVia.Client.Tests
 	// jobs 20-22: the order's payment method (MethodDialog), saved methods (MethodView), a card added through AssetPayments
 	public class PaymentTests
 	{
-		const string Phone = "+380501112233", Return = "http://127.0.0.1:8080/calvevia?result=";
+		const string Return = "http://127.0.0.1:8080/calvevia?result=";
 
 		// a registered client on MainView
 		static Session LoggedIn()
 		{
 			var s = new Session();
 			s.Start();
-			s.Do("tap buttonRegister");
-			s.Do("type text2 " + Phone);
-			Until(s, "tap button_send", "layoutConfirmationCode");
-			var code = Regex.Match(s.Call(HttpMethod.Get, "/test/sms?phone=%2B" + Phone[1..]), @"\d+$").Value;
-			s.Do("type layoutConfirmationCode/text2 " + code);
-			s.Do("type layoutPassword/text2 secret1");
-			s.Do("type layoutRepeatPassword/text2 secret1");
-			s.Do("type layoutName/text2 Ivan");
-			Main(s, "tap buttonSend");
+			s.Register();
+			s.Main();
 			return s;
 		}
 
 		// MainView under the first stop's map that an empty order opens
 		static string Main(Session s, string command)
 		{
-			Until(s, command, "activity: MapView");
-			s.Do("tap layoutTop");
-			return Until(s, "back", "activity: MainView");
+			s.Until(command, "activity: MapView");
+			return s.Main();
 		}
 
-		// the screen once it shows what: on a busy machine an answer may come after the phone looked settled
 		static string Until(Session s, string command, string what)
 		{
-			var screen = s.Do(command);
-			for (int i = 0; i < 20 && !screen.Contains(what); i++)
-				screen = s.Do("wait 0.5");
+			var screen = s.Until(command, what);
 			Assert.Contains(what, screen);
 			return screen;
 		}

@@ -10,17 +10,7 @@ namespace CalveVia.Client.Tests
 		static string Register(Session s)
 		{
 			s.Start();
-			s.Do("tap buttonRegister");
-			s.Do("type text2 +380501234567");
-			s.Do("tap button_send");
-			var sms = "";
-			for (int i = 0; i < 50 && (sms = s.Call(HttpMethod.Get, "/test/sms?phone=%2B380501234567")).Length == 0; i++)
-				s.Do("wait 0.2");
-			s.Do("type layoutConfirmationCode/text2 " + sms[^4..]);
-			s.Do("type layoutPassword/text2 secret12");
-			s.Do("type layoutRepeatPassword/text2 secret12");
-			s.Do("type layoutName/text2 Ivan");
-			s.Do("tap buttonSend");
+			s.Register();
 			return s.Do("wait 1");
 		}
 
@@ -30,11 +20,9 @@ namespace CalveVia.Client.Tests
 			Register(s);
 			s.Do("tap buttonOk");
 			s.Do("item list 1");
-			s.Do("type editTextSearch khresh");
-			s.Do("wait 1");
+			s.Until("type editTextSearch khresh", "\"Khreshchatyk St\"");
 			s.Do("item list 0");
-			s.Do("type editTextSearch 22");
-			s.Do("wait 1");
+			s.Until("type editTextSearch 22", "\"Khreshchatyk St, 22\"");
 			return s.Do("item list 0");
 		}
 
@@ -86,8 +74,7 @@ namespace CalveVia.Client.Tests
 
 			Assert.Contains("activity: SearchView", s.Do("tap buttonAddPoint"));
 			s.Do("menu action_map");
-			s.Do("map 50.4405 30.4895");
-			s.Do("wait 1");
+			s.Until("map 50.4405 30.4895", "Vokzalna Sq, 1");
 			screen = s.Do("tap buttonOk");
 			Assert.Contains("\"C\"\n            android:text1 TextView \"Vokzalna Sq, 1\"", screen);
 

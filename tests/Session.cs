@@ -25,6 +25,38 @@ namespace CalveVia.Client.Tests
 
 		public string Do(string command) => phone.Do(command);
 
+		// the screen once it shows `what` (on a busy machine an answer may come after the phone looked settled), at most 30 s
+		public string Until(string command, string what)
+		{
+			var screen = Do(command);
+			for (int i = 0; i < 60 && !screen.Contains(what); i++)
+				screen = Do("wait 0.5");
+			return screen;
+		}
+
+		// a new client registered through the app's screens with the code the server "sent"; an empty order then opens the
+		// first stop's map (MapView)
+		public const string Phone = "0501234567", Password = "secret12";
+
+		public string Register()
+		{
+			Do("tap buttonRegister");
+			Do("type edit/text2 " + Phone);
+			Until("tap button_send", "RegisterOTPView");
+			Do("type layoutConfirmationCode/text2 " + Call(HttpMethod.Get, "/test/sms?phone=" + Phone).Split(' ')[^1]);
+			Do("type layoutPassword/text2 " + Password);
+			Do("type layoutRepeatPassword/text2 " + Password);
+			Do("type layoutName/text2 Ivan");
+			return Until("tap buttonSend", "activity: MapView");
+		}
+
+		// MainView under the first stop's map that an empty order opens
+		public string Main()
+		{
+			Do("tap layoutTop");
+			return Until("back", "activity: MainView");
+		}
+
 		// the server's test-only switches (stubs/Server/Host.cs)
 		public string Call(HttpMethod method, string path)
 		{
