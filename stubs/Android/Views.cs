@@ -95,6 +95,7 @@ namespace Android.Views
 
 		public event EventHandler<ScrollChangeEventArgs> ScrollChange;
 		public class ScrollChangeEventArgs : EventArgs { }
+		internal void Scroll() => ScrollChange?.Invoke(this, new ScrollChangeEventArgs());
 
 		public IViewParent Parent => ParentGroup;
 		public ViewTreeObserver ViewTreeObserver => observer ??= new ViewTreeObserver();

@@ -224,6 +224,13 @@ namespace Device
 						cb.OnSwiped(h, dir);
 						return null;
 					}
+				case "scroll":
+					{
+						var v = FindView(args[0]);
+						if (v == null) return $"scroll: no view {args[0]} on screen";
+						v.Scroll();
+						return null;
+					}
 				case "menu":
 					{
 						foreach (var (item, toolbar) in MenuItems())

@@ -1,5 +1,5 @@
 // The stand-in phone's console: `Device [--script FILE] [--set NAME=VALUE]... [--data DIR]`, then one command a line
-// (from the script or stdin): screen, tap ID, type ID TEXT, item ID N, swipe ID N [left|right], drag ID FROM TO,
+// (from the script or stdin): screen, tap ID, type ID TEXT, item ID N, swipe ID N [left|right], drag ID FROM TO, scroll ID,
 // menu ID, drawer, back, map LAT LNG, location LAT LNG, js NAME ARGS, go URL, wait SECONDS, quit. After each it prints the screen.
 // An ID may be a path, layoutName/text2; a number in it is that item of a list, list/1/icon2.
 using System;

@@ -9,8 +9,9 @@
 //    its card form GET /assetpayments/form/ID, the transaction status GET /assetpayments/status?transactionId=ID
 //    (the order API settings' TransactionRequestURL). A transaction is declined (StatusCode 2) unless a test approves it.
 // Test-only switches (no part of the app calls them):
-//  POST /test/settings?timescale=X&cars=N&contacts=C   every duration of an order times X; at most N cars busy (0: every order NoCar);
-//                                           the order API settings give the first C contacts of data.json
+//  POST /test/settings?timescale=X&cars=N&contacts=C&lag=S   every duration of an order times X; at most N cars busy (0: every
+//                                           order NoCar); the order API settings give the first C contacts of data.json;
+//                                           the drivers' latest locations are S seconds old
 //  POST /test/approve?transactionId=ID&card=NUMBER   approve a card transaction (the latest one without transactionId)
 //  GET  /test/sms?phone=P                   the last SMS (confirmation code) sent to P; SMS are also written to the console
 // Start: dotnet run --project stubs/Server -- [--urls http://127.0.0.1:5080] [--timescale X]
@@ -167,14 +168,15 @@ public sealed class Host : IDisposable
 		});
 
 		// test-only switches
-		app.MapPost("/test/settings", (double? timescale, int? cars, int? contacts) =>
+		app.MapPost("/test/settings", (double? timescale, int? cars, int? contacts, double? lag) =>
 		{
 			lock (Taxi)
 			{
 				Taxi.TimeScale = timescale ?? Taxi.TimeScale;
 				Taxi.FreeCars = cars ?? Taxi.FreeCars;
 				Taxi.Contacts = contacts ?? Taxi.Contacts;
-				return Json(new JObject { ["timescale"] = Taxi.TimeScale, ["cars"] = Taxi.FreeCars, ["contacts"] = Taxi.Contacts });
+				Taxi.Lag = lag ?? Taxi.Lag;
+				return Json(new JObject { ["timescale"] = Taxi.TimeScale, ["cars"] = Taxi.FreeCars, ["contacts"] = Taxi.Contacts, ["lag"] = Taxi.Lag });
 			}
 		});
 

@@ -39,7 +39,7 @@
 // An order: the search for a car starts at once (or 15 min before its datetime) and takes 10 s; the nearest free car of the
 // fleet takes it, drives to the first stop (30 km/h), waits 60 s, drives the route through the stops, and the order is
 // done. With no free car the order closes as NoCar 120 s after the search started. TimeScale multiplies every duration;
-// FreeCars limits how many cars may be busy at once (0: no car is ever free).
+// FreeCars limits how many cars may be busy at once (0: no car is ever free); a driver's latest location is Lag seconds old.
 using System.Globalization;
 using Newtonsoft.Json.Linq;
 
@@ -49,6 +49,7 @@ public sealed class Taxi
 {
 	public double TimeScale = 1;
 	public int FreeCars;
+	public double Lag;
 	public int Contacts = int.MaxValue;
 	public readonly Dictionary<string, string> Sms = new();
 	public readonly JObject Data;
@@ -202,6 +203,9 @@ public sealed class Taxi
 		}
 	}
 
+	// the rating the client gave order id
+	public JObject Rating(int id) => orders.FirstOrDefault(x => x.Id == id)?.Rating;
+
 	// a building within 3 km of the position, the nearest
 	public Place Nearest(double lat, double lng) =>
 		Places.Where(p => p.House != null).OrderBy(p => Meters((lat, lng), (p.Lat, p.Lng))).FirstOrDefault(p => Meters((lat, lng), (p.Lat, p.Lng)) < 3000);
@@ -337,9 +341,10 @@ public sealed class Taxi
 			if (t >= o.End) r["arriveddatetime"] = Date(o.End);
 			if (o.Closed == null)
 			{
-				var (lat, lng) = Position(o, now);
-				var (lat2, lng2) = Position(o, now.AddSeconds(TimeScale));
-				r["driverlatestlocation"] = new JObject { ["latitude"] = lat, ["longitude"] = lng, ["datetime"] = Date(now) };
+				var seen = now.AddSeconds(-Lag);
+				var (lat, lng) = Position(o, seen);
+				var (lat2, lng2) = Position(o, seen.AddSeconds(TimeScale));
+				r["driverlatestlocation"] = new JObject { ["latitude"] = lat, ["longitude"] = lng, ["datetime"] = Date(seen) };
 				if ((lat, lng) != (lat2, lng2)) r["driverlatestlocation"]["bearing"] = Bearing((lat, lng), (lat2, lng2));
 			}
 		}

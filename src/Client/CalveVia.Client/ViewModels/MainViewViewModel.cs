@@ -1270,6 +1270,7 @@ namespace CalveVia.Client.ViewModels
                                         {
                                             App.Current.Configuration.Client_ClearPopularPlacesTask();
                                             _result.OnNext((false, null));
+                                            this.SendClose(false);
                                             return;
                                         }
                                         break;
@@ -1286,6 +1287,7 @@ namespace CalveVia.Client.ViewModels
                             }
                         });
                     });
+                    return;
                 }
                 else
                 {

@@ -212,7 +212,25 @@ namespace CalveVia.Client.ViewModels.Order.List
             }
             requestGuid = guid;
             var result = await task;
-            Views.Utilities.RunOnUiThread(() => { });
+            Views.Utilities.RunOnUiThread(() =>
+            {
+                if (!guid.Equals(requestGuid))
+                {
+                    return;
+                }
+                requestGuid = Guid.Empty;
+                IsLoading = false;
+                IsListLayoutRefreshing = false;
+                var orderList = result.OrderList?.ToList() ?? new List<ClientOrderListResultItem>();
+                foreach (var order in orderList)
+                {
+                    _itemCollection.Add(new OrderItemViewModel(order));
+                }
+                HasMore = orderList.Count >= requestLimit;
+                ShowError(result);
+                IsListVisible = _itemCollection.Any();
+                IsTextNoDataVisible = !IsListVisible;
+            });
         }
         private Guid requestGuid = Guid.Empty;
 
