@@ -126,12 +126,13 @@ namespace CalveVia.Client.Tests
 		}
 
 		[Fact]
-		public void Job19_RepeatStartsThePastRouteAgain()
+		public void Job19_ACancelledOrdersRepeatStartsItsRouteAgain()
 		{
 			using var s = new Session();
 			Order(s);
-			s.Do("tap buttonCancel");
-			Menu(s, "buttonOrderHistory");
+			Until(s, "activity: StatusView");
+			Assert.Contains("activity: MainView", s.Do("tap buttonCancel"));
+			Assert.Contains("\"Client refusal\"", Menu(s, "buttonOrderHistory"));
 			s.Do("item list 0");
 			var screen = s.Do("tap buttonRepeatOrder");
 			Assert.Contains("activity: MainView", screen);
