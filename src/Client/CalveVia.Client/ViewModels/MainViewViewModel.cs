@@ -1271,6 +1271,7 @@ namespace CalveVia.Client.ViewModels
                                         {
                                             App.Current.Configuration.Client_ClearPopularPlacesTask();
                                             _result.OnNext((false, null));
+                                            this.SendClose(false);
                                             return;
                                         }
                                         break;
@@ -1287,6 +1288,7 @@ namespace CalveVia.Client.ViewModels
                             }
                         });
                     });
+                    return;
                 }
                 else
                 {
