@@ -11,18 +11,7 @@ namespace CalveVia.Client.Tests
 		static string Order(Session s, string a = null, string b = "khresh", string house = "22")
 		{
 			s.Start();
-			s.Do("tap buttonRegister");
-			s.Do("type text2 +380501234567");
-			s.Do("tap button_send");
-			var sms = "";
-			for (int i = 0; i < 50 && (sms = s.Call(HttpMethod.Get, "/test/sms?phone=%2B380501234567")).Length == 0; i++)
-				s.Do("wait 0.2");
-			s.Do("type layoutConfirmationCode/text2 " + sms[^4..]);
-			s.Do("type layoutPassword/text2 secret12");
-			s.Do("type layoutRepeatPassword/text2 secret12");
-			s.Do("type layoutName/text2 Ivan");
-			s.Do("tap buttonSend");
-			s.Do("wait 1");
+			s.Register();
 			if (a != null)
 				s.Do("map " + a);
 			s.Do("wait 1");
