@@ -23,13 +23,8 @@ namespace CalveVia.Client.Tests
 
 		static string SecondStop(Session s)
 		{
-			foreach (var (text, item) in new[] { ("Vokzal", "item list 1"), ("1", "item list 0") })
-			{
-				s.Do(item);
-				s.Do("type editTextSearch " + text);
-				s.Do("wait 1");
-			}
-			return s.Do("item list 0");
+			s.Do("item list 1");
+			return s.Search("Vokzal", "1");
 		}
 
 		// the client's orders on the server, newest first

@@ -126,12 +126,7 @@ namespace CalveVia.Client.Tests
 			Assert.Contains("\"B\"\n            android:text1 TextView \"Via city\"", screen);
 			Assert.Contains("\"140\"", screen);
 			s.Do("tap buttonAddPoint");
-			s.Do("type editTextSearch prorizna");
-			s.Do("wait 1");
-			s.Do("item list 0");
-			s.Do("type editTextSearch 12");
-			s.Do("wait 1");
-			screen = s.Do("item list 0");
+			screen = s.Search("prorizna", "12");
 			Assert.Contains("\"C\"\n            android:text1 TextView \"Prorizna St, 12\"", screen);
 			Assert.Contains("\"149\"", screen);
 			Assert.Contains("drag: item 2 of list does not move", s.Do("drag list 2 1"));
@@ -143,12 +138,7 @@ namespace CalveVia.Client.Tests
 			using var s = new Session();
 			TwoStops(s);
 			s.Do("tap buttonAddPoint");
-			s.Do("type editTextSearch prorizna");
-			s.Do("wait 1");
-			s.Do("item list 0");
-			s.Do("type editTextSearch 12");
-			s.Do("wait 1");
-			s.Do("item list 0");
+			s.Search("prorizna", "12");
 			Assert.Contains("swipe: item 0 of list does not swipe that way", s.Do("swipe list 0"));
 			Assert.Contains("drag: item 0 of list does not move", s.Do("drag list 0 1"));
 			var screen = s.Do("drag list 1 0");

@@ -50,6 +50,17 @@ namespace CalveVia.Client.Tests
 			return Until("tap buttonSend", "activity: MapView");
 		}
 
+		// in SearchView: the first street found for `street`, then its first building found for `building`
+		public string Search(string street, string building)
+		{
+			Do("type editTextSearch " + street);
+			Do("wait 1");
+			Do("item list 0");
+			Do("type editTextSearch " + building);
+			Do("wait 1");
+			return Do("item list 0");
+		}
+
 		// MainView under the first stop's map that an empty order opens
 		public string Main()
 		{

@@ -17,12 +17,7 @@ namespace CalveVia.Client.Tests
 			s.Do("wait 1");
 			s.Do("tap buttonOk");
 			s.Do("item list 1");
-			s.Do("type editTextSearch " + b);
-			s.Do("wait 1");
-			s.Do("item list 0");
-			s.Do("type editTextSearch " + house);
-			s.Do("wait 1");
-			s.Do("item list 0");
+			s.Search(b, house);
 			return s.Do("tap buttonCreate");
 		}
 
