@@ -61,18 +61,9 @@ namespace CalveVia.Client.Geo
         public Type Implementor { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public class NativePlaceJsonConvertableAttribute : Attribute
+    public class NativePlaceJsonConvertableAttribute : JsonConvertableAttribute
     {
-        public NativePlaceJsonConvertableAttribute(string typeNameString, Type implementor)
-        {
-            TypeNameString = typeNameString;
-            Implementor = implementor;
-        }
-
-        public string TypeNameString { get; }
-
-        public Type Implementor { get; }
+        public NativePlaceJsonConvertableAttribute(string typeNameString, Type implementor) : base(typeNameString, implementor) { }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]

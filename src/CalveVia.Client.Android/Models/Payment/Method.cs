@@ -201,15 +201,7 @@ namespace CalveVia.Client.Models.Payment {
 
     }
 
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public class MethodJsonConvertableAttribute : Attribute {
-        public MethodJsonConvertableAttribute(string typeNameString, Type implementor) {
-            TypeNameString = typeNameString;
-            Implementor = implementor;
-        }
-
-        public string TypeNameString { get; }
-
-        public Type Implementor { get; }
+    public class MethodJsonConvertableAttribute : JsonConvertableAttribute {
+        public MethodJsonConvertableAttribute(string typeNameString, Type implementor) : base(typeNameString, implementor) { }
     }
 }

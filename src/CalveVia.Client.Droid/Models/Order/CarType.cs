@@ -144,17 +144,8 @@ namespace CalveVia.Client.Models.Order
 		}
 	}
 
-	[AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-	public class CarTypeJsonConvertableAttribute : Attribute
+	public class CarTypeJsonConvertableAttribute : JsonConvertableAttribute
 	{
-		public CarTypeJsonConvertableAttribute(string typeNameString, Type implementor)
-		{
-			TypeNameString = typeNameString;
-			Implementor = implementor;
-		}
-
-		public string TypeNameString { get; }
-
-		public Type Implementor { get; }
+		public CarTypeJsonConvertableAttribute(string typeNameString, Type implementor) : base(typeNameString, implementor) { }
 	}
 }
