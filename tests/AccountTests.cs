@@ -68,6 +68,20 @@ namespace CalveVia.Client.Tests
 		}
 
 		[Fact]
+		public void RegisterReportsTheSettingsThatFailAfterIt()
+		{
+			using var s = new Session();
+			s.Start();
+			s.Do("tap buttonRegister");
+			s.Do("type edit/text2 " + Phone);
+			SendPhone(s);
+			s.Call(HttpMethod.Post, "/test/settings?fail=settings");
+			var screen = Otp(s, Code(s), "secret12", "secret12", "Ivan", "dialog: Error");
+			Assert.Contains("Service unavailable", screen);
+			Assert.Contains("activity: RegisterOTPView", screen);
+		}
+
+		[Fact]
 		public void ChangeAccountLogsInWithPhoneAndPassword()
 		{
 			using var s = new Session();

@@ -78,6 +78,12 @@ namespace CalveVia.Client.Tests
 			s.Do("tap timeHeaderHour");
 			Assert.Contains("timeHeaderMinute TextView \"05\"", s.Do("type timePickerLayout 09:05"));
 			Assert.Contains($"\"{day:dd.MM} 09:05\"", s.Do("menu confirm"));
+			// the dialog opens on the order's time and another day keeps it
+			s.Do("tap button_datetime");
+			Assert.Contains($"\"{day:dd.MM} 09:05\"", s.Do("menu confirm"));
+			s.Do("tap button_datetime");
+			s.Do("type datePickerMonthView " + day.AddDays(1).ToString("yyyy-MM-dd"));
+			Assert.Contains($"\"{day.AddDays(1):dd.MM} 09:05\"", s.Do("menu confirm"));
 			s.Do("tap button_datetime");
 			Assert.Contains("\"As soon as possible\"", s.Do("tap buttonCurrent"));
 		}
@@ -154,9 +160,9 @@ namespace CalveVia.Client.Tests
 			s.Do("wait 8");
 			s.Do("type order_repeat_et_price 3");
 			Assert.Contains("order_repeat_et_price EditText \"0\"", s.Do("tap order_repeat_layout_cost_arrow_down"));
-			Assert.Contains("order_repeat_et_price EditText \"90\"", s.Do("type order_repeat_et_price 90.6"));
+			Assert.Contains("order_repeat_et_price EditText \"91\"", s.Do("type order_repeat_et_price 90.6"));
 			s.Do("tap order_repeat_action_repeat");
-			Assert.Equal(90, (double)Orders(s)[0]["status"]["cost"]);
+			Assert.Equal(91, (double)Orders(s)[0]["status"]["cost"]);
 		}
 
 		[Fact]
@@ -182,7 +188,8 @@ namespace CalveVia.Client.Tests
 		{
 			using var s = Ready("cars=0");
 			s.Do("tap buttonCreate");
-			var screen = s.Start();
+			s.Start();
+			var screen = s.Until("screen", "toolbar: Car search");
 			Assert.Contains("toolbar: Car search", screen);
 			Assert.Contains("buttonCancel Button", screen);
 			s.Call(HttpMethod.Post, "/test/settings?cars=3&timescale=0.1");

@@ -142,6 +142,32 @@ namespace CalveVia.Client.Tests
 				Assert.Contains("dialog: Error\n  \"Unknown error\"", screen);
 				Assert.DoesNotContain("[1]", s.Do("tap positive"));
 			}
+			// the transaction's status cannot be had
+			s.Do("tap buttonAddCard");
+			Until(s, "tap positive", "web_view_add_card");
+			s.Call(HttpMethod.Post, "/test/status?code=500");
+			var failed = Until(s, "go " + Return + "success", "activity: MethodView");
+			Assert.Contains("dialog: Error", failed);
+			Assert.DoesNotContain("[1]", failed);
+		}
+
+		[Fact]
+		public void AddCardWaitsForAPendingPaymentAndTakesACardApprovedAfterTheFormClosedItself()
+		{
+			using var s = LoggedIn();
+			Methods(s);
+			s.Do("tap buttonAddCard");
+			Until(s, "tap positive", "web_view_add_card");
+			s.Call(HttpMethod.Post, "/test/status?code=0");
+			s.Do("go " + Return + "success");
+			Assert.Contains("activity: AddCardView", s.Do("wait 6"));
+			s.Call(HttpMethod.Post, "/test/approve?card=5555444433331111");
+			Until(s, "wait 1", "555544*");
+			// the form's own Close button, through the script bridge, after the card was approved
+			s.Do("tap buttonAddCard");
+			Until(s, "tap positive", "web_view_add_card");
+			s.Call(HttpMethod.Post, "/test/approve?card=4111111111111111");
+			Assert.Contains("activity: MethodView", Until(s, "js formClosed", "411111*"));
 		}
 	}
 }

@@ -144,6 +144,11 @@ namespace CalveVia.Client.Tests
 			var screen = s.Do("drag list 1 0");
 			Assert.Contains("drag: item 1 of list stops there", screen);
 			Assert.Contains("\"A\"\n            android:text1 TextView \"Maidan Nezalezhnosti, 1\"", screen);
+			// a middle stop of four moves either way
+			s.Do("tap buttonAddPoint");
+			s.Search("volod", "4");
+			screen = s.Do("drag list 2 1");
+			Assert.Contains("\"B\"\n            android:text1 TextView \"Prorizna St, 12\"", screen);
 		}
 
 		[Fact]

@@ -132,7 +132,7 @@ namespace CalveVia.Client {
 		/// <param name="value"></param>
 		/// <param name="decimalPlaces">Number of decimal places</param>
 		public static string DoubleToString(double value, int decimalPlaces) {
-			return decimalPlaces > 0 ? string.Format("{0:N" + Math.Abs(decimalPlaces) + "}", value) : $"{((int)value)}";
+			return decimalPlaces > 0 ? string.Format("{0:N" + Math.Abs(decimalPlaces) + "}", value) : $"{value:F0}";
 		}
 
 		#region attributes

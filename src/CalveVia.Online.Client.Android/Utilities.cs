@@ -78,9 +78,9 @@ namespace ua.com.calvevia.online
 		}
 
 		public static Activity GetActivity(object o, int? level = 0)
-			{ return GetObject<Activity>(o, 0); }
+			{ return GetObject<Activity>(o, level); }
 		public static Context GetContext(object o, int? level = 0)
-			{ return GetObject<Context>(o, 0); }
+			{ return GetObject<Context>(o, level); }
 
 		public static bool TryParseDouble(string s, out double result)
 		{
@@ -95,6 +95,6 @@ namespace ua.com.calvevia.online
 		public static string DoubleToString(double value, int decimalPlaces) =>
 			0 < decimalPlaces
 				? string.Format("{0:N" + Math.Abs(decimalPlaces).ToString() + "}", value)
-				: ((int)value).ToString();
+				: value.ToString("F0");
 	}
 }

@@ -78,6 +78,10 @@ namespace CalveVia.Client.ViewModels
             {
                 collection2.Insert(i, o.Model);
             }
+            else
+            {
+                _model.Add(o.Model);
+            }
         }
 
         protected virtual void onViewModelCollectionChangedRemoveAt(TViewModelItem o, int i)

@@ -16,9 +16,9 @@ namespace ua.com.calvevia.online
             {
                 if (o is T)
                     return o as T;
-                if(o is ContextWrapper)
+                if(o is Android.Content.ContextWrapper)
                 {
-                    var i = GetObject<T>((o as ContextWrapper).BaseContext, level);
+                    var i = GetObject<T>((o as Android.Content.ContextWrapper).BaseContext, level);
                     if (i != null)
                         return i;
                 }
@@ -62,12 +62,12 @@ namespace ua.com.calvevia.online
 
         public static Activity GetActivity(this object o, int? level = 0)
         {
-            return GetObject<Activity>(o, 0);
+            return GetObject<Activity>(o, level);
         }
 
         public static Context GetContext(this object o, int? level = 0)
         {
-            return GetObject<Context>(o, 0);
+            return GetObject<Context>(o, level);
         }
     }
 }

@@ -92,6 +92,8 @@ namespace Android.App
 		public LayoutInflater LayoutInflater => LayoutInflater.From(this);
 		public MenuInflater MenuInflater => new MenuInflater(this);
 		public Window Window { get; } = new Window();
+		// the phone types into views directly: no view holds the focus of a soft keyboard
+		public View CurrentFocus => null;
 
 		protected virtual void OnCreate(Bundle savedInstanceState)
 		{

@@ -77,6 +77,8 @@ namespace Android.Animation
 
 namespace Android.OS
 {
+	public interface IBinder { }
+
 	public enum BuildVersionCodes
 	{
 		JellyBeanMr1 = 17, JellyBeanMr2 = 18, Kitkat = 19, Lollipop = 21, M = 23, N = 24, O = 26

@@ -14,12 +14,13 @@ namespace Android.Content
 	public abstract class Context : Java.Lang.Object
 	{
 		public const string LocationService = "location";
+		public const string InputMethodService = "input_method";
 
 		public abstract Resources Resources { get; }
 		public virtual Context ApplicationContext => Application.Context;
 		public virtual Resources.Theme Theme => new Resources.Theme(Resources);
 		public string GetString(int resId) => Resources.GetString(resId);
-		public virtual Java.Lang.Object GetSystemService(string name) => name == LocationService ? new Android.Locations.LocationManager() : null;
+		public virtual Java.Lang.Object GetSystemService(string name) => name == LocationService ? new Android.Locations.LocationManager() : name == InputMethodService ? new Android.Views.InputMethods.InputMethodManager() : null;
 		public virtual ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) => SharedPreferences.Get(name);
 		public virtual Context CreateConfigurationContext(Configuration overrideConfiguration) => new ContextImpl(new Resources(overrideConfiguration));
 		public virtual void StartActivity(Intent intent) => ActivityManager.Start(null, intent, null);

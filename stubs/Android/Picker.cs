@@ -91,6 +91,12 @@ namespace Com.Wdullaer.Materialdatetimepicker.Time
 
 		public void SetOnValueSelectedListener(IOnValueSelectedListener listener) { this.listener = listener; }
 
+		public void SetTime(Timepoint time)
+		{
+			Hours = time.Hour;
+			Minutes = time.Minute;
+		}
+
 		public void Pick(int hour, int minute)
 		{
 			Hours = hour;

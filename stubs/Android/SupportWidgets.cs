@@ -331,6 +331,14 @@ namespace Android.Support.Design.Widget
 
 		public static Snackbar Make(View view, string text, int duration) => new Snackbar { text = text };
 		public Snackbar SetAction(string text, Action<View> listener) { action = text; return this; }
+		// the phone neither swipes a snackbar away nor dismisses it: its callback is never called
+		public Snackbar SetCallback(Callback callback) => this;
+
+		public abstract class Callback : Java.Lang.Object
+		{
+			public const int DismissEventAction = 1;
+			public virtual void OnDismissed(Snackbar transientBottomBar, int e) { }
+		}
 		public void Show() { lock (Toast.Shown) Toast.Shown.Add(action == null ? text : $"{text} [{action}]"); }
 	}
 

@@ -69,6 +69,7 @@ namespace Android.Views
 
 		public Context Context { get; }
 		public int Id { get; set; }
+		public Android.OS.IBinder WindowToken => null;
 
 		public ViewStates Visibility
 		{
@@ -305,5 +306,13 @@ namespace Android.Views
 	}
 }
 
-// namespaces the app imports without using a type from them
-namespace Android.Views.InputMethods { class Namespace { } }
+namespace Android.Views.InputMethods
+{
+	public enum HideSoftInputFlags { None = 0 }
+
+	// the phone has no soft keyboard: there is none to hide
+	public class InputMethodManager : Java.Lang.Object
+	{
+		public bool HideSoftInputFromWindow(Android.OS.IBinder windowToken, HideSoftInputFlags flags) => false;
+	}
+}

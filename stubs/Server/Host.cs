@@ -9,10 +9,12 @@
 //    its card form GET /assetpayments/form/ID, the transaction status GET /assetpayments/status?transactionId=ID
 //    (the order API settings' TransactionRequestURL). A transaction is declined (StatusCode 2) unless a test approves it.
 // Test-only switches (no part of the app calls them):
-//  POST /test/settings?timescale=X&cars=N&contacts=C&lag=S   every duration of an order times X; at most N cars busy (0: every
-//                                           order NoCar); the order API settings give the first C contacts of data.json;
-//                                           the drivers' latest locations are S seconds old
+//  POST /test/settings?timescale=X&cars=N&contacts=C&lag=S&fail=CALL   every duration of an order times X; at most N cars busy
+//                                           (0: every order NoCar); the order API settings give the first C contacts of data.json;
+//                                           the drivers' latest locations are S seconds old; the order API's CALL answers an error
 //  POST /test/approve?transactionId=ID&card=NUMBER   approve a card transaction (the latest one without transactionId)
+//  POST /test/status?transactionId=ID&code=C          until a card is approved, the transaction's status is StatusCode C
+//                                           (0 Pending, 3 Processing), or its status request answers HTTP status C (>= 400)
 //  GET  /test/sms?phone=P                   the last SMS (confirmation code) sent to P; SMS are also written to the console
 // Start: dotnet run --project stubs/Server -- [--urls http://127.0.0.1:5080] [--timescale X]
 // In-process: using var server = Server.Host.Start(); server.Url is the base URL (a free loopback port), server.Taxi the state.
@@ -154,12 +156,14 @@ public sealed class Host : IDisposable
 			if (Payment(transactionId) is not JObject t) return Results.NotFound();
 			var rq = t["request"];
 			var ok = t["card"] != null;
+			var code = ok ? 1 : (int?)t["status"] ?? 2;
+			if (code >= 400) return Results.StatusCode(code);
 			return Json(new JObject
 			{
 				["Payment"] = new JObject
 				{
-					["TransactionId"] = transactionId, ["OperationType"] = "Sale", ["TransactionDate"] = t["date"], ["Status"] = ok ? "Approved" : "Declined",
-					["StatusCode"] = ok ? 1 : 2, ["ErrorCode"] = ok ? 0 : 5, ["ErrorDescription"] = ok ? null : "Declined by the issuer", ["IsRedirect3DS"] = false
+					["TransactionId"] = transactionId, ["OperationType"] = "Sale", ["TransactionDate"] = t["date"], ["Status"] = new[] { "Pending", "Approved", "Declined", "Processing" }[code],
+					["StatusCode"] = code, ["ErrorCode"] = code == 2 ? 5 : 0, ["ErrorDescription"] = code == 2 ? "Declined by the issuer" : null, ["IsRedirect3DS"] = false
 				},
 				["Order"] = new JObject { ["OrderId"] = transactionId.ToString(), ["Amount"] = rq["Amount"], ["Currency"] = rq["Currency"], ["CustomInfo"] = rq["CustomMerchantInfo"] },
 				["Card"] = t["card"],
@@ -168,7 +172,7 @@ public sealed class Host : IDisposable
 		});
 
 		// test-only switches
-		app.MapPost("/test/settings", (double? timescale, int? cars, int? contacts, double? lag) =>
+		app.MapPost("/test/settings", (double? timescale, int? cars, int? contacts, double? lag, string fail) =>
 		{
 			lock (Taxi)
 			{
@@ -176,7 +180,8 @@ public sealed class Host : IDisposable
 				Taxi.FreeCars = cars ?? Taxi.FreeCars;
 				Taxi.Contacts = contacts ?? Taxi.Contacts;
 				Taxi.Lag = lag ?? Taxi.Lag;
-				return Json(new JObject { ["timescale"] = Taxi.TimeScale, ["cars"] = Taxi.FreeCars, ["contacts"] = Taxi.Contacts, ["lag"] = Taxi.Lag });
+				Taxi.Failing = fail ?? Taxi.Failing;
+				return Json(new JObject { ["timescale"] = Taxi.TimeScale, ["cars"] = Taxi.FreeCars, ["contacts"] = Taxi.Contacts, ["lag"] = Taxi.Lag, ["fail"] = Taxi.Failing });
 			}
 		});
 
@@ -193,6 +198,17 @@ public sealed class Host : IDisposable
 					["CardBrand"] = card[0] == '5' ? "MasterCard" : "Visa", ["PaymentToken"] = Guid.NewGuid().ToString("N")
 				};
 				return Json(t["card"]);
+			}
+		});
+
+		app.MapPost("/test/status", (int? transactionId, int code) =>
+		{
+			lock (payments)
+			{
+				var t = transactionId == null ? payments.LastOrDefault() : Payment(transactionId.Value);
+				if (t == null) return Results.NotFound();
+				t["status"] = code;
+				return Json(t);
 			}
 		});
 

@@ -39,7 +39,8 @@
 // An order: the search for a car starts at once (or 15 min before its datetime) and takes 10 s; the nearest free car of the
 // fleet takes it, drives to the first stop (30 km/h), waits 60 s, drives the route through the stops, and the order is
 // done. With no free car the order closes as NoCar 120 s after the search started. TimeScale multiplies every duration;
-// FreeCars limits how many cars may be busy at once (0: no car is ever free); a driver's latest location is Lag seconds old.
+// FreeCars limits how many cars may be busy at once (0: no car is ever free); a driver's latest location is Lag seconds old;
+// the call named Failing answers {success: false, code: 1, message: "Service unavailable"}.
 using System.Globalization;
 using Newtonsoft.Json.Linq;
 
@@ -51,6 +52,7 @@ public sealed class Taxi
 	public int FreeCars;
 	public double Lag;
 	public int Contacts = int.MaxValue;
+	public string Failing;
 	public readonly Dictionary<string, string> Sms = new();
 	public readonly JObject Data;
 	public readonly List<Place> Places = new();
@@ -92,6 +94,7 @@ public sealed class Taxi
 		try
 		{
 			var r = new JObject { ["success"] = true, ["code"] = 0, ["message"] = "" };
+			if (call == Failing) throw new Fail(1, "Service unavailable");
 			User u = null;
 			if (call is "settings" or "change" or "changeotp" or "calculate" or "create" or "repeat" or "status" or "close" or "rating" or "orders" or "places")
 				u = Find((string)b["phone"]) is User a && a.Password != null && a.Password == (string)b["password"] ? a : throw new Fail(2, "Wrong phone number or password");

@@ -248,7 +248,7 @@ namespace CalveVia.Client.Geo
 				}
 
 				if (!anyMath)
-					value = char.IsDigit(textPart[0]) ? digitPartValue : 0;
+					value += char.IsDigit(textPart[0]) ? digitPartValue : 0;
 			}
 
 			return result;
@@ -371,7 +371,7 @@ namespace CalveVia.Client.Geo
 			}
 
 			if (helperList2 != null && helperList2.Any())
-				return helperList2.Select((houseTuple) => houseTuple.Item2);
+				return helperList2.OrderBy((houseTuple) => houseTuple.Item1).Select((houseTuple) => houseTuple.Item2);
 
 			if (isExactHouseNumber || helperList1 == null || !helperList1.Any())
 				return null;

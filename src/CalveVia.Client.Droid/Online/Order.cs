@@ -461,6 +461,7 @@ namespace CalveVia.Online
 	#endregion
 
 
+	#region OrderPointList
 	public class OrderPointList : List<OrderPoint>
 	{
 		public OrderPoint Get(OrderPoint point)

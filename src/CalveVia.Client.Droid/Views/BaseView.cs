@@ -450,7 +450,7 @@ namespace CalveVia.Client.Views
         {
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
 
-            _requestPermissionsResult.OnNext(Tuple.Create(requestCode, grantResults != null && !grantResults.Any(r => r != Permission.Granted), true));
+            _requestPermissionsResult.OnNext(Tuple.Create(requestCode, grantResults != null && grantResults.Length > 0 && !grantResults.Any(r => r != Permission.Granted), true));
         }
 
         public async Task<Tuple<bool, bool>> RequestPermissionsAsync(string[] permissions, bool doRequest, int requestCode, bool doShowDialog, View layoutDialog, string messageDialog)
@@ -494,7 +494,12 @@ namespace CalveVia.Client.Views
                         .SetAction(GetString(2131689631), v =>
                         {
                             ActivityCompat.RequestPermissions(this, nonGrantedPermissions.ToArray(), requestCode);
-                        }).Show();
+                        })
+                        .SetCallback(new RationaleCallback(e =>
+                        {
+                            if (e != Snackbar.Callback.DismissEventAction)
+                                _requestPermissionsResult.OnNext(Tuple.Create(requestCode, false, true));
+                        })).Show();
             }
             else
             {
@@ -504,6 +509,16 @@ namespace CalveVia.Client.Views
             var result = await taskPermissionsResult;
 
             return result;
+        }
+
+        // the rationale dismissed without its action: the permissions are not granted
+        class RationaleCallback : Snackbar.Callback
+        {
+            readonly Action<int> onDismissed;
+
+            public RationaleCallback(Action<int> onDismissed) { this.onDismissed = onDismissed; }
+
+            public override void OnDismissed(Snackbar transientBottomBar, int e) => onDismissed(e);
         }
     }
 }

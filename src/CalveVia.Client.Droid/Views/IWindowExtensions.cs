@@ -83,7 +83,9 @@ namespace CalveVia.Client.Views
 			if (@this.IsToolbarBackButtonVisible == value || !(@this.Toolbar is Toolbar toolbar) || !(@this.WindowContext is Context context))
 				return false;
 			var textColor = @this.ToolbarTextColor;
-			if (textColor != null)
+			if (!value)
+				toolbar.NavigationIcon = null;
+			else if (textColor != null)
 			{
 				var drawable = ContextCompat.GetDrawable(context, 2131230748);
 				drawable = DrawableCompat.Wrap(drawable);

@@ -501,7 +501,7 @@ namespace CalveVia.Client.ViewModels
 
                     return AsyncResult.CreateSuccess();
                 }
-                catch (Exception exception)
+                catch (JsonException exception)
                 {
                     return AsyncResult.CreateError(message: $"{string.Format(App.Current.TranslateEngine.GetString("Parse error: {0}"), exception.Message)}");
                 }

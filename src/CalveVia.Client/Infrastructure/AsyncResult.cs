@@ -127,7 +127,7 @@ namespace CalveVia.Client
                 var isLocalError = result?.IsLocalError ?? false;
 
                 asyncResult = CreateError<TResult>(
-                    codeString, message, null,
+                    codeString, message, result?.DeveloperMessage,
                     isNetworkError, networkStatusCode, networkStatusMessage,
                     isLocalError);
             }

@@ -422,13 +422,18 @@ namespace CalveVia.Client.Geo
             switch (reader.TokenType)
             {
                 case Newtonsoft.Json.JsonToken.StartObject:
-                    return Newtonsoft.Json.Linq.JObject.Load(reader).ToObject<Place>();
+                    var place = Activator.CreateInstance(objectType, true);
+                    serializer.Populate(reader, place);
+                    return place;
                 case Newtonsoft.Json.JsonToken.Null:
                     return null;
                 default:
                     throw new JsonReaderException("expected null or object token but received " + reader.TokenType.ToString());
             }
         }
+
+        // the object itself is serialized as it is, not through this converter again
+        public override bool CanWrite => false;
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {

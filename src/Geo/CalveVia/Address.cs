@@ -31,7 +31,7 @@ namespace CalveVia.Client.Geo.CalveVia
 		public Address(Address source)
 			: base(source)
 		{
-			Id = source?.Id;
+			Set(source);
 		}
 
 		/// <summary>

@@ -119,7 +119,7 @@ namespace CalveVia.Client.Json
             switch (token.Type)
             {
                 case JTokenType.Integer:
-                    { result = (int?)token; return true; }
+                    { result = (double?)token; return true; }
                 case JTokenType.Null:
                     { return false; }
                 case JTokenType.Float:

@@ -116,7 +116,7 @@ namespace CalveVia.Client.Models.Payment {
 
         public override int GetHashCode() {
             if (!string.IsNullOrEmpty(Number)) {
-                return Number.GetHashCode();
+                return StringComparer.InvariantCultureIgnoreCase.GetHashCode(Number);
             }
 
             return int.MinValue;

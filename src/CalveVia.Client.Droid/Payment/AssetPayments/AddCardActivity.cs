@@ -393,7 +393,7 @@ namespace ua.com.calvevia.online.ui.Payment.AssetPayments
                         if (response.Item2.Card != null && !String.IsNullOrEmpty(response.Item2.Card.PaymentToken))
                         {
                             cardResult = new OrderPaymentMethodCard(response.Item2.Card);
-                            if (isFormClosedSuccessfully)
+                            if (isFormClosedSuccessfully || isFormClosed)
                             {
                                 setCardResult(Result.Ok, cardResult);
                             }

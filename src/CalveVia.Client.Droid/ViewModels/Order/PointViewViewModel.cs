@@ -313,13 +313,9 @@ namespace CalveVia.Client.ViewModels.Order
 			var point = viewModel?.Model;
 			if (point == null) return;
 
-			if (_point == null) _result.OnNext((false, null));
-			else
-			{
-				var result = new PointViewResult { Point = point, PointIndex = _pointIndex, IsFallthrough = true };
-				_result.OnNext((true, result));
-				SendClose();
-			}
+			var result = new PointViewResult { Point = point, PointIndex = _pointIndex, IsFallthrough = true };
+			_result.OnNext((true, result));
+			SendClose();
 		}
 	}
 }

@@ -79,7 +79,7 @@ namespace CalveVia.Client.ViewModels.Order
 		{
 			Double? result = null;
 
-			if (Utilities.TryParseDouble(Text, out var y))
+			if (IsLayoutCostVisible && Utilities.TryParseDouble(Text, out var y))
 				result = Math.Round(y, App.Current.Configuration.Cost_DecimalPlaces);
 
 			_result.OnNext((true, result));

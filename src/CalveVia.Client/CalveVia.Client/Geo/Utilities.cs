@@ -243,7 +243,7 @@ namespace CalveVia.Online.Geo
                 }
 
                 if (!found)
-                    value = char.IsDigit(textPart[0]) ? digitPartValue : 0;
+                    value += char.IsDigit(textPart[0]) ? digitPartValue : 0;
             }
 
             return result;
@@ -367,7 +367,7 @@ namespace CalveVia.Online.Geo
             }
 
             if (resultDList != null && resultDList.Any())
-                return resultDList.Select(houseTuple => houseTuple.Item2);
+                return resultDList.OrderBy(houseTuple => houseTuple.Item1).Select(houseTuple => houseTuple.Item2);
 
             if (isExactHouseNumber || resultNList == null || !resultNList.Any())
                 return null;

@@ -63,7 +63,10 @@ namespace CalveVia.Client.ViewModels.Geo
             IsPopularAddressProgressBarVisible = true;
             IsPopularAddressListVisible = false;
             IsPopularAddressLayoutVisible = true;
-            App.Current.Configuration.Client_GetPopularPlaces(null)?.ContinueWith(t =>
+            var popularPlacesTask = App.Current.Configuration.Client_GetPopularPlaces(null);
+            if (popularPlacesTask == null)
+                IsPopularAddressProgressBarVisible = IsPopularAddressLayoutVisible = false;
+            popularPlacesTask?.ContinueWith(t =>
             {
                 Views.Utilities.RunOnUiThread(() =>
                 {

@@ -41,7 +41,7 @@ namespace CalveVia.Client.ViewModels.Map
         {
             if (obj is DriverPinViewModel driverPinViewModelValue)
             {
-                return Equals(driverPinViewModelValue.Location) && bearing == driverPinViewModelValue.Bearing;
+                return (driverPinViewModelValue.Location != null ? Equals(driverPinViewModelValue.Location) : Location == null) && bearing == driverPinViewModelValue.Bearing;
             }
             else
             if (obj is DriverLocation driverLocationValue)

@@ -28,7 +28,7 @@ namespace CalveVia.Client.Views.Order {
     TabHost tabHost;
     TextView dateTabHeaderTextView;
     static SimpleDateFormat dateTabHeaderTextViewFormat;
-    public int AccentColor { get { return Resource.Color.theme_material_primary; } }
+    public int AccentColor { get { return ContextCompat.GetColor(Context, Resource.Color.theme_material_primary); } }
     public MonthAdapter.CalendarDay SelectedDay { get { return new MonthAdapter.CalendarDay(datePickerCalendar, TimeZone); } }
     public Calendar EndDate { get { return datePickerEndDate; } }
     public int FirstDayOfWeek { get { return datePickerCalendar.FirstDayOfWeek; } }
@@ -183,7 +183,9 @@ namespace CalveVia.Client.Views.Order {
           timePicker.SetOnValueSelectedListener(this);
           timePicker.Initialize(inflater.Context.GetContext(), this, timepoint, Is24HourMode());
           SetCurrentItemShowing(Com.Wdullaer.Materialdatetimepicker.Time.TimePickerDialog.HourIndex, false, true);
+          _IgnoreChanges = true;
           OnValueSelected(timepoint);
+          _IgnoreChanges = false;
           timePicker.Invalidate();
         }
         tabSpec.SetContent(Resource.Id.timePickerLayoutHolder);
@@ -225,6 +227,7 @@ namespace CalveVia.Client.Views.Order {
       }
       if (timePicker != null) {
         Com.Wdullaer.Materialdatetimepicker.Time.Timepoint timepoint = new Com.Wdullaer.Materialdatetimepicker.Time.Timepoint(model.Value.Hour, model.Value.Minute, 59);
+        timePicker.SetTime(timepoint);
         OnValueSelected(timepoint);
         timePicker.Invalidate();
       }

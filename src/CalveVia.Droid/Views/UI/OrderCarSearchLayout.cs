@@ -197,7 +197,7 @@ namespace ua.com.calvevia.online.ui
             private get => sweepColor;
             set
             {
-                if (sweepColor != value)
+                if (IsSweepColorGradient || sweepColor != value)
                 {
                     sweepColor = value;
                     sweepColorGradientStart = null;
@@ -355,18 +355,13 @@ namespace ua.com.calvevia.online.ui
             if (width <= 0 || height <= 0)
                 return;
 
-            var strokeWidth = Math.Min(Math.Min(Math.Min(IsPaddingRelative ? PaddingStart : PaddingLeft, PaddingTop), IsPaddingRelative ? PaddingEnd : PaddingRight), PaddingTop);
+            var strokeWidth = Math.Min(Math.Min(Math.Min(IsPaddingRelative ? PaddingStart : PaddingLeft, PaddingTop), IsPaddingRelative ? PaddingEnd : PaddingRight), PaddingBottom);
 
             if (strokeWidth <= 0)
                 return;
 
-            var margins = LayoutParameters as ViewGroup.MarginLayoutParams;
-
             var halfStrokeWidth = strokeWidth / 2f;
-            var rect = new RectF((margins != null ? (margins.IsMarginRelative ? margins.MarginStart : margins.LeftMargin) : 0) + halfStrokeWidth,
-                (margins != null ? margins.TopMargin : 0) + halfStrokeWidth,
-                width - (margins != null ? (margins.IsMarginRelative ? margins.MarginEnd : margins.RightMargin) : 0) - halfStrokeWidth,
-                height - (margins != null ? margins.BottomMargin : 0) - halfStrokeWidth);
+            var rect = new RectF(halfStrokeWidth, halfStrokeWidth, width - halfStrokeWidth, height - halfStrokeWidth);
 
             var paint = new Paint();
             paint.StrokeWidth = strokeWidth;

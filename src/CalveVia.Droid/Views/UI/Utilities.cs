@@ -6,13 +6,20 @@ using Android.Support.V4.Graphics.Drawable;
 using Android.Support.V4.Widget;
 using Android.Util;
 using Android.Views;
+using Android.Views.InputMethods;
 using Android.Widget;
 
 namespace ua.com.calvevia.online.ui
 {
     public static class Utilities
     {
-        public static void HideKeyboard(Activity activity) => activity?.Window?.SetSoftInputMode(SoftInput.StateAlwaysHidden);
+        public static void HideKeyboard(Activity activity)
+        {
+            activity?.Window?.SetSoftInputMode(SoftInput.StateAlwaysHidden);
+            var view = activity?.CurrentFocus;
+            if (view != null)
+                (activity.GetSystemService(Context.InputMethodService) as InputMethodManager)?.HideSoftInputFromWindow(view.WindowToken, HideSoftInputFlags.None);
+        }
 
         public static void ShowToast(Context context, string text, ToastLength length) => Toast.MakeText(context, text, length).Show();
 

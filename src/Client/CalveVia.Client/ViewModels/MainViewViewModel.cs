@@ -1088,7 +1088,7 @@ namespace CalveVia.Client.ViewModels
                     if (timeSpan > TimeSpan.Zero && timeSpan < (this.orderFindCarTimeout.Value + (this.orderFindCarDelay ?? TimeSpan.Zero)))
                     {
                         isUp = false;
-                        timeSpan = roundTimeSpanToSeconds(this.orderFindCarTimeout.Value - timeSpan.Value);
+                        timeSpan = roundTimeSpanToSeconds(this.orderFindCarTimeout.Value + (this.orderFindCarDelay ?? TimeSpan.Zero) - timeSpan.Value);
                         timeSpanDifference = roundTimeSpanToSeconds(this.orderFindCarTimeout.Value);
                     }
                 }

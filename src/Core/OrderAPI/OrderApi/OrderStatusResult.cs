@@ -42,7 +42,7 @@ namespace CalveVia.Online.OrderApi {
 
         public bool IsClosedDone => IsClosed
             && (ClosedStatus.GetValueOrDefault(OrderStatus.Unknown) is OrderStatus status)
-            && (status == OrderStatus.RefusedByOperator
+            && (status == OrderStatus.Done
                 || status == OrderStatus.DoneRehandling);
 
         public OrderStatusResult() {}

@@ -432,7 +432,7 @@ namespace CalveVia.Online
 							}
 						}
 
-						return defaultLocation.Value;
+						return defaultLocation ?? new Position(50.449439, 30.525373);
 					}
 				}
 

@@ -77,6 +77,7 @@ namespace CalveVia.Online
 				newResult = CreateError<TResult>(
 					result?.CodeString,
 					result?.Message,
+					result?.DeveloperMessage,
 					isNetworkError: result?.IsNetworkError ?? false,
 					networkStatusCode: result?.NetworkStatusCode,
 					networkStatusMessage: result?.NetworkStatusMessage,

@@ -114,7 +114,7 @@ namespace CalveVia.Client.Common
 
         public override int GetHashCode()
         {
-            return $"{Latitude}/{Longitude}".GetHashCode();
+            return IsValid ? $"{Latitude}/{Longitude}".GetHashCode() : 0;
         }
 
         public override bool Equals(object obj)

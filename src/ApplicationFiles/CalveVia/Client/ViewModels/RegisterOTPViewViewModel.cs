@@ -335,7 +335,10 @@ namespace CalveVia.Client.ViewModels
                 }
 
                 if (result == null || !result.IsOk)
+                {
+                    ShowError(result);
                     return;
+                }
 
                 Views.Utilities.RunOnUiThread(() => {
                     if (doFinishRegister && string.IsNullOrEmpty(App.Current.Order.Id))

@@ -82,7 +82,7 @@ namespace CalveVia.Client.ViewModels.Payment.AssetPayments
                 onStarted();
                 wasStarted = true;
             }
-            if (timerSubscriber != null && wasTimerStarted)
+            if (wasTimerStarted)
                 startTimer();
         }
 
@@ -108,6 +108,7 @@ namespace CalveVia.Client.ViewModels.Payment.AssetPayments
 
         bool wasStarted = false;
         bool wasTimerStarted = false;
+        bool isWindowClosed = false;
 
         void onStarted()
         {
@@ -142,7 +143,7 @@ namespace CalveVia.Client.ViewModels.Payment.AssetPayments
                 (
                     duration != null ?
                     Observable.Timer(duration.Value) :
-                    Observable.Return(0L)
+                    Observable.Return(0L, RxApp.MainThreadScheduler)
                 )
                 .Subscribe(
                     _ =>
@@ -161,6 +162,12 @@ namespace CalveVia.Client.ViewModels.Payment.AssetPayments
                 {
                     if (error != null)
                     {
+                        if (error.IsExternalError)
+                        {
+                            ShowError(error);
+                        }
+                        _result.OnNext((false, null));
+                        SendClose(false);
                         return;
                     }
                     if (response == null || response.Payment == null ||
@@ -172,13 +179,15 @@ namespace CalveVia.Client.ViewModels.Payment.AssetPayments
                     {
                         case TransactionState.Pending:
                         case TransactionState.Processing:
+                            if (!isWindowClosed)
+                                startTimer();
                             break;
                         case TransactionState.Approved:
                         case TransactionState.Authorized:
                             if (response.Card != null && !string.IsNullOrEmpty(response.Card.PaymentToken))
                             {
                                 cardResult = new OrderPaymentModeCard(response.Card);
-                                if (isFormClosedSuccessfully)
+                                if (isFormClosedSuccessfully || isFormClosed)
                                 {
                                     _result.OnNext((true, cardResult));
                                     SendClose(false);
@@ -452,6 +461,7 @@ namespace CalveVia.Client.ViewModels.Payment.AssetPayments
         public override void OnWindowClosed()
         {
             base.OnWindowClosed();
+            isWindowClosed = true;
             cancelTimer();
         }
     }

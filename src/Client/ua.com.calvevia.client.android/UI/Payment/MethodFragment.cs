@@ -64,7 +64,7 @@ namespace ua.com.calvevia.online.ui.Payment
 
 			if (ViewModel is MethodDialogViewModel && recyclerView != null)
 			{
-				recyclerView.SetMinimumHeight(300 * ((int)Resources.DisplayMetrics.DensityDpi / 160));
+				recyclerView.SetMinimumHeight(300 * (int)Resources.DisplayMetrics.DensityDpi / 160);
 			}
 
 			setRecyclerViewAdapter();
@@ -108,7 +108,7 @@ namespace ua.com.calvevia.online.ui.Payment
 
 					if (tintList != null)
 					{
-						ImageViewCompat.SetImageTintList(view, null);
+						ImageViewCompat.SetImageTintList(view, tintList);
 					}
 				}
 			}

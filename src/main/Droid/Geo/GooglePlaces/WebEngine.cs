@@ -66,7 +66,7 @@ namespace CalveVia.Client.Geo.GooglePlaces
                 if (language.HasValue)
                     request.Language = language.Value;
 
-                var response = await GoogleApi.GoogleMaps.LocationGeocode.QueryAsync(request);
+                var response = await GoogleApi.GoogleMaps.LocationGeocode.QueryAsync(request, token.GetValueOrDefault());
                 if (response != null)
                 {
                     if (response.Status == GoogleApi.Entities.Common.Enums.Status.Ok)

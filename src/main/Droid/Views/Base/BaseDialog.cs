@@ -280,7 +280,8 @@ namespace CalveVia.Client.Views
         public System.Threading.Tasks.Task<(bool IsSuccess, TResult Result)> ShowForResult()
         {
             tcs = new System.Threading.Tasks.TaskCompletionSource<(bool IsSuccess, TResult Result)>();
-            this.Show();
+            if (!this.Show())
+                SetWindowResult(false);
             return tcs.Task;
         }
 

@@ -16,6 +16,7 @@ namespace CalveVia.Client.Views
 		protected BaseFragment()
 		{
 			this.WhenAnyValue(x => x.ViewModel).Subscribe(x => this.onViewModelChanged());
+			this.WhenActivated(this.OnWhenActivated);
 		}
 
 		protected virtual void onViewModelChanged()
@@ -27,7 +28,6 @@ namespace CalveVia.Client.Views
 			View view = inflater.Inflate(this.InflateResourceId, container, false);
 			this.OnAfterInflate(inflater, view);
 
-			this.WhenActivated(this.OnWhenActivated);
 			return view;
 		}
 

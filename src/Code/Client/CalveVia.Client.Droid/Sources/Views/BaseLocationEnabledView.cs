@@ -104,8 +104,10 @@ namespace CalveVia.Client.Views
 					bool result = await this.checkGPSPermission(true);
 					if (result)
 						this.onLocationPermissionGranted();
+					isPermissionGranted = result;
 				}
-				return isPermissionGranted;
+				if (isPermissionGranted != true)
+					return isPermissionGranted;
 			}
 
 			bool? isEnabled = await this.checkGPSEnabled(doForcePermissions);

@@ -686,7 +686,7 @@ namespace CalveVia.Client.Views
 
             Android.Graphics.Paint p = new Android.Graphics.Paint();
 
-            public PointCallback(MainView activity) : base(0, ItemTouchHelper.Left | ItemTouchHelper.Right)
+            public PointCallback(MainView activity) : base(ItemTouchHelper.Up | ItemTouchHelper.Down, ItemTouchHelper.Left | ItemTouchHelper.Right)
             {
                 _view = activity;
             }

@@ -340,7 +340,7 @@ namespace CalveVia.Client.ViewModels.Geo
                 }
                 catch
                 {
-                    result = null;
+                    result = AsyncResult.CreateError();
                 }
 
                 Views.Utilities.RunOnUiThread(() =>
