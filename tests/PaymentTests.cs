@@ -33,11 +33,17 @@ namespace CalveVia.Client.Tests
 			return screen;
 		}
 
-		// Add card, Yes, the test's own call approves the card (none: declined), the form returns with result
-		static string AddCard(Session s, string card, string result = "success")
+		// Add card, Yes: the card form
+		static void Form(Session s)
 		{
 			s.Do("tap buttonAddCard");
 			Until(s, "tap positive", "web_view_add_card");
+		}
+
+		// the card form, the test's own call approves the card (none: declined), the form returns with result
+		static string AddCard(Session s, string card, string result = "success")
+		{
+			Form(s);
 			if (card != null)
 				s.Call(HttpMethod.Post, "/test/approve?card=" + card);
 			return Until(s, "go " + Return + result, card == null ? "dialog: Error" : card[..6] + "*");
@@ -143,8 +149,7 @@ namespace CalveVia.Client.Tests
 				Assert.DoesNotContain("[1]", s.Do("tap positive"));
 			}
 			// the transaction's status cannot be had
-			s.Do("tap buttonAddCard");
-			Until(s, "tap positive", "web_view_add_card");
+			Form(s);
 			s.Call(HttpMethod.Post, "/test/status?code=500");
 			var failed = Until(s, "go " + Return + "success", "activity: MethodView");
 			Assert.Contains("dialog: Error", failed);
@@ -156,16 +161,14 @@ namespace CalveVia.Client.Tests
 		{
 			using var s = LoggedIn();
 			Methods(s);
-			s.Do("tap buttonAddCard");
-			Until(s, "tap positive", "web_view_add_card");
+			Form(s);
 			s.Call(HttpMethod.Post, "/test/status?code=0");
 			s.Do("go " + Return + "success");
 			Assert.Contains("activity: AddCardView", s.Do("wait 6"));
 			s.Call(HttpMethod.Post, "/test/approve?card=5555444433331111");
 			Until(s, "wait 1", "555544*");
 			// the form's own Close button, through the script bridge, after the card was approved
-			s.Do("tap buttonAddCard");
-			Until(s, "tap positive", "web_view_add_card");
+			Form(s);
 			s.Call(HttpMethod.Post, "/test/approve?card=4111111111111111");
 			Assert.Contains("activity: MethodView", Until(s, "js formClosed", "411111*"));
 		}

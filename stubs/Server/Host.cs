@@ -189,7 +189,7 @@ public sealed class Host : IDisposable
 		{
 			lock (payments)
 			{
-				var t = transactionId == null ? payments.LastOrDefault() : Payment(transactionId.Value);
+				var t = Transaction(transactionId);
 				if (t == null) return Results.NotFound();
 				card = new string((card ?? "4111111111111111").Where(char.IsDigit).ToArray());
 				t["card"] = new JObject
@@ -205,7 +205,7 @@ public sealed class Host : IDisposable
 		{
 			lock (payments)
 			{
-				var t = transactionId == null ? payments.LastOrDefault() : Payment(transactionId.Value);
+				var t = Transaction(transactionId);
 				if (t == null) return Results.NotFound();
 				t["status"] = code;
 				return Json(t);
@@ -222,6 +222,9 @@ public sealed class Host : IDisposable
 	{
 		lock (payments) return payments.FirstOrDefault(p => (int)p["id"] == id);
 	}
+
+	// the transaction a test switch names, else the latest one
+	JObject Transaction(int? id) => id == null ? payments.LastOrDefault() : Payment(id.Value);
 
 	JObject Google(Place p)
 	{
