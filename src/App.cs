@@ -74,7 +74,7 @@ namespace CalveVia.Client
             Order = order;
         }
 
-        public ReactiveAppCompatActivity FindAcitivity(object viewModelOrView)
+        public ReactiveAppCompatActivity FindActivity(object viewModelOrView)
         {
             var activity = viewModelOrView as ReactiveAppCompatActivity
                 ?? activityList.OfType<ReactiveAppCompatActivity>().LastOrDefault(a => !a.IsFinishing && ReferenceEquals((a as IViewFor)?.ViewModel, viewModelOrView));

@@ -289,7 +289,7 @@ namespace CalveVia.Client.ViewModels
             toolbarCloseDrawer();
 
             var viewModel = new MethodViewViewModel();
-            var (isOk, _) = await Views.Utilities.ShowViewForResult<MethodView, MethodViewViewModel, int?>(viewModel, (int)ViewsRequestCodeEnum.PaymentMethod, (App.Current as App).FindAcitivity(ParentViewModel));
+            var (isOk, _) = await Views.Utilities.ShowViewForResult<MethodView, MethodViewViewModel, int?>(viewModel, (int)ViewsRequestCodeEnum.PaymentMethod, (App.Current as App).FindActivity(ParentViewModel));
             if (!isOk)
             {
                 return;
@@ -300,7 +300,7 @@ namespace CalveVia.Client.ViewModels
 
         private AppCompatActivity getActivity()
         {
-            return (App.Current as App).FindAcitivity(ParentViewModel);
+            return (App.Current as App).FindActivity(ParentViewModel);
         }
 
         private async void onButtonLanguageClicked()

@@ -564,7 +564,7 @@ namespace CalveVia.Client.ViewModels
                 IsViaCity = countNotNull == 1,
                 Notes = (countNotNull == 0) ? _order.Notes : null
             };
-            var (isSuccess, result) = await Views.Utilities.ShowViewForResult<PointView, PointViewViewModel, PointViewResult>(viewModel, 1, (App.Current as App).FindAcitivity(this));
+            var (isSuccess, result) = await Views.Utilities.ShowViewForResult<PointView, PointViewViewModel, PointViewResult>(viewModel, 1, (App.Current as App).FindActivity(this));
 
             processPointViewResult(isSuccess, result);
         }
@@ -582,7 +582,7 @@ namespace CalveVia.Client.ViewModels
         async void onButtonOptionsClickedCommand()
         {
             var viewModel = new OptionsViewViewModel();
-            var (isSuccess, result) = await Views.Utilities.ShowViewForResult<OptionsView, OptionsViewViewModel, int? >(viewModel, 3, (App.Current as App).FindAcitivity(this));
+            var (isSuccess, result) = await Views.Utilities.ShowViewForResult<OptionsView, OptionsViewViewModel, int? >(viewModel, 3, (App.Current as App).FindActivity(this));
 
             if (isSuccess)
             {
@@ -883,7 +883,7 @@ namespace CalveVia.Client.ViewModels
                 PointIndex = 0,
                 IsNewOrder = true
             };
-            var (isSuccess, result) = await Views.Utilities.ShowViewForResult<PointView, PointViewViewModel, PointViewResult>(viewModel, 1, (App.Current as App).FindAcitivity(this));
+            var (isSuccess, result) = await Views.Utilities.ShowViewForResult<PointView, PointViewViewModel, PointViewResult>(viewModel, 1, (App.Current as App).FindActivity(this));
 
             processPointViewResult(isSuccess, result);
         }
@@ -1255,7 +1255,7 @@ namespace CalveVia.Client.ViewModels
                     {
                         StatusResult = result,
                     };
-                    Views.Utilities.ShowViewForResult<StatusView, StatusViewViewModel, bool?>(viewModelChangeCar, 10, (App.Current as App).FindAcitivity(this)).ContinueWith(async t => {
+                    Views.Utilities.ShowViewForResult<StatusView, StatusViewViewModel, bool?>(viewModelChangeCar, 10, (App.Current as App).FindActivity(this)).ContinueWith(async t => {
                         var requestTuple = await t;
                         Views.Utilities.RunOnUiThread(() =>
                         {
@@ -1425,7 +1425,7 @@ namespace CalveVia.Client.ViewModels
                 IsViaCity = (index.Value == 1) && _pointItemCollection.Count == 2,
                 Notes = (index.Value == 0) ? _order.Notes : null
             };
-            var (isSuccess, result) = await Views.Utilities.ShowViewForResult<PointView, PointViewViewModel, PointViewResult>(viewModel, 1, (App.Current as App).FindAcitivity(this));
+            var (isSuccess, result) = await Views.Utilities.ShowViewForResult<PointView, PointViewViewModel, PointViewResult>(viewModel, 1, (App.Current as App).FindActivity(this));
 
             processPointViewResult(isSuccess, result);
         }

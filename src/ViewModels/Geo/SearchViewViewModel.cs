@@ -362,7 +362,7 @@ namespace CalveVia.Client.ViewModels.Geo
         {
             MapViewViewModel model = new MapViewViewModel() { Point = _point, PointIndex = _pointIndex, IsEmpty = IsEmpty };
 
-            var (isClosed, result) = await Views.Utilities.ShowViewForResult<MapView, MapViewViewModel, PointViewResult>(model, 2, (App.Current as App).FindAcitivity(this));
+            var (isClosed, result) = await Views.Utilities.ShowViewForResult<MapView, MapViewViewModel, PointViewResult>(model, 2, (App.Current as App).FindActivity(this));
 
             if (isClosed)
             {

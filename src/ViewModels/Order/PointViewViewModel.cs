@@ -134,14 +134,14 @@ namespace CalveVia.Client.ViewModels.Order
 			if (IsNewOrder)
 			{
                 var viewModel = new MapViewViewModel { Point = _point, PointIndex = _pointIndex, IsNewOrder = IsNewOrder };
-				var (isSuccess, result) = await Views.Utilities.ShowViewForResult<MapView, MapViewViewModel, PointViewResult>(viewModel, 2, (App.Current as App).FindAcitivity(this));
+				var (isSuccess, result) = await Views.Utilities.ShowViewForResult<MapView, MapViewViewModel, PointViewResult>(viewModel, 2, (App.Current as App).FindActivity(this));
 
 				processMapViewResult(isSuccess, result);
 			}
 			else if (_point == null || !_point.IsValid)
 			{
 				var viewModel = new SearchViewViewModel { Point = _point, PointIndex = _pointIndex, IsEmpty = true, IsViaCity = _isViaCity };
-				var (isSuccess, result) = await Views.Utilities.ShowViewForResult<SearchView, SearchViewViewModel, PointViewResult>(viewModel, 4, (App.Current as App).FindAcitivity(this));
+				var (isSuccess, result) = await Views.Utilities.ShowViewForResult<SearchView, SearchViewViewModel, PointViewResult>(viewModel, 4, (App.Current as App).FindActivity(this));
 
                 processSearchViewResult(isSuccess, result);
 			}
@@ -168,7 +168,7 @@ namespace CalveVia.Client.ViewModels.Order
 		{
             var viewModel = new SearchViewViewModel { Point = _point, PointIndex = _pointIndex, IsViaCity = _isViaCity };
             if (isAddress == false) viewModel.HasParent = true;
-            var (isSuccess, result) = await Views.Utilities.ShowViewForResult<SearchView, SearchViewViewModel, PointViewResult>(viewModel, 4, (App.Current as App).FindAcitivity(this));
+            var (isSuccess, result) = await Views.Utilities.ShowViewForResult<SearchView, SearchViewViewModel, PointViewResult>(viewModel, 4, (App.Current as App).FindActivity(this));
 
 			processSearchViewResult(isSuccess, result);
 		}
@@ -180,7 +180,7 @@ namespace CalveVia.Client.ViewModels.Order
 		async void onButtonMapClickedCommand()
 		{
             var viewModel = new MapViewViewModel { Point = _point, PointIndex = _pointIndex };
-			var (isSuccess, result) = await Views.Utilities.ShowViewForResult<MapView, MapViewViewModel, PointViewResult>(viewModel, 2, (App.Current as App).FindAcitivity(this));
+			var (isSuccess, result) = await Views.Utilities.ShowViewForResult<MapView, MapViewViewModel, PointViewResult>(viewModel, 2, (App.Current as App).FindActivity(this));
 
 			processMapViewResult(isSuccess, result);
 		}

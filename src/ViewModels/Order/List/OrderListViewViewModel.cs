@@ -276,7 +276,7 @@ namespace CalveVia.Client.ViewModels.Order.List
                     {
                         IsHistory = true,
                         StatusResult = order.StatusResult
-                    }, requestLimit, (App.Current as App).FindAcitivity(this));
+                    }, requestLimit, (App.Current as App).FindActivity(this));
                 }
                 else
                 {
@@ -284,7 +284,7 @@ namespace CalveVia.Client.ViewModels.Order.List
                     {
                         IsHistory = true,
                         StatusResult = order.StatusResult
-                    }, 0, (App.Current as App).FindAcitivity(this));
+                    }, 0, (App.Current as App).FindActivity(this));
                 }
             });
         }
