@@ -19,7 +19,7 @@ namespace CalveVia.Client.Models.Order
     {
         #region Construction
 
-        private static IScheduler DefaultSchediler = Scheduler.Immediate;
+        private static IScheduler DefaultScheduler = Scheduler.Immediate;
 
         public Order()
         {
@@ -42,7 +42,7 @@ namespace CalveVia.Client.Models.Order
                     &&
                     parameterSet.Contains(Parameter.ViaCity)
                 )
-                .ToProperty(this, x => x.pIsViaCity, out _pIsViaCity, scheduler: DefaultSchediler);
+                .ToProperty(this, x => x.pIsViaCity, out _pIsViaCity, scheduler: DefaultScheduler);
 
             this
                 .WhenAnyValue(x => x.pIsViaCity)
@@ -63,11 +63,11 @@ namespace CalveVia.Client.Models.Order
                     || 
                     !pointList.Any(point => point.IsValid)
                 )
-                .ToProperty(this, x => x.IsRouteEmpty, out _isRouteEmpty, initialValue: true, scheduler: DefaultSchediler);
+                .ToProperty(this, x => x.IsRouteEmpty, out _isRouteEmpty, initialValue: true, scheduler: DefaultScheduler);
 
             pointListChanged
                 .Select(x => pointList == null ? 0 : pointList.Count)
-                .ToProperty(this, x => x.PointCount, out _pointCount, scheduler: DefaultSchediler);
+                .ToProperty(this, x => x.PointCount, out _pointCount, scheduler: DefaultScheduler);
 
             pointListChanged
                 .Select
@@ -76,7 +76,7 @@ namespace CalveVia.Client.Models.Order
                          ||
                          !pointList.SkipWhile(point => point != null && point.IsValid).Any()
                 )
-                .ToProperty(this, x => x.IsRouteValid, out _isRouteValid, scheduler: DefaultSchediler);
+                .ToProperty(this, x => x.IsRouteValid, out _isRouteValid, scheduler: DefaultScheduler);
 
             Observable.CombineLatest(
                     this.WhenAnyValue(x => x.Id),
@@ -105,7 +105,7 @@ namespace CalveVia.Client.Models.Order
                             && isRouteEmpty
                         )
                 )
-                .ToProperty(this, x => x.IsEmpty, out _isEmpty, initialValue: true, scheduler: DefaultSchediler);
+                .ToProperty(this, x => x.IsEmpty, out _isEmpty, initialValue: true, scheduler: DefaultScheduler);
         }
 
         #endregion
