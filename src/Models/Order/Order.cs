@@ -42,10 +42,10 @@ namespace CalveVia.Client.Models.Order
                     &&
                     parameterSet.Contains(Parameter.ViaCity)
                 )
-                .ToProperty(this, x => x.pIsViaCity, out _pIsViaCity, scheduler: DefaultScheduler);
+                .ToProperty(this, x => x.hasViaCityParameter, out _hasViaCityParameter, scheduler: DefaultScheduler);
 
             this
-                .WhenAnyValue(x => x.pIsViaCity)
+                .WhenAnyValue(x => x.hasViaCityParameter)
                 .Subscribe(x => this.RaisePropertyChanged(nameof(IsViaCity)));
 
             var pointListChanged = Observable
@@ -259,11 +259,11 @@ namespace CalveVia.Client.Models.Order
         private readonly ObservableAsPropertyHelper<bool> _isEmpty;
         public bool IsEmpty => _isEmpty.Value;
 
-        private readonly ObservableAsPropertyHelper<bool> _pIsViaCity;
-        private bool pIsViaCity => _pIsViaCity.Value;
+        private readonly ObservableAsPropertyHelper<bool> _hasViaCityParameter;
+        private bool hasViaCityParameter => _hasViaCityParameter.Value;
         public bool IsViaCity
         {
-            get => pIsViaCity; 
+            get => hasViaCityParameter; 
             set
             {
                 if (IsViaCity == value) return; //in case of recursion on the order data load (JToken.ToObject(Type))
