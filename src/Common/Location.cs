@@ -121,8 +121,8 @@ namespace CalveVia.Client.Common
         {
             if (obj is ILocationPosition location)
                 return equals(location.Latitude, location.Longitude, location.IsValid);
-            else if (obj is Android.Locations.Location location1)
-                return equals(location1.Latitude, location1.Longitude);
+            else if (obj is Android.Locations.Location androidLocation)
+                return equals(androidLocation.Latitude, androidLocation.Longitude);
             return !IsValid;
         }
 
