@@ -11,7 +11,7 @@ namespace CalveVia.Client.Common
         [JsonProperty]
         public double Latitude
         {
-            get => _location == null ? -1000d : _location.Latitude;
+            get => _location == null ? CalveVia.Client.Geo.Utilities.LATITUDE_DEFAULT : _location.Latitude;
             set
             {
                 if (_location == null)
@@ -20,7 +20,7 @@ namespace CalveVia.Client.Common
                         return;
 
                     _location = new Android.Locations.Location(Android.Locations.LocationManager.GpsProvider);
-                    _location.Longitude = -1000d;
+                    _location.Longitude = CalveVia.Client.Geo.Utilities.LONGITUDE_DEFAULT;
                 }
                 _location.Latitude = value;
             }
@@ -29,7 +29,7 @@ namespace CalveVia.Client.Common
         [JsonProperty]
         public double Longitude
         {
-            get => _location == null ? -1000d : _location.Longitude;
+            get => _location == null ? CalveVia.Client.Geo.Utilities.LONGITUDE_DEFAULT : _location.Longitude;
             set
             {
                 if (_location == null)
@@ -38,7 +38,7 @@ namespace CalveVia.Client.Common
                         return;
 
                     _location = new Android.Locations.Location(Android.Locations.LocationManager.GpsProvider);
-                    _location.Latitude = -1000d;
+                    _location.Latitude = CalveVia.Client.Geo.Utilities.LATITUDE_DEFAULT;
                 }
                 _location.Longitude = value;
             }
