@@ -55,14 +55,14 @@ namespace CalveVia.Client.Common
                         {
                             removeAt(self.OldItems[i], self.OldStartingIndex);
                         }
-                        int num = self.NewStartingIndex;
+                        int insertIndex = self.NewStartingIndex;
                         if (self.OldStartingIndex < self.NewStartingIndex)
                         {
-                            num -= self.OldItems.Count - 1;
+                            insertIndex -= self.OldItems.Count - 1;
                         }
                         for (int j = 0; j < self.OldItems.Count; ++j)
                         {
-                            insert(self.OldItems[j], num + j, false);
+                            insert(self.OldItems[j], insertIndex + j, false);
                         }
                         break;
                     }
