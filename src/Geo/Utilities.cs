@@ -220,7 +220,7 @@ namespace CalveVia.Client.Geo
 			housePartList = housePartList.Select((string part) => part).ToList();
 
 			bool result = false;
-			bool anyMath;
+			bool anyMatch;
 
 			foreach (string textPart in textPartList)
 			{
@@ -233,7 +233,7 @@ namespace CalveVia.Client.Geo
 					continue;
 				}
 
-				anyMath = false;
+				anyMatch = false;
 
 				foreach (string houseNamePart in housePartList)
 				{
@@ -241,13 +241,13 @@ namespace CalveVia.Client.Geo
 					{
 						housePartList.Remove(houseNamePart);
 
-						result = anyMath = true;
+						result = anyMatch = true;
 
 						break;
 					}
 				}
 
-				if (!anyMath)
+				if (!anyMatch)
 					value += char.IsDigit(textPart[0]) ? digitPartValue : 0;
 			}
 
