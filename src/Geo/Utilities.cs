@@ -333,8 +333,8 @@ namespace CalveVia.Client.Geo
 			if (isExactHouseNumber && number == null)
 				return null;
 
-			IList<Tuple<int, IHouse>> helperList1 = null;
-			IList<Tuple<double, IHouse>> helperList2 = null;
+			IList<Tuple<int, IHouse>> numberedHouseList = null;
+			IList<Tuple<double, IHouse>> matchedHouseList = null;
 
 			foreach (IHouse house in houseList)
 			{
@@ -364,22 +364,22 @@ namespace CalveVia.Client.Geo
 				}
 
 				if (isAdd)
-					Client.Utilities.AddListItem(ref helperList2, Tuple.Create(value, house));
+					Client.Utilities.AddListItem(ref matchedHouseList, Tuple.Create(value, house));
 
 				if (!isExactHouseNumber)
-					Client.Utilities.AddListItem(ref helperList1, Tuple.Create(houseNumber == null ? int.MaxValue : houseNumber.Value, house));
+					Client.Utilities.AddListItem(ref numberedHouseList, Tuple.Create(houseNumber == null ? int.MaxValue : houseNumber.Value, house));
 			}
 
-			if (helperList2 != null && helperList2.Any())
-				return helperList2.OrderBy((houseTuple) => houseTuple.Item1).Select((houseTuple) => houseTuple.Item2);
+			if (matchedHouseList != null && matchedHouseList.Any())
+				return matchedHouseList.OrderBy((houseTuple) => houseTuple.Item1).Select((houseTuple) => houseTuple.Item2);
 
-			if (isExactHouseNumber || helperList1 == null || !helperList1.Any())
+			if (isExactHouseNumber || numberedHouseList == null || !numberedHouseList.Any())
 				return null;
 
 			if (number == null)
-				return helperList1.Select((houseTuple) => houseTuple.Item2);
+				return numberedHouseList.Select((houseTuple) => houseTuple.Item2);
 
-			var lookup = helperList1.ToLookup((houseTuple) => houseTuple.Item1, (houseTuple) => houseTuple.Item2);
+			var lookup = numberedHouseList.ToLookup((houseTuple) => houseTuple.Item1, (houseTuple) => houseTuple.Item2);
 
 			IList<IGrouping<int, IHouse>> greaterHouseList = null;
 			IList<IGrouping<int, IHouse>> lesserHouseList = null;
