@@ -150,7 +150,7 @@ namespace CalveVia.Client.Geo
 			return value != null && value >= -180 && value <= 180;
 		}
 
-		public static void RemoveAmbigousAddressLines(IList<string> list, string text, bool fromBegin)
+		public static void RemoveAmbiguousAddressLines(IList<string> list, string text, bool fromBegin)
 		{
 			if (string.IsNullOrEmpty(text))
 				return;
@@ -166,7 +166,7 @@ namespace CalveVia.Client.Geo
 			}
 		}
 
-		public static void RemoveAmbigousAddressWords(IList<string> list, string text, bool fromBegin)
+		public static void RemoveAmbiguousAddressWords(IList<string> list, string text, bool fromBegin)
 		{
 			if (string.IsNullOrEmpty(text))
 				return;
