@@ -31,7 +31,7 @@ namespace CalveVia.Client.Geo.GooglePlaces
             //ищем НУЖНЫЙ адрес
             foreach (var addressResult in responseList)
             {
-                AddressSerializable addressSerialixable = null;
+                AddressSerializable addressSerializable = null;
                 //разбираем ответ по составляющим
                 if (ProcessGoogleApiResponse("",
                     addressResult.FormattedAddress,
@@ -39,13 +39,13 @@ namespace CalveVia.Client.Geo.GooglePlaces
                     addressResult.Types== null? (int[])null: addressResult.Types.Select(t => (int)t),
                     false,
                     addressResult.Geometry == null?null:addressResult.Geometry.Location,
-                    ref addressSerialixable,
+                    ref addressSerializable,
                     language)
-                    && addressSerialixable != null)
+                    && addressSerializable != null)
                 {
                     global::CalveVia.Client.Utilities.AddListItem(ref result, new Point
                     {
-                        Place = Place.Create(new AddressHelper(addressSerialixable))
+                        Place = Place.Create(new AddressHelper(addressSerializable))
                     }, false);
                 }
             }
@@ -162,20 +162,20 @@ namespace CalveVia.Client.Geo.GooglePlaces
             if (detailsResult == null)
                 return AsyncResult.CreateError<NativePlaceDetailsResult>(null, App.Current.TranslateEngine.GetString("Unknown error"), "empty object");
 
-            AddressSerializable addressSerialixable = null;
+            AddressSerializable addressSerializable = null;
             if (!ProcessGoogleApiResponse(detailsResult.Name,
                 detailsResult.FormattedAddress,
                 detailsResult.AddressComponents,
                 detailsResult.Types == null ? (int[])null : detailsResult.Types.Select(t => (int)t),
                 true,
                 detailsResult.Geometry == null ? null : detailsResult.Geometry.Location,
-                ref addressSerialixable,
+                ref addressSerializable,
                 language)
-                || addressSerialixable == null)
+                || addressSerializable == null)
                 return AsyncResult.CreateError<NativePlaceDetailsResult>(null, App.Current.TranslateEngine.GetString("Unknown error"), "empty parsing object");
 
             var result = AsyncResult.CreateSuccess<NativePlaceDetailsResult>();
-            result.NativePlace = new AddressHelper(addressSerialixable);
+            result.NativePlace = new AddressHelper(addressSerializable);
 
             return result;
         }
