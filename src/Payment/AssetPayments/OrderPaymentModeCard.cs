@@ -51,7 +51,7 @@ namespace CalveVia.Client.Payment.AssetPayments {
 					if (childKey.Equals("status")) {
 						if (jTokenValue.Value.Type == JTokenType.Object) {
 							try {
-								this.Status = ((JToken)(jTokenValue.Value as JObject)).ToObject<StatusCard>();
+								this.Status = jTokenValue.Value.ToObject<StatusCard>();
 								if (this.Status != null)
 									return true;
 							} catch (Exception) {
