@@ -86,7 +86,7 @@ namespace CalveVia.Client.Payment.AssetPayments
         private async void onWarningDialogPositiveButtonClicked(TaskCompletionSource<AddCardResult> tcs)
         {
             var vm = new ViewModels.Payment.AssetPayments.AddCardViewViewModel();
-            var (Result, CardInfo) = await Views.Utilities.ShowViewForResult<Views.Payment.AssetPayments.AddCardView, ViewModels.Payment.AssetPayments.AddCardViewViewModel, OrderPaymentModeCard>(vm, 200);
+            var (Result, CardInfo) = await Views.Utilities.ShowViewForResult<Views.Payment.AssetPayments.AddCardView, ViewModels.Payment.AssetPayments.AddCardViewViewModel, OrderPaymentModeCard>(vm, Views.Payment.AssetPayments.AddCardView.REQUEST_CODE);
             if (!Result)
             {
                 tcs.TrySetCanceled();
