@@ -27,10 +27,10 @@ namespace ua.com.calvevia.online
                 var resources = context.Resources;
                 var configuration = resources.Configuration;
                 configuration.Locale = locale;
-                if ((int) Build.VERSION.SdkInt >= 17)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.JellyBeanMr1)
                 {
                     configuration.SetLocale(locale);
-                    if ((int)Build.VERSION.SdkInt >= 24)
+                    if (Build.VERSION.SdkInt >= BuildVersionCodes.N)
                     {
                         LocaleList localeList = new LocaleList(locale);
                         LocaleList.Default = localeList;
@@ -47,7 +47,7 @@ namespace ua.com.calvevia.online
 
         public static void UpdateConfiguration(Context context, Configuration configuration = null)
         {
-            if ((int)Build.VERSION.SdkInt >= 17)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.JellyBeanMr1)
                 return;
             if (context == null)
                 return;
