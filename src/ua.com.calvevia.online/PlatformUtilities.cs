@@ -18,9 +18,9 @@ namespace ua.com.calvevia.online
                     return o as T;
                 if(o is Android.Content.ContextWrapper)
                 {
-                    var i = GetObject<T>((o as Android.Content.ContextWrapper).BaseContext, level);
-                    if (i != null)
-                        return i;
+                    var result = GetObject<T>((o as Android.Content.ContextWrapper).BaseContext, level);
+                    if (result != null)
+                        return result;
                 }
             }
             if(level != null)
