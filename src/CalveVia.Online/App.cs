@@ -592,19 +592,19 @@ namespace CalveVia.Online
 
 			public static class Client
 			{
-				private static Task<ClientPlaceListResult> poipularPlacesTask = null;
+				private static Task<ClientPlaceListResult> popularPlacesTask = null;
 
 				public static Task<ClientPlaceListResult> GetPopularPlaces(CancellationToken? token)
 				{
-					if (poipularPlacesTask == null || poipularPlacesTask.IsCompleted && !poipularPlacesTask.Result.IsOk)
-						poipularPlacesTask = App.Current.OrderApi.GetPopularPlaceList(10, token);
+					if (popularPlacesTask == null || popularPlacesTask.IsCompleted && !popularPlacesTask.Result.IsOk)
+						popularPlacesTask = App.Current.OrderApi.GetPopularPlaceList(10, token);
 
-					return poipularPlacesTask;
+					return popularPlacesTask;
 				}
 
 				public static void ClearPopularPlacesTask()
 				{
-					poipularPlacesTask = null;
+					popularPlacesTask = null;
 				}
 
 				public static Task<ClientOrderListResult> GetOrderList(int offset, int limit, bool? isOnlyOpen, CancellationToken? token)

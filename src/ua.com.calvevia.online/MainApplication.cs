@@ -28,8 +28,8 @@ namespace ua.com.calvevia.online
 
 		#region Constructors
 
-		public MainApplication(System.IntPtr handle, Android.Runtime.JniHandleOwnership transer)
-			: base(handle, transer)
+		public MainApplication(System.IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
+			: base(handle, transfer)
 		{
 		}
 

@@ -143,7 +143,7 @@ namespace CalveVia.Online.Geo
             return value >= -180 && value <= 180;
         }
 
-        public static void RemoveAmbigousAddressLines(IList<string> list, string text, bool fromBegin)
+        public static void RemoveAmbiguousAddressLines(IList<string> list, string text, bool fromBegin)
         {
             if (string.IsNullOrEmpty(text))
                 return;
@@ -163,7 +163,7 @@ namespace CalveVia.Online.Geo
         /// Проезд Халтурина
         /// Торгов20
         /// </summary>
-        public static void RemoveAmbigousAddressWords(IList<string> list, string text, bool fromBegin)
+        public static void RemoveAmbiguousAddressWords(IList<string> list, string text, bool fromBegin)
         {
             if (string.IsNullOrEmpty(text))
                 return;
