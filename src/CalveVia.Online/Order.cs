@@ -86,11 +86,11 @@ namespace CalveVia.Online
 
 		public bool CheckStandardCarType(OrderCarType carType)
 		{
-			var s = App.Current.OrderApi?.AvailableCarTypes?.Where(ct => ct.IsStandard)?.FirstOrDefault();
+			var standardCarType = App.Current.OrderApi?.AvailableCarTypes?.Where(ct => ct.IsStandard)?.FirstOrDefault();
 
-			if(s != null && (carType == null || carType.IsStandard || carType.GetHashCode() == s.GetHashCode()))
+			if(standardCarType != null && (carType == null || carType.IsStandard || carType.GetHashCode() == standardCarType.GetHashCode()))
 			{
-				CarType = s;
+				CarType = standardCarType;
 				return false;
 			}
 			else
