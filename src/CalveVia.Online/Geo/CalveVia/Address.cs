@@ -27,7 +27,7 @@ namespace CalveVia.Online.Geo.CalveVia
         public Address(Address source)
             : this((Android.Locations.Address)source)
         {
-            Id = (string)source?.Id;
+            Id = source?.Id;
         }
 
         public Address(Android.Locations.Address source)
@@ -41,7 +41,7 @@ namespace CalveVia.Online.Geo.CalveVia
         {
             base.Set(source);
 
-            Id = (string)source?.Id;
+            Id = source?.Id;
         }
 
         [JsonProperty]
