@@ -150,9 +150,8 @@ namespace CalveVia.Online.Geo
 
             while (list.Any()) {
                 string line = fromBegin ? list.FirstOrDefault() : list.LastOrDefault();
-                string str = line;
 
-                if (!string.IsNullOrEmpty(line) && !text.Equals(str, StringComparison.CurrentCulture))
+                if (!string.IsNullOrEmpty(line) && !text.Equals(line, StringComparison.CurrentCulture))
                     break;
 
                 list.RemoveAt(fromBegin ? 0 : list.Count - 1);
