@@ -8,8 +8,6 @@ using Android.Runtime;
 using Java.Lang;
 using Java.Util;
 
-using Geocoding = Android.Locations.Geocoder;
-using Places = Android.Locations.Address;
 using Newtonsoft.Json;
 
 using Xamarin.Forms.Maps;
