@@ -143,16 +143,15 @@ namespace CalveVia.Online.Geo
             return value >= -180 && value <= 180;
         }
 
-        public static void RemoveAmbigousAddressLines(IList<string> list, string text, bool fromBegin)
+        public static void RemoveAmbiguousAddressLines(IList<string> list, string text, bool fromBegin)
         {
             if (string.IsNullOrEmpty(text))
                 return;
 
             while (list.Any()) {
                 string line = fromBegin ? list.FirstOrDefault() : list.LastOrDefault();
-                string str = line;
 
-                if (!string.IsNullOrEmpty(line) && !text.Equals(str, StringComparison.CurrentCulture))
+                if (!string.IsNullOrEmpty(line) && !text.Equals(line, StringComparison.CurrentCulture))
                     break;
 
                 list.RemoveAt(fromBegin ? 0 : list.Count - 1);
@@ -163,7 +162,7 @@ namespace CalveVia.Online.Geo
         /// Проезд Халтурина
         /// Торгов20
         /// </summary>
-        public static void RemoveAmbigousAddressWords(IList<string> list, string text, bool fromBegin)
+        public static void RemoveAmbiguousAddressWords(IList<string> list, string text, bool fromBegin)
         {
             if (string.IsNullOrEmpty(text))
                 return;
