@@ -229,7 +229,7 @@ namespace CalveVia.Client.Views
 
             dateTimeBackPressed = DateTime.Now;
 
-            ua.com.calvevia.online.ui.Utilities.ShowToast(this, Resources.GetString(2131689698), ToastLength.Short);
+            ua.com.calvevia.online.ui.Utilities.ShowToast(this, Resources.GetString(Resource.String.toast_back_button_pressed), ToastLength.Short);
         }
 
         protected virtual void OnAfterInflate()
@@ -491,7 +491,7 @@ namespace CalveVia.Client.Views
                     return Tuple.Create(false, false);
 
                 Snackbar.Make(layoutDialog, messageDialog, Snackbar.LengthIndefinite)
-                        .SetAction(GetString(2131689631), v =>
+                        .SetAction(GetString(Resource.String.ok), v =>
                         {
                             ActivityCompat.RequestPermissions(this, nonGrantedPermissions.ToArray(), requestCode);
                         })

@@ -26,8 +26,8 @@ namespace CalveVia.Client.Views
 {
 	public static class IWindowExtensions
 	{
-		private const int TAG_TEXTVIEW_AUTOSIZE_TEXTSIZE = 2131165310;
-		private const int TAG_TEXTVIEW_AUTOSIZE_WIDTH = 2131165358;
+		private const int TAG_TEXTVIEW_AUTOSIZE_TEXTSIZE = Resource.Id.tag_textview_autosize_textsize;
+		private const int TAG_TEXTVIEW_AUTOSIZE_WIDTH = Resource.Id.tag_textview_autosize_width;
 
 		public static string GetToolbarTitle(this IWindow @this) => @this.Toolbar?.Title;
 		public static void SetToolbarTitle(this IWindow @this, string value)
@@ -87,13 +87,13 @@ namespace CalveVia.Client.Views
 				toolbar.NavigationIcon = null;
 			else if (textColor != null)
 			{
-				var drawable = ContextCompat.GetDrawable(context, 2131230748);
+				var drawable = ContextCompat.GetDrawable(context, Resource.Drawable.abc_ic_ab_back_material);
 				drawable = DrawableCompat.Wrap(drawable);
 				DrawableCompat.SetTint(drawable, (int)textColor);
 				toolbar.NavigationIcon = drawable;
 			}
 			else
-				toolbar.SetNavigationIcon(2131230748);
+				toolbar.SetNavigationIcon(Resource.Drawable.abc_ic_ab_back_material);
 			return true;
 		}
 

@@ -18,7 +18,7 @@ namespace CalveVia.Client.Views
         ItemAdapter recyclerViewAdapter;
 
         protected override string Tag => TAG;
-        protected override int InflateResourceId => 2131492892;
+        protected override int InflateResourceId => Resource.Layout.dialog_list;
 
         protected override void OnAfterInflate(LayoutInflater inflater, View view)
         {
@@ -57,7 +57,7 @@ namespace CalveVia.Client.Views
             public ItemAdapter(LanguageDialogViewModel viewModel) : base(viewModel.ItemCollection.ToObservableChangeSet(), viewModel, x => x.SelectedItem) { }
 
 
-            protected override int InflateResourceId => 2131492911;
+            protected override int InflateResourceId => Resource.Layout.list_item_language;
 
             protected override RecyclerView.ViewHolder OnCreateViewHolder(View view)
             {

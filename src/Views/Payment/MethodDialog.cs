@@ -12,14 +12,14 @@ namespace CalveVia.Client.Views.Payment
 		public const string TAG = "payment_method_dialog";
 
 		protected override string Tag => TAG;
-		protected override int InflateResourceId => 2131492954;
+		protected override int InflateResourceId => Resource.Layout.payment_method_dialog;
 
 		private MethodFragment fragment;
 
 		protected override void OnAfterInflate(LayoutInflater inflater, View view)
 		{
 			base.OnAfterInflate(inflater, view);
-			fragment = FragmentManager.FindFragmentById(2131296391) as MethodFragment;
+			fragment = FragmentManager.FindFragmentById(Resource.Id.fragment) as MethodFragment;
 			setFragmentViewModel();
 		}
 

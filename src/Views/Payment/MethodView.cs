@@ -21,7 +21,7 @@ namespace CalveVia.Client.Views.Payment
 	{
 		public const int REQUEST_CODE = 5;
 
-		protected override int? InflateResourceId => 2131492955;
+		protected override int? InflateResourceId => Resource.Layout.payment_method_view;
 
 		private MethodFragment fragment;
 		private bool isResultSet;
@@ -29,7 +29,7 @@ namespace CalveVia.Client.Views.Payment
 		protected override void OnAfterInflate()
 		{
 			base.OnAfterInflate();
-			fragment = SupportFragmentManager.FindFragmentById(2131296391) as MethodFragment;
+			fragment = SupportFragmentManager.FindFragmentById(Resource.Id.fragment) as MethodFragment;
 			setFragmentViewModel();
 		}
 		protected override void OnDestroy()

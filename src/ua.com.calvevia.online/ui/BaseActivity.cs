@@ -60,8 +60,8 @@ namespace ua.com.calvevia.online.ui
 
 		private DateTime? dateTimeBackPressed;
 		private const int BACK_BUTTON_EXIT_DOUBLE_PRESS_INTERVAL = 2 * 1000;
-		private const int TAG_TEXTVIEW_AUTOSIZE_TEXTSIZE = 2131165310;
-		private const int TAG_TEXTVIEW_AUTOSIZE_WIDTH = 2131165358;
+		private const int TAG_TEXTVIEW_AUTOSIZE_TEXTSIZE = Resource.Id.tag_textview_autosize_textsize;
+		private const int TAG_TEXTVIEW_AUTOSIZE_WIDTH = Resource.Id.tag_textview_autosize_width;
 
 		private IList<ResultEventHandlerObject> getResultEventHandlerList(int requestCode, bool doInsure)
 		{
