@@ -574,7 +574,7 @@ namespace CalveVia.Client.Views
             LatLngBounds mapRegion;
             if ((mapRegion = ViewModel?.MapRegion) != null && mapRegionIndex > 0)
             {
-                MapView.ProcessMapRegion(mapFragment, map, mapRegion, mapRegionIndex, 15f);
+                MapView.ProcessMapRegion(mapFragment, map, mapRegion, mapRegionIndex, MapView.MAP_DEFAULT_ZOOM);
             }
         }
 
@@ -590,7 +590,7 @@ namespace CalveVia.Client.Views
                 .Subscribe(x =>
                 {
                     mapRegionIndex = x.index;
-                    MapView.ProcessMapRegion(mapFragment, map, x.region, x.index, 15f);
+                    MapView.ProcessMapRegion(mapFragment, map, x.region, x.index, MapView.MAP_DEFAULT_ZOOM);
                 })
                 .DisposeWith(MainDisposable);
 

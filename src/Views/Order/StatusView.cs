@@ -388,7 +388,7 @@ namespace CalveVia.Client.Views.Order
 
             ViewModel.WhenAnyValue(x => x.MapRegion)
                 .Select((region, index) => new { region, index })
-                .Subscribe(x => MapView.ProcessMapRegion(mapFragment, map, x.region, x.index, 15f))
+                .Subscribe(x => MapView.ProcessMapRegion(mapFragment, map, x.region, x.index, MapView.MAP_DEFAULT_ZOOM))
                 .DisposeWith(MainDisposable);
 
             MapView.ProcessMapItemCollections(this, map, ViewModel.MapPinCollection, mapPinCollection, ViewModel.MapLineCollection, mapLineCollection, MainDisposable);
