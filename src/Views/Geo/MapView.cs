@@ -444,12 +444,12 @@ namespace CalveVia.Client.Views.Geo
             if (map == null)
                 return;
 
-            var latDelta = Math.Abs(region.Northeast.Longitude - region.Southwest.Longitude);
-            var lonDelta = Math.Abs(region.Southwest.Latitude - region.Northeast.Latitude);
+            var lonDelta = Math.Abs(region.Northeast.Longitude - region.Southwest.Longitude);
+            var latDelta = Math.Abs(region.Southwest.Latitude - region.Northeast.Latitude);
 
             var degrees = index == 0 ? GetDegreesFromZoom(zoom) : 0;
 
-            if (latDelta <= 0 && lonDelta <= 0 || index == 0 && latDelta * MapCheckFactor < degrees && lonDelta * MapCheckFactor < degrees)
+            if (lonDelta <= 0 && latDelta <= 0 || index == 0 && lonDelta * MapCheckFactor < degrees && latDelta * MapCheckFactor < degrees)
             {
                 var target = region.Center;
 
@@ -464,7 +464,7 @@ namespace CalveVia.Client.Views.Geo
             }
             else
             {
-                var cu = Android.Gms.Maps.CameraUpdateFactory.NewLatLngBounds(region, (int)getMerkerSize(mapFragment.Context));
+                var cu = Android.Gms.Maps.CameraUpdateFactory.NewLatLngBounds(region, (int)getMarkerSize(mapFragment.Context));
 
                 try
                 {
@@ -718,8 +718,8 @@ namespace CalveVia.Client.Views.Geo
                 view.Tag = viewPaddingsMap as Java.Lang.Object;
             }
 
-            var cameraTarget3 = map.CameraPosition.Target;
-            if (cameraTarget != null && (cameraTarget3 == null || !cameraTarget3.Equals(cameraTarget)))
+            var newCameraTarget = map.CameraPosition.Target;
+            if (cameraTarget != null && (newCameraTarget == null || !newCameraTarget.Equals(cameraTarget)))
                 map.MoveCamera(Android.Gms.Maps.CameraUpdateFactory.NewLatLng(cameraTarget));
 
             return true;
@@ -774,7 +774,7 @@ namespace CalveVia.Client.Views.Geo
                 return 0;
         }
 
-        private static float getMerkerSize(Context context = null)
+        private static float getMarkerSize(Context context = null)
         {
             context = context.GetContext();
 
@@ -786,7 +786,7 @@ namespace CalveVia.Client.Views.Geo
 
         public static Bitmap GetPointBitmap(Context context, int index, Android.Graphics.Color? backgroundColor, Android.Graphics.Color? fontColor)
         {
-            var dimensionPixelSize = getMerkerSize(context);
+            var dimensionPixelSize = getMarkerSize(context);
             var bitmap = Bitmap.CreateBitmap((int)dimensionPixelSize, (int)dimensionPixelSize, Bitmap.Config.Argb8888);
 
             var canvas = new Canvas(bitmap);
