@@ -416,7 +416,7 @@ namespace CalveVia.Client.Views.Geo
             Observable.FromEventPattern<EventHandler<Android.Gms.Maps.GoogleMap.CameraMoveStartedEventArgs>, Android.Gms.Maps.GoogleMap.CameraMoveStartedEventArgs>(
                 handler => map.CameraMoveStarted += handler,
                 handler => map.CameraMoveStarted -= handler)
-            .Select(args => ((Android.Gms.Maps.GoogleMap.CameraMoveStartedEventArgs)args.EventArgs).Reason switch
+            .Select(args => args.EventArgs.Reason switch
             {
                 Android.Gms.Maps.GoogleMap.OnCameraMoveStartedListener.ReasonGesture => MoveReason.User,
                 Android.Gms.Maps.GoogleMap.OnCameraMoveStartedListener.ReasonApiAnimation => MoveReason.UserControl,

@@ -127,7 +127,7 @@ namespace CalveVia.Client.Views.Order
                     if ((layoutStatus = scrollView.FindViewById(Resource.Id.layoutStatus)) != null)
                     {
                         textViewStatusLabel = layoutStatus.FindViewById(Android.Resource.Id.Text1);
-                        if ((iconStatus = layoutStatus.FindViewById<PointTextView>(Android.Resource.Id.Icon)) != null) (iconStatus as PointTextView).HasTextColorStroke = false;
+                        if ((iconStatus = layoutStatus.FindViewById<PointTextView>(Android.Resource.Id.Icon)) != null) iconStatus.HasTextColorStroke = false;
                         textViewStatus = layoutStatus.FindViewById<TextView>(Android.Resource.Id.Text2);
                     }
                     if ((layoutCost = scrollView.FindViewById(Resource.Id.layoutCost)) != null)
@@ -245,7 +245,7 @@ namespace CalveVia.Client.Views.Order
             this.OneWayBind(ViewModel, x => x.IsStatusIconVisible, x => x.iconStatus.Visibility, null, BooleanToViewStatesTypeConverter.Default)
                 .DisposeWith(disposables);
             ViewModel.WhenAnyValue(x => x.StatusColor)
-                .Subscribe(x => (iconStatus as View).SetBackgroundColor((global::Android.Graphics.Color)x))
+                .Subscribe(x => iconStatus.SetBackgroundColor((global::Android.Graphics.Color)x))
                 .DisposeWith(disposables);
 
             ViewModel.WhenAnyValue(x => x.PaymentMethod.Text)
