@@ -219,8 +219,7 @@ namespace CalveVia.Client.Views
 
             if (dateTimeBackPressed != null)
             {
-                var dateTimeBackPressedLocal = dateTimeBackPressed.Value;
-                if ((DateTime.Now - dateTimeBackPressedLocal).TotalMilliseconds <= BACK_BUTTON_EXIT_DOUBLE_PRESS_INTERVAL)
+                if ((DateTime.Now - dateTimeBackPressed.Value).TotalMilliseconds <= BACK_BUTTON_EXIT_DOUBLE_PRESS_INTERVAL)
                 {
                     App.Current.AppUtilities.Exit(this);
                     return;
@@ -506,9 +505,7 @@ namespace CalveVia.Client.Views
                 ActivityCompat.RequestPermissions(this, nonGrantedPermissions.ToArray(), requestCode);
             }
 
-            var result = await taskPermissionsResult;
-
-            return result;
+            return await taskPermissionsResult;
         }
 
         // the rationale dismissed without its action: the permissions are not granted

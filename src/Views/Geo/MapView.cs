@@ -645,7 +645,7 @@ namespace CalveVia.Client.Views.Geo
 
             try
             {
-                var style = map.SetMapStyle(Android.Gms.Maps.Model.MapStyleOptions.LoadRawResourceStyle(activity, Resource.Raw.MapStyle));
+                map.SetMapStyle(Android.Gms.Maps.Model.MapStyleOptions.LoadRawResourceStyle(activity, Resource.Raw.MapStyle));
             }
             catch
             {

@@ -123,8 +123,7 @@ namespace CalveVia.Client.Views.Order.List
 
             protected override RecyclerView.ViewHolder OnCreateViewHolder(View view)
             {
-                var viewHolder = new ItemViewHolder(this, view);
-                return viewHolder;
+                return new ItemViewHolder(this, view);
             }
             
             private const int VIEW_TYPE_PROGRESS = 1;
@@ -136,8 +135,7 @@ namespace CalveVia.Client.Views.Order.List
                 {
                     var view = LayoutInflater.From(parent.Context.GetContext())
                         .Inflate(Resource.Layout.order_list_horizontal_progress, parent, false);
-                    var viewHolder = new ProgressViewHolder(this, view);
-                    return viewHolder;
+                    return new ProgressViewHolder(this, view);
                 }
 
                 return base.OnCreateViewHolder(parent, viewType);
