@@ -285,19 +285,19 @@ namespace CalveVia.Client.Views
 			if (isGPS.HasValue)
 			{
 				FusedLocationProviderClient client = this.getLocationClient();
-				_LocationCallback loactionListener = null;
+				_LocationCallback locationListener = null;
 				if (isGPS.Value)
 				{
-					loactionListener = this.locationListenerGPS;
+					locationListener = this.locationListenerGPS;
 					this.locationListenerGPS = null;
 				}
 				else
 				{
-					loactionListener = this.locationListenerNetwork;
+					locationListener = this.locationListenerNetwork;
 					this.locationListenerNetwork = null;
 				}
-				if (loactionListener != null)
-					await client.RemoveLocationUpdatesAsync(loactionListener);
+				if (locationListener != null)
+					await client.RemoveLocationUpdatesAsync(locationListener);
 			}
 			else
 			{

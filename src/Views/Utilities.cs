@@ -48,13 +48,13 @@ namespace CalveVia.Client.Views
 			var result = await activity.StartActivityForResultAsync(intent, requestCode);
 			if (result.Item1 == Result.Ok)
 			{
-				TResult customers = default;
+				TResult viewResult = default;
 				if (result.Item2 != null && result.Item2.HasExtra("result"))
 				{
 					var json = result.Item2.GetStringExtra("result");
-					customers = JsonConvert.DeserializeObject<TResult>(json);
+					viewResult = JsonConvert.DeserializeObject<TResult>(json);
 				}
-				return (true, customers);
+				return (true, viewResult);
 			}
 			return (false, default);
 		}
