@@ -26,14 +26,14 @@ namespace ua.com.calvevia.online.ui
         /// OrderParameterLayout constructor.
         /// </summary>
         /// <param name="context">Context.</param>
-        public OrderParameterLayout(Context context) : base(context) { __init_(null); }
+        public OrderParameterLayout(Context context) : base(context) { _init(null); }
 
         /// <summary>
         /// OrderParameterLayout constructor.
         /// </summary>
         /// <param name="context">Context.</param>
         /// <param name="attrs">AttributeSet.</param>
-        public OrderParameterLayout(Context context, IAttributeSet attrs) : base(context, attrs) { __init_(attrs); }
+        public OrderParameterLayout(Context context, IAttributeSet attrs) : base(context, attrs) { _init(attrs); }
 
         /// <summary>
         /// OrderParameterLayout constructor.
@@ -41,7 +41,7 @@ namespace ua.com.calvevia.online.ui
         /// <param name="context">Context.</param>
         /// <param name="attrs">AttributeSet.</param>
         /// <param name="defStyleAttr">DefStyleAttr.</param>
-        public OrderParameterLayout(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { __init_(attrs); }
+        public OrderParameterLayout(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) { _init(attrs); }
 
         /// <summary>
         /// OrderParameterLayout constructor.
@@ -50,7 +50,7 @@ namespace ua.com.calvevia.online.ui
         /// <param name="attrs">AttributeSet.</param>
         /// <param name="defStyleAttr">DefStyleAttr.</param>
         /// <param name="defStyleRes">DefStyleRes.</param>
-        public OrderParameterLayout(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes) { __init_(attrs); }
+        public OrderParameterLayout(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes) { _init(attrs); }
 
         /// <summary>
         /// OrderParameterLayout constructor.
@@ -59,7 +59,7 @@ namespace ua.com.calvevia.online.ui
         /// <param name="transfer">Transfer.</param>
         protected OrderParameterLayout(IntPtr javaReference, Android.Runtime.JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
-        private void __init_(IAttributeSet attrs) {
+        private void _init(IAttributeSet attrs) {
             Orientation = Orientation.Horizontal;
 
             if (attrs != null)
