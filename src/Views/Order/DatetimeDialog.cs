@@ -276,8 +276,8 @@ namespace CalveVia.Client.Views.Order {
       return false;
     }
 
-    public void RegisterOnDateChangedListener(Com.Wdullaer.Materialdatetimepicker.Date.DatePickerDialog.IOnDateChangedListener p0) { }
-    public void UnregisterOnDateChangedListener(Com.Wdullaer.Materialdatetimepicker.Date.DatePickerDialog.IOnDateChangedListener p0) { }
+    public void RegisterOnDateChangedListener(Com.Wdullaer.Materialdatetimepicker.Date.DatePickerDialog.IOnDateChangedListener listener) { }
+    public void UnregisterOnDateChangedListener(Com.Wdullaer.Materialdatetimepicker.Date.DatePickerDialog.IOnDateChangedListener listener) { }
 
     public void TryVibrate() {
     }
@@ -301,7 +301,7 @@ namespace CalveVia.Client.Views.Order {
       return Android.Text.Format.DateFormat.Is24HourFormat((timePicker?.Context).GetContext());
     }
 
-    public bool IsOutOfRange(Com.Wdullaer.Materialdatetimepicker.Time.Timepoint p0, int p1) {
+    public bool IsOutOfRange(Com.Wdullaer.Materialdatetimepicker.Time.Timepoint current, int index) {
       return false;
     }
 
