@@ -45,10 +45,10 @@ namespace ua.com.calvevia.online.ui
 
 			public override bool Equals(object obj)
 			{
-				var v = obj as ResultEventHandlerObject;
+				var other = obj as ResultEventHandlerObject;
 				if (obj == null)
 					return base.Equals(obj);
-				return (Handler == v.Handler) && (Data == v.Data);
+				return (Handler == other.Handler) && (Data == other.Data);
 			}
 
 			public override int GetHashCode() { return base.GetHashCode(); }
@@ -72,18 +72,18 @@ namespace ua.com.calvevia.online.ui
 				else
 					return null;
 			}
-			IList<ResultEventHandlerObject> v;
-			if (!resultEventMap.TryGetValue(requestCode, out v))
+			IList<ResultEventHandlerObject> list;
+			if (!resultEventMap.TryGetValue(requestCode, out list))
 			{
 				if (doInsure)
 				{
 					resultEventMap.Add(requestCode, new List<ResultEventHandlerObject>());
-					v = resultEventMap[requestCode];
+					list = resultEventMap[requestCode];
 				}
 				else
 					return null;
 			}
-			return v;
+			return list;
 		}
 
 		public void AddResultEventHandler(int requestCode, ResultEventHandler eventHandler, object eventHandlerData)
@@ -98,13 +98,13 @@ namespace ua.com.calvevia.online.ui
 
 		private void RaiseResultEventHandler(int requestCode, [GeneratedEnum] Result resultCode, Intent data)
 		{
-			var v = getResultEventHandlerList(requestCode, false);
-			if (v == null)
+			var list = getResultEventHandlerList(requestCode, false);
+			if (list == null)
 				return;
-			var v1 = new List<ResultEventHandlerObject>();
-			v1.AddRange(v);
-			foreach (var v2 in v1)
-				v2.Handler?.Invoke(this, v2.Data, resultCode, data);
+			var listCopy = new List<ResultEventHandlerObject>();
+			listCopy.AddRange(list);
+			foreach (var item in listCopy)
+				item.Handler?.Invoke(this, item.Data, resultCode, data);
 		}
 
 		protected override void OnCreate(Bundle bundle)
@@ -291,8 +291,8 @@ namespace ua.com.calvevia.online.ui
 			{
 				if (textView.Context is BaseActivity activity && (activity.toolbarDefaultTextColor == null))
 					activity.toolbarDefaultTextColor = new Color(textView.CurrentTextColor);
-				var b = setTextViewAutoSize(toolbar, textView, true);
-				if (b && Build.VERSION.SdkInt < BuildVersionCodes.O)
+				var isAutoSizeSet = setTextViewAutoSize(toolbar, textView, true);
+				if (isAutoSizeSet && Build.VERSION.SdkInt < BuildVersionCodes.O)
 				{
 					updateTextViewTextSize(toolbar, textView);
 					if (textView.ViewTreeObserver != null)
