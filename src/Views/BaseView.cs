@@ -219,8 +219,7 @@ namespace CalveVia.Client.Views
 
             if (dateTimeBackPressed != null)
             {
-                var dateTimeBackPressedLocal = dateTimeBackPressed.Value;
-                if ((DateTime.Now - dateTimeBackPressedLocal).TotalMilliseconds <= BACK_BUTTON_EXIT_DOUBLE_PRESS_INTERVAL)
+                if ((DateTime.Now - dateTimeBackPressed.Value).TotalMilliseconds <= BACK_BUTTON_EXIT_DOUBLE_PRESS_INTERVAL)
                 {
                     App.Current.AppUtilities.Exit(this);
                     return;
@@ -229,7 +228,7 @@ namespace CalveVia.Client.Views
 
             dateTimeBackPressed = DateTime.Now;
 
-            ua.com.calvevia.online.ui.Utilities.ShowToast(this, Resources.GetString(2131689698), ToastLength.Short);
+            ua.com.calvevia.online.ui.Utilities.ShowToast(this, Resources.GetString(Resource.String.toast_back_button_pressed), ToastLength.Short);
         }
 
         protected virtual void OnAfterInflate()
@@ -491,7 +490,7 @@ namespace CalveVia.Client.Views
                     return Tuple.Create(false, false);
 
                 Snackbar.Make(layoutDialog, messageDialog, Snackbar.LengthIndefinite)
-                        .SetAction(GetString(2131689631), v =>
+                        .SetAction(GetString(Resource.String.ok), v =>
                         {
                             ActivityCompat.RequestPermissions(this, nonGrantedPermissions.ToArray(), requestCode);
                         })
@@ -506,9 +505,7 @@ namespace CalveVia.Client.Views
                 ActivityCompat.RequestPermissions(this, nonGrantedPermissions.ToArray(), requestCode);
             }
 
-            var result = await taskPermissionsResult;
-
-            return result;
+            return await taskPermissionsResult;
         }
 
         // the rationale dismissed without its action: the permissions are not granted
