@@ -188,11 +188,11 @@ namespace CalveVia.Client.ViewModels
             set => this.RaiseAndSetIfChanged(ref _isLayoutModalOrderDataTextRouteEmptyVisible, value);
         }
 
-        bool _isLayoutModalOrderDataIsListVisible;
+        bool _isLayoutModalOrderDataListVisible;
         public bool IsLayoutModalOrderDataListVisible
         {
-            get => _isLayoutModalOrderDataIsListVisible;
-            set => this.RaiseAndSetIfChanged(ref _isLayoutModalOrderDataIsListVisible, value);
+            get => _isLayoutModalOrderDataListVisible;
+            set => this.RaiseAndSetIfChanged(ref _isLayoutModalOrderDataListVisible, value);
         }
 
         readonly ObservableAsPropertyHelper<bool> _isLayoutModalOrderDataCarTypeImageVisible;
@@ -216,11 +216,11 @@ namespace CalveVia.Client.ViewModels
             set => this.RaiseAndSetIfChanged(ref isLayoutModalProgressBarVisible, value);
         }
 
-        bool isLayoutModalProgressBaCarSearchContainerrVisible;
+        bool isLayoutModalProgressBarCarSearchContainerVisible;
         public bool IsLayoutModalProgressBarCarSearchContainerVisible
         {
-            get => isLayoutModalProgressBaCarSearchContainerrVisible;
-            set => this.RaiseAndSetIfChanged(ref isLayoutModalProgressBaCarSearchContainerrVisible, value);
+            get => isLayoutModalProgressBarCarSearchContainerVisible;
+            set => this.RaiseAndSetIfChanged(ref isLayoutModalProgressBarCarSearchContainerVisible, value);
         }
 
         float _layoutModalProgressCarSearchSweepAngle;
@@ -357,7 +357,7 @@ namespace CalveVia.Client.ViewModels
             MapMoveBeginCommand = ReactiveCommand.Create<MoveReason>(reason => onMapMoveBegin(reason));
             MapMoveEndCommand = ReactiveCommand.Create<(ILocationPosition Location, MoveReason? Reason)>(x => onMapMoveEnd(x.Location, x.Reason));
 
-            ButtonAddPointClickedCommand = ReactiveCommand.Create(() => onButtoAddPointClickedCommand());
+            ButtonAddPointClickedCommand = ReactiveCommand.Create(() => onButtonAddPointClickedCommand());
             ButtonCreateClickedCommand = ReactiveCommand.Create(() => onButtonCreateClickedCommand());
             ButtonClearClickedCommand = ReactiveCommand.Create(() => onButtonClearClickedCommand());
             ButtonOptionsClickedCommand = ReactiveCommand.Create(() => onButtonOptionsClickedCommand());
@@ -555,7 +555,7 @@ namespace CalveVia.Client.ViewModels
             }
         }
 
-        async void onButtoAddPointClickedCommand()
+        async void onButtonAddPointClickedCommand()
         {
             var countNotNull = _pointItemCollection.Count(point => point != null);
             var viewModel = new PointViewViewModel
@@ -897,7 +897,7 @@ namespace CalveVia.Client.ViewModels
             this._order.IsViaCity = true;
             if (doUpdatePointControls)
             {
-                updatePointControls(doNotifyListViewPointsApadter: true);
+                updatePointControls(doNotifyListViewPointsAdapter: true);
             }
         }
 
@@ -936,7 +936,7 @@ namespace CalveVia.Client.ViewModels
                 CarType.Model = _order.CarType;
             }
 
-            updatePointControls(doNotifyListViewPointsApadter: true);
+            updatePointControls(doNotifyListViewPointsAdapter: true);
             if(doStartNewOrder && !isCanceled)
             {
                 startNewOrder();
@@ -1472,7 +1472,7 @@ namespace CalveVia.Client.ViewModels
                         this._pointItemCollection.RemoveAt(index);
                     }
 
-                    updatePointControls(doNotifyListViewPointsApadter: true);
+                    updatePointControls(doNotifyListViewPointsAdapter: true);
                     {
                         index = 0;
                         foreach (var item in this._pointItemCollection)
@@ -1502,7 +1502,7 @@ namespace CalveVia.Client.ViewModels
                         _pointItemCollection[fromPosition] = createPointViewModel(toViewModel.Model, fromPosition);
                         _pointItemCollection[toPosition] = createPointViewModel(fromViewModel.Model, toPosition);
 
-                        updatePointControls(doNotifyListViewPointsApadter: true);
+                        updatePointControls(doNotifyListViewPointsAdapter: true);
                     }
                 }
             }
@@ -1622,12 +1622,12 @@ namespace CalveVia.Client.ViewModels
             IsLayoutModalButtonCancelVisible = !isNewOrder;
         }
 
-        private void updatePointControls(Boolean doNotifyListViewPointsApadter = false)
+        private void updatePointControls(Boolean doNotifyListViewPointsAdapter = false)
         {
             var isValid = _order.IsRouteValid;
             isValid &= this._pointItemCollection.Count > 1;
 
-            if (doNotifyListViewPointsApadter)
+            if (doNotifyListViewPointsAdapter)
             {
                 updatePointPositions();
             }
