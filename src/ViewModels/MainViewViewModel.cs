@@ -316,9 +316,9 @@ namespace CalveVia.Client.ViewModels
             PaymentMethod = new MethodViewModel(_order.Payment, null, false);
 
             CarType = new CarTypeViewModel(_order.CarType);
-            var _isCarTypeImageResourceDefault = this.WhenAnyValue(x => x.CarType.IsImageResourceDefault);
-            _isLayoutModalOrderDataCarTypeImageVisible = _isCarTypeImageResourceDefault.Select(x => !x).ToProperty(this, x => x.IsLayoutModalOrderDataCarTypeImageVisible);
-            _isLayoutModalOrderDataCarTypeTextVisible = _isCarTypeImageResourceDefault.ToProperty(this, x => x.IsLayoutModalOrderDataCarTypeTextVisible);
+            var isCarTypeImageResourceDefault = this.WhenAnyValue(x => x.CarType.IsImageResourceDefault);
+            _isLayoutModalOrderDataCarTypeImageVisible = isCarTypeImageResourceDefault.Select(x => !x).ToProperty(this, x => x.IsLayoutModalOrderDataCarTypeImageVisible);
+            _isLayoutModalOrderDataCarTypeTextVisible = isCarTypeImageResourceDefault.ToProperty(this, x => x.IsLayoutModalOrderDataCarTypeTextVisible);
 
             var orderParameterList = _order?.ParameterSet;
             _parameterItemCollection = new ParameterViewModelCollection(orderParameterList);
@@ -1381,9 +1381,9 @@ namespace CalveVia.Client.ViewModels
             calculateGuid = Guid.Empty;
         }
 
-        void updateCostText(double? _cost)
+        void updateCostText(double? cost)
         {
-            CostText = _cost.HasValue ? Utilities.DoubleToString(_cost.Value, decimalPlaces: App.Current.Configuration.Cost_DecimalPlaces) : "—";
+            CostText = cost.HasValue ? Utilities.DoubleToString(cost.Value, decimalPlaces: App.Current.Configuration.Cost_DecimalPlaces) : "—";
         }
 
         void onPointListItemSelected(PointViewModel viewModel)

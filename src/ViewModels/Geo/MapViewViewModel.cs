@@ -197,7 +197,7 @@ namespace CalveVia.Client.ViewModels.Geo
             set { this.RaiseAndSetIfChanged(ref this._isNewOrder, value); }
         }
 
-        private bool mIsPointValid;
+        private bool isPointValid;
 
         public MapViewViewModel()
             : base()
@@ -239,25 +239,25 @@ namespace CalveVia.Client.ViewModels.Geo
                 .WhenAnyValue(x => x.IsNewOrder, x => x.Point, x => x.PointIndex, (isNewOrder, point, pointIndex) => new { IsNewOrder = isNewOrder, Point = point, PointIndex = pointIndex })
                 .Subscribe(x =>
                 {
-                    this.mIsPointValid = !x.IsNewOrder && x.Point != null && x.Point.IsValid;
+                    this.isPointValid = !x.IsNewOrder && x.Point != null && x.Point.IsValid;
                     if (x.PointIndex == 0)
                     {
                         this.IsLayoutSectionVisible = true;
-                        this.SectionText = mIsPointValid ? x.Point.Section : "";
+                        this.SectionText = isPointValid ? x.Point.Section : "";
                     }
                     else
                     {
                         this.IsLayoutSectionVisible = false;
                     }
 
-                    if (mIsPointValid)
+                    if (isPointValid)
                     {
                         this.PrimaryText = x.Point.GetPrimaryText();
                         this.SecondaryText = x.Point.GetSecondaryText();
                     }
 
                     _mapCenter = null;
-                    if (mIsPointValid && (x.Point.Location != null) && x.Point.Location.IsValid)
+                    if (isPointValid && (x.Point.Location != null) && x.Point.Location.IsValid)
                     {
                         _mapCenter = x.Point.Location;
                     }
@@ -302,7 +302,7 @@ namespace CalveVia.Client.ViewModels.Geo
         private bool wasStarted = false;
         private void onStarted()
         {
-            this._startLocationUpdates.OnNext(!this.hasMapMoved && !this.mIsPointValid);
+            this._startLocationUpdates.OnNext(!this.hasMapMoved && !this.isPointValid);
 
             if (this.wasStarted)
             {
@@ -313,11 +313,11 @@ namespace CalveVia.Client.ViewModels.Geo
             Task<AsyncResult> currentPointTask = null;
             IList<Task<AsyncResult>> taskList = null;
             MapViewViewModel.UpdatePointPositions(this._point, ref currentPointTask, ref taskList);
-            if (mIsPointValid && currentPointTask == null)
+            if (isPointValid && currentPointTask == null)
             {
-                mIsPointValid = ((this._point.Location != null) && this._point.Location.IsValid);
+                isPointValid = ((this._point.Location != null) && this._point.Location.IsValid);
             }
-            this.IsButtonConfirmVisible = mIsPointValid;
+            this.IsButtonConfirmVisible = isPointValid;
 
             this.updatePointTaskList(currentPointTask, taskList);
 
@@ -389,9 +389,9 @@ namespace CalveVia.Client.ViewModels.Geo
 
         private void onCurrentPointPositionUpdated(AsyncResult result)
         {
-            if ((result == null && mIsPointValid) || ((result != null) && result.IsOk))
+            if ((result == null && isPointValid) || ((result != null) && result.IsOk))
             {
-                if (mIsPointValid)
+                if (isPointValid)
                 {
                     if (!this.hasMapMoved)
                     {
@@ -400,9 +400,9 @@ namespace CalveVia.Client.ViewModels.Geo
                     }
                 }
             }
-            else if (mIsPointValid)
+            else if (isPointValid)
             {
-                this.mIsPointValid = false;
+                this.isPointValid = false;
                 // Инициируем событие MapMoveEnd для текущей позиции
                 this.IsButtonConfirmVisible = false;
                 this.onMapMoveEnd(null, null);
@@ -573,7 +573,7 @@ namespace CalveVia.Client.ViewModels.Geo
             {
                 this.hasMapMovedFromCode = false;
             }
-            if (this.mIsPointValid && !this.hasMapMoved)
+            if (this.isPointValid && !this.hasMapMoved)
             {
                 return;
             }
@@ -707,7 +707,7 @@ namespace CalveVia.Client.ViewModels.Geo
             this.PrimaryText = this._point.GetPrimaryText();
             this.SecondaryText = this._point.GetSecondaryText();
             
-            this.IsButtonConfirmVisible = this.mIsPointValid || (this._point.IsValid && this._point.Location != null && this._point.Location.IsValid && this.mapLatestLocation != null);
+            this.IsButtonConfirmVisible = this.isPointValid || (this._point.IsValid && this._point.Location != null && this._point.Location.IsValid && this.mapLatestLocation != null);
         }
 
         private bool isLastLocationProcessed = false;
@@ -725,7 +725,7 @@ namespace CalveVia.Client.ViewModels.Geo
                 return;
             }
             this.isLastLocationProcessed = true;
-            if (!this.mIsPointValid)
+            if (!this.isPointValid)
             {
                 if (location != null)
                 {
@@ -766,7 +766,7 @@ namespace CalveVia.Client.ViewModels.Geo
             {
                 if (!this.hasMapMoved)
                 {
-                    if (!this.mIsPointValid)
+                    if (!this.isPointValid)
                     {
                         if (isGPS || !this.isGPSLocationProcessed)
                         {
