@@ -74,8 +74,8 @@ namespace CalveVia.Client.ViewModels.Order
         public bool IsPointListVisible { get { return _isPointListVisible.Value; } }
         private readonly ObservableAsPropertyHelper<bool> _isPointListVisible;
 
-        public ReadOnlyObservableCollection<PointViewModel> PointItemCollection { get { return _pointItemCollectionOASP.Value; } }
-        private readonly ObservableAsPropertyHelper<ReadOnlyObservableCollection<PointViewModel>> _pointItemCollectionOASP;
+        public ReadOnlyObservableCollection<PointViewModel> PointItemCollection { get { return _shownPointItemCollection.Value; } }
+        private readonly ObservableAsPropertyHelper<ReadOnlyObservableCollection<PointViewModel>> _shownPointItemCollection;
         private readonly PointViewModelCollection _pointItemCollection;
 
         public bool IsLayoutDatetimeVisible { get { return _isLayoutDatetimeVisible.Value; } }
@@ -213,7 +213,7 @@ namespace CalveVia.Client.ViewModels.Order
             IObservable<bool> isHistoryO = this.WhenAnyValue(x => x.IsHistory);
             _isLayoutStatusVisible = isHistoryO.ToProperty(this, x => x.IsLayoutStatusVisible);
 
-            IObservable<(string StatusText, Common.Color StatusColor)> o =
+            IObservable<(string StatusText, Common.Color StatusColor)> statusObservable =
 				this.WhenAnyValue(x => x.IsHistory, x => x.StatusResult, (isHistory, statusResult) => (isHistory, statusResult)).Select(
 					(x) =>
 					{
@@ -228,8 +228,8 @@ namespace CalveVia.Client.ViewModels.Order
 							return (null, null);
 					});
 
-			_statusText = o.Select(x => x.StatusText).ToProperty(this, x => x.StatusText);
-			_statusColorNullable = o.Select(x => x.StatusColor).ToProperty(this, x => x.StatusColorNullable);
+			_statusText = statusObservable.Select(x => x.StatusText).ToProperty(this, x => x.StatusText);
+			_statusColorNullable = statusObservable.Select(x => x.StatusColor).ToProperty(this, x => x.StatusColorNullable);
 
             IObservable<bool> isDropUpO = this.WhenAnyValue(x => x.IsDropUp);
             _isDropDown = isDropUpO.Select(x => !x).ToProperty(this, x => x.IsDropDown);
@@ -251,7 +251,7 @@ namespace CalveVia.Client.ViewModels.Order
 
 
 			_pointItemCollection = new PointViewModelCollection(_order, PointViewModelTypeEnum.OrderList);
-			_pointItemCollectionOASP =
+			_shownPointItemCollection =
                 this.WhenAnyValue(x => x.IsDropDown).
                 Select((isDropDown) => { return new ReadOnlyObservableCollection<PointViewModel>(!isDropDown && _pointItemCollection.Any() ? new ObservableCollection<PointViewModel>(_pointItemCollection.Take(1)) : _pointItemCollection); }).
                 ToProperty(this, x => x.PointItemCollection);
@@ -694,9 +694,9 @@ namespace CalveVia.Client.ViewModels.Order
 
                 if ((pivotPosition != null) && pivotPosition.IsValid)
 				{
-					Location l1 = new Location(pivotPosition);
-					Location l2 = new Location() { Latitude = location.Latitude, Longitude = location.Longitude };
-					location.Bearing = l1.BearingTo(l2);
+					Location pivotLocation = new Location(pivotPosition);
+					Location driverLocation = new Location() { Latitude = location.Latitude, Longitude = location.Longitude };
+					location.Bearing = pivotLocation.BearingTo(driverLocation);
 				}
             }
 
