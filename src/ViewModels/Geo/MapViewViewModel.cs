@@ -223,13 +223,13 @@ namespace CalveVia.Client.ViewModels.Geo
                 .WhenAnyValue(x => x.PointIndex)
                 .Select(x =>
                 {
-                    Color foregroundColor = null, backgroundColor = null;
-                    PointViewViewModel.GetPointColors(x, true, ref foregroundColor, ref backgroundColor);
-                    if (foregroundColor == null)
+                    Color backgroundColor = null, foregroundColor = null;
+                    PointViewViewModel.GetPointColors(x, true, ref backgroundColor, ref foregroundColor);
+                    if (backgroundColor == null)
                     {
                         return null;
                     }
-                    return App.Current?.AppUtilities?.GetOrderPointMarkerImage(x, foregroundColor, backgroundColor);
+                    return App.Current?.AppUtilities?.GetOrderPointMarkerImage(x, backgroundColor, foregroundColor);
                 })
                 .ToProperty(this, x => x.MarkerImage, out this._markerImage, initialValue: null);
 
@@ -804,8 +804,8 @@ namespace CalveVia.Client.ViewModels.Geo
 
             // Устанавливаем GUID, связанный с данными о текущих точках
             var guid = System.Guid.NewGuid();
-            var flag = getCurrentGuidFunction != null && setCurrentGuidFunction != null;
-            if (flag)
+            var hasGuidFunctions = getCurrentGuidFunction != null && setCurrentGuidFunction != null;
+            if (hasGuidFunctions)
             {
                 setCurrentGuidFunction(guid);
             }
@@ -830,7 +830,7 @@ namespace CalveVia.Client.ViewModels.Geo
                 }
 
                 // Создаём линии маршрута
-                if ((lineCollection != null) && flag && (lastPoint != null) && (lastPoint.Location != null) && lastPoint.Location.IsValid && (point.Location != null) && point.Location.IsValid)
+                if ((lineCollection != null) && hasGuidFunctions && (lastPoint != null) && (lastPoint.Location != null) && lastPoint.Location.IsValid && (point.Location != null) && point.Location.IsValid)
                 {
                     var task = MapViewViewModel.getOrderPointRoute(lastPoint, point);
                     if (task.IsCompleted)
