@@ -318,16 +318,16 @@ namespace CalveVia.Client.ViewModels.Geo
 
             if(pointList != null)
             {
-                foreach (Point p1 in pointList)
+                foreach (Point suggestion in pointList)
                 {
-                    Point p2 = new Point();
+                    Point point = new Point();
 
-                    p2.Place = p1.Place;
+                    point.Place = suggestion.Place;
 
-                    p2.BuildingPlace = p1.BuildingPlace;
+                    point.BuildingPlace = suggestion.BuildingPlace;
 
 
-                    Utilities.AddListItem(ref itemList, p2, false);
+                    Utilities.AddListItem(ref itemList, point, false);
                 }
             }
 
@@ -362,16 +362,16 @@ namespace CalveVia.Client.ViewModels.Geo
         {
             MapViewViewModel model = new MapViewViewModel() { Point = _point, PointIndex = _pointIndex, IsEmpty = IsEmpty };
 
-            var (isClosed, result) = await Views.Utilities.ShowViewForResult<MapView, MapViewViewModel, PointViewResult>(model, 2, (App.Current as App).FindAcitivity(this));
+            var (isSuccess, result) = await Views.Utilities.ShowViewForResult<MapView, MapViewViewModel, PointViewResult>(model, 2, (App.Current as App).FindAcitivity(this));
 
-            if (isClosed)
+            if (isSuccess)
             {
-                _result.OnNext((isClosed, result));
+                _result.OnNext((isSuccess, result));
                 SendClose();
             }
             else if ((result != null) && result.IsFallthrough)
             {
-                _result.OnNext((isClosed, result));
+                _result.OnNext((isSuccess, result));
                 SendClose();
             }
         }
