@@ -92,10 +92,10 @@ namespace CalveVia.Client.ViewModels
 
         public override bool Equals(object obj)
         {
-            var This = obj as ContactViewModel;
+            var viewModel = obj as ContactViewModel;
 
-            return (This != null)
-                ? Equals(This.Model)
+            return (viewModel != null)
+                ? Equals(viewModel.Model)
                 : (obj is Contact)
                     ? ((Model != null) && Model.Equals((Contact)obj))
                     : base.Equals(obj);

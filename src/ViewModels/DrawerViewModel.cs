@@ -311,13 +311,13 @@ namespace CalveVia.Client.ViewModels
             var selectedLanguageCode = viewModel?.SelectedItem?.Model;
 
             var view = new LanguageDialog(viewModel);
-            var tcs = await view.ShowForResult();
-            if (!tcs.Item1)
+            var result = await view.ShowForResult();
+            if (!result.Item1)
             {
                 return;
             }
 
-            var languageCode = tcs.Item2;
+            var languageCode = result.Item2;
             if (string.IsNullOrEmpty(languageCode) || languageCode.Equals(selectedLanguageCode))
             {
                 return;

@@ -87,10 +87,10 @@ namespace CalveVia.Client.ViewModels
 
         public override bool Equals(object obj)
         {
-            var This = obj as LanguageViewModel;
-            if (This != null)
+            var viewModel = obj as LanguageViewModel;
+            if (viewModel != null)
             {
-                return Equals(This.Model);
+                return Equals(viewModel.Model);
             }
 
             var model = obj as string;

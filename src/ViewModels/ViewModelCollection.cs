@@ -70,13 +70,13 @@ namespace CalveVia.Client.ViewModels
 
         protected virtual void onViewModelCollectionChangedInsert(TViewModelItem o, int i, bool b)
         {
-            if (_model is Collection<TModelItem> collection1)
+            if (_model is Collection<TModelItem> collection)
             {
-                collection1.Insert(i, o.Model);
+                collection.Insert(i, o.Model);
             }
-            else if (_model is IList<TModelItem> collection2)
+            else if (_model is IList<TModelItem> list)
             {
-                collection2.Insert(i, o.Model);
+                list.Insert(i, o.Model);
             }
             else
             {
@@ -86,13 +86,13 @@ namespace CalveVia.Client.ViewModels
 
         protected virtual void onViewModelCollectionChangedRemoveAt(TViewModelItem o, int i)
         {
-            if (_model is Collection<TModelItem> collection1)
+            if (_model is Collection<TModelItem> collection)
             {
-                collection1.RemoveAt(i);
+                collection.RemoveAt(i);
             }
-            else if (_model is IList<TModelItem> collection2)
+            else if (_model is IList<TModelItem> list)
             {
-                collection2.RemoveAt(i);
+                list.RemoveAt(i);
             }
             else
             {

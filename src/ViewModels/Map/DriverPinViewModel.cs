@@ -49,9 +49,9 @@ namespace CalveVia.Client.ViewModels.Map
                 return Location != null ? Location.Equals(driverLocationValue) && bearing == driverLocationValue.Bearing : !driverLocationValue.IsValid;
             }
             else
-            if (obj is ILocationPosition postion)
+            if (obj is ILocationPosition position)
             {
-                return Location != null ? Location.Equals(postion) : !postion.IsValid;
+                return Location != null ? Location.Equals(position) : !position.IsValid;
             }
             return base.Equals(obj);
         }
