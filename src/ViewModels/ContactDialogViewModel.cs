@@ -41,7 +41,7 @@ namespace CalveVia.Client.ViewModels
 
         public ContactDialogViewModel()
         {
-            ToolbarLogoResource = 2131230920;
+            ToolbarLogoResource = Resource.Drawable.ic_contact_phone;
             ToolbarTitle = App.Current.TranslateEngine.GetString("Call a taxi service");
 
             var contactList = App.Current?.Configuration?.ContactList;

@@ -35,7 +35,7 @@ namespace CalveVia.Client.ViewModels
 
         public LanguageDialogViewModel()
         {
-            ToolbarLogoResource = 2131230890;
+            ToolbarLogoResource = Resource.Drawable.ic_language;
             ToolbarTitle = App.Current.TranslateEngine.GetString("Language", "Settings");
             ToolbarSubtitle = App.Current.TranslateEngine.GetString("Select application language", "Settings.Language");
 

@@ -131,7 +131,7 @@ namespace CalveVia.Client.ViewModels.Order
 
         private static int GetImageResourceOrDefault(int? resource)
         {
-            return resource ?? 2131230892;
+            return resource ?? Resource.Drawable.ic_local_taxi;
         }
 
         private static int GetImageResourceOrDefault(CarType carType)
@@ -146,22 +146,22 @@ namespace CalveVia.Client.ViewModels.Order
             switch (carType.Key)
             {
                 case CarType.DefaultKey.Standard:
-                    return 2131230864;
+                    return Resource.Drawable.ic_cartype_standard;
                 case CarType.DefaultKey.Minivan:
-                    return 2131230861;
+                    return Resource.Drawable.ic_cartype_minivan;
                 case CarType.DefaultKey.Universal:
-                    return 2131230865;
+                    return Resource.Drawable.ic_cartype_universal;
                 case CarType.DefaultKey.Minibus:
                 case CarType.DefaultKey.PassengerBus:
-                    return 2131230858;
+                    return Resource.Drawable.ic_cartype_bus;
                 case CarType.DefaultKey.Pickup:
-                    return 2131230862;
+                    return Resource.Drawable.ic_cartype_pickup;
                 case CarType.DefaultKey.CargoBus:
-                    return 2131230859;
+                    return Resource.Drawable.ic_cartype_cargobus;
                 case CarType.DefaultKey.Econom:
-                    return 2131230860;
+                    return Resource.Drawable.ic_cartype_econom;
                 case CarType.DefaultKey.Premium:
-                    return 2131230863;
+                    return Resource.Drawable.ic_cartype_premium;
             }
             return default;
         }

@@ -18,7 +18,7 @@ namespace CalveVia.Client.ViewModels.Order
 
         public DatetimeDialogViewModel(DateTime? model)
         {
-            ToolbarLogoResource = 2131230852;
+            ToolbarLogoResource = Resource.Drawable.ic_datetime;
             ToolbarTitle = App.Current.TranslateEngine.GetString("Order time");
             ToolbarSubtitle = App.Current.TranslateEngine.GetString(
                     "Select order time", "Order time");

@@ -141,7 +141,7 @@ namespace CalveVia.Client.ViewModels.Order.List
             IsToolbarBackButtonVisible = false;
             var isOnlyOpenObservable = this.WhenAnyValue(x => x.IsOnlyOpen).Select(x => x.HasValue && x.Value);
             isOnlyOpenObservable.Select(x => App.Current.TranslateEngine.GetString(x ? "Current orders" : "Order history")).BindTo(this, x => x.ToolbarTitle);
-            isOnlyOpenObservable.Select(x => x ? 2131230944 : 2131230887).BindTo(this, x => x.ToolbarLogoResource);
+            isOnlyOpenObservable.Select(x => x ? Resource.Drawable.ic_timelapse : Resource.Drawable.ic_history).BindTo(this, x => x.ToolbarLogoResource);
             if (DrawerViewModel != null)
             {
                 isOnlyOpenObservable.Select(x => !x).BindTo(DrawerViewModel, x => x.IsButtonCurrentOrdersVisible);
