@@ -287,8 +287,7 @@ namespace CalveVia.Client.ViewModels
 
                                 parameters.PhoneNumber = phoneNumber;
 
-                                var recoveryResult = await App.Current.Configuration.OrderApi.ClientRecoverLoginData(parameters, token);
-                                result = recoveryResult;
+                                result = await App.Current.Configuration.OrderApi.ClientRecoverLoginData(parameters, token);
                             }
                             break;
 
@@ -303,8 +302,7 @@ namespace CalveVia.Client.ViewModels
 
                                 parameters.PhoneNumber = phoneNumber;
 
-                                var createResult = await App.Current.Configuration.OrderApi.ClientRegister(parameters, token);
-                                result = createResult;
+                                result = await App.Current.Configuration.OrderApi.ClientRegister(parameters, token);
                             }
                             break;
                     }
