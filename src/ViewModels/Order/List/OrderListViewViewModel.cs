@@ -276,7 +276,7 @@ namespace CalveVia.Client.ViewModels.Order.List
                     {
                         IsHistory = true,
                         StatusResult = order.StatusResult
-                    }, requestLimit, (App.Current as App).FindAcitivity(this));
+                    }, 10, (App.Current as App).FindAcitivity(this));
                 }
                 else
                 {
