@@ -701,8 +701,8 @@ namespace CalveVia.Client.ViewModels
 
                 var pointViewModel = createPointViewModel(point, pointIndex);
 
-                var pointLocation = _pointItemCollection?.ElementAtOrDefault(pointIndex);
-                if (pointLocation == null)
+                var oldPointViewModel = _pointItemCollection?.ElementAtOrDefault(pointIndex);
+                if (oldPointViewModel == null)
                 {
                     if (pointIndex >= _pointItemCollection.Count)
                     {

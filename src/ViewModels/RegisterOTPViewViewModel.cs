@@ -246,8 +246,8 @@ namespace CalveVia.Client.ViewModels
                         return;
                     }
 
-                    if (registerOTPParams is CalveVia.Client.OrderApi.CalveVia.ClientRegisterOTPParameters _registerOTPParams)
-                        _registerOTPParams.DoFinishRegister = doFinishRegister;
+                    if (registerOTPParams is CalveVia.Client.OrderApi.CalveVia.ClientRegisterOTPParameters calveViaRegisterOTPParams)
+                        calveViaRegisterOTPParams.DoFinishRegister = doFinishRegister;
 
                     registerOTPParams.Name = nameProvided;
                     parameters = registerOTPParams;
