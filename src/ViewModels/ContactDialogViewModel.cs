@@ -41,7 +41,7 @@ namespace CalveVia.Client.ViewModels
 
         public ContactDialogViewModel()
         {
-            ToolbarLogoResource = 2131230920;
+            ToolbarLogoResource = Resource.Drawable.ic_contact_phone;
             ToolbarTitle = App.Current.TranslateEngine.GetString("Call a taxi service");
 
             var contactList = App.Current?.Configuration?.ContactList;
@@ -92,10 +92,10 @@ namespace CalveVia.Client.ViewModels
 
         public override bool Equals(object obj)
         {
-            var This = obj as ContactViewModel;
+            var viewModel = obj as ContactViewModel;
 
-            return (This != null)
-                ? Equals(This.Model)
+            return (viewModel != null)
+                ? Equals(viewModel.Model)
                 : (obj is Contact)
                     ? ((Model != null) && Model.Equals((Contact)obj))
                     : base.Equals(obj);
